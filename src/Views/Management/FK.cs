@@ -1,0 +1,10 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using Microsoft.Win32;
+using ObdeTec.Core;
+
+namespace ObdeTec.Views.Management;
+
+/// <summary>نوع حقل النموذج الموحّد.</summary>
+public enum FK { Text, Multiline, Number, Int, Bool, Combo, Password, Color, Date, Time }
