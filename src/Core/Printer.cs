@@ -339,7 +339,7 @@ namespace ObdeTec.Core
             if (d.ServiceType > 0) b.Row(L.T("Print.Service"), L.T("Service." + ((ServiceType)d.ServiceType)));
             if (d.CustomerId != null)
             {
-                var cust = Db.One<Models.Customer>("select * from Customer where Id=@id", new { id = d.CustomerId });
+                var cust = Db.One<Customer>("select * from Customer where Id=@id", new { id = d.CustomerId });
                 if (cust != null)
                 {
                     b.Row(L.T("Print.Customer"), cust.Name);
@@ -494,7 +494,7 @@ namespace ObdeTec.Core
 
             if (d.CustomerId != null)
             {
-                var c = Db.One<Models.Customer>("select * from Customer where Id=@id", new { id = d.CustomerId });
+                var c = Db.One<Customer>("select * from Customer where Id=@id", new { id = d.CustomerId });
                 var box = new Border { BorderBrush = Brushes.Gray, BorderThickness = new Thickness(1), Padding = new Thickness(10), Margin = new Thickness(0, 12, 0, 0), MinWidth = 260 };
                 var cs = new StackPanel();
                 cs.Children.Add(new TextBlock { Text = c.Name, FontWeight = FontWeights.Bold, Foreground = Brushes.Black });
@@ -555,7 +555,7 @@ namespace ObdeTec.Core
         }
 
         /// <summary>Devis / Bon de commande sur ticket.</summary>
-        public static FlowDocument BuildEstimate(Models.Order o)
+        public static FlowDocument BuildEstimate(Order o)
         {
             var b = new DocBuilder(ReceiptWidth, Settings.GetDouble("Print.FontSize", 11));
             var co = Db.One<dynamic>("select Name from Company where Id=1");
@@ -585,7 +585,7 @@ namespace ObdeTec.Core
         /// Les articles « service » (coupe de cheveux...) n'ont pas de bon.
         /// Les articles imprimés sont marqués comme tels.
         /// </summary>
-        public static void PrintKitchen(Models.Order o)
+        public static void PrintKitchen(Order o)
         {
             var items = o.Items.Where(i => !i.IsPrinted && i.Product?.IsService != true).ToList();
             if (items.Count == 0) return;
