@@ -129,7 +129,7 @@ public static class DocumentService
     }
 
     /// <summary>Insert when Id=0, otherwise update and replace items (stock levels are re-reconciled).</summary>
-    public static void Save(Document d, List<DocumentItem> items, List<Payment>? payments,
+    public static void Save(Document d, List<DocumentItem> items, List<Payment>? payments = null,
                             bool exemptInclusive = false)
     {
         // Totals are computed before the connection opens, so the stored line and document amounts

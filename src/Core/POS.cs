@@ -288,7 +288,7 @@ namespace ObdeTec.Core
         /// A null userId loads every user's orders. The customer and the items of each order are
         /// queried one by one.
         /// </summary>
-        public static List<Order> LoadOrders(long? userId)
+        public static List<Order> LoadOrders(long? userId = null)
         {
             var ko = Db.Query<dynamic>("select * from PosOrder" + (userId != null ? " where UserId=@userId" : "") + " order by Id", new { userId });
             var list = new List<Order>();
@@ -297,7 +297,7 @@ namespace ObdeTec.Core
                 // A null UserId reads as 0, and a missing DateCreated falls back to the current
                 // time.
                 var o = new Order { Id = (long)r.Id, Number = r.Number, UserId = (long)(r.UserId ?? 0), Discount = (double)r.Discount,
-                    DiscountType = (DiscountType)(int)r.DiscountType, ServiceType = (ServiceType)(int)r.ServiceType, Name = r.Name, Note = r.Note, IsLocked = r.IsLocked == 1, TableId = r.TableId,
+                    DiscountType = (int)r.DiscountType, ServiceType = (int)r.ServiceType, Name = r.Name, Note = r.Note, IsLocked = r.IsLocked == 1, TableId = r.TableId,
                     DateCreated = DateTime.Parse(r.DateCreated ?? Fmt.Now) };
                 if (r.CustomerId != null)
                     o.Customer = Db.One<Customer>("select * from Customer where Id=@id", new { id = (long)r.CustomerId });
@@ -308,7 +308,7 @@ namespace ObdeTec.Core
                     var p = ById((long)ir.ProductId);
                     if (p == null) continue;
                     o.Items.Add(new OrderItem { Id = (long)ir.Id, ProductId = p.Id, Product = p, Quantity = (double)ir.Quantity, Price = (double)ir.Price,
-                        Discount = (double)ir.Discount, DiscountType = (DiscountType)(int)ir.DiscountType, Comment = ir.Comment, Round = (int)ir.Round, IsPrinted = ir.IsPrinted == 1,
+                        Discount = (double)ir.Discount, DiscountType = (int)ir.DiscountType, Comment = ir.Comment, Round = (int)ir.Round, IsPrinted = ir.IsPrinted == 1,
                         TaxRemoved = ir.TaxOverride == "none", DateCreated = DateTime.Parse(ir.DateCreated ?? Fmt.Now),
                         Pack = (double?)ir.Pack ?? 1, PriceManual = ir.PriceManual == 1 });   // packsız kayıtlar birimli ürün demektir
                 }

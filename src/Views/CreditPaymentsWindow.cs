@@ -74,7 +74,7 @@ public class CreditPaymentsWindow : Window
         _grid = Grids.New(
             Grids.Col(L.T("Document.Number"), nameof(Document.Number), 120),
             Grids.Col(L.T("Document.Date"), nameof(Document.Date), 140, "{0:dd/MM/yyyy HH:mm}"),
-            Grids.Col(L.T("Order.Customer"), nameof(Document.CustomerName), 1, fill: true),
+            Grids.Col(L.T("Order.Customer"), nameof(Document.CustomerName), 1, star: true),
             Grids.Col(L.T("Order.Total"), nameof(Document.Total), 90, "{0:N2}", right: true),
             Grids.Col(L.T("Document.PaidAmount"), nameof(Document.PaidAmount), 90, "{0:N2}", right: true),
             Grids.Col(L.T("Credit.Balance"), nameof(Unpaid.Balance), 90, "{0:N2}", right: true));
@@ -88,7 +88,7 @@ public class CreditPaymentsWindow : Window
 
         _statement = Grids.New(
             Grids.Col(L.T("Document.Date"), nameof(StatementLine.Date), 140, "{0:dd/MM/yyyy HH:mm}"),
-            Grids.Col(L.T("Credit.Operation"), nameof(StatementLine.Text), 1, fill: true),
+            Grids.Col(L.T("Credit.Operation"), nameof(StatementLine.Text), 1, star: true),
             Grids.Col(L.T("Credit.Debit"), nameof(StatementLine.Debit), 90, "{0:N2}", right: true),
             Grids.Col(L.T("Credit.Paid"), nameof(StatementLine.Credit), 90, "{0:N2}", right: true),
             Grids.Col(L.T("Credit.Balance"), nameof(StatementLine.Balance), 95, "{0:N2}", right: true));

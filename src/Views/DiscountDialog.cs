@@ -35,7 +35,7 @@ public class DiscountDialog : Window
         }
         col.Children.Add(quick);
         Numpad.SelectAllOnFocus(tb);
-        var pad = Numpad.For(() => tb, apply, allowDecimal: true, buttonHeight: 54);
+        var pad = Numpad.For(() => tb, apply, allowDecimal: true, keyHeight: 54);
         pad.Margin = new Thickness(-3, 6, -3, 0);
         col.Children.Add(pad);
         border.Child = col;

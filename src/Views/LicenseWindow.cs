@@ -90,7 +90,7 @@ public class LicenseWindow : Window
         }));
         // In the non-blocking case the result is always true. In the blocking case it is true only
         // if a re-check is usable, so the caller can tell whether to exit.
-        btns.Children.Add(Btn(blocking ? L.T("App.Exit") : L.T("Btn.Close"), null, (_, _) => { DialogResult = !blocking || License.IsUsable(License.Check()); }, w: 110));
+        btns.Children.Add(Btn(blocking ? L.T("App.Exit") : L.T("Btn.Close"), null, (_, _) => { DialogResult = !blocking || License.IsUsable(License.Check()); }, minWidth: 110));
         btns.Children.Add(Btn(L.T("License.Activate"), "Accent", (_, _) =>
         {
             // A null result means success. Otherwise the message is shown and the window stays
@@ -100,7 +100,7 @@ public class LicenseWindow : Window
             // The licence is re-checked so the confirmation describes the newly activated state.
             Ok(License.Describe(License.Check()));
             DialogResult = true;
-        }, w: 140));
+        }, minWidth: 140));
 
         Loaded += (_, _) => key.Focus();
     }
@@ -133,7 +133,7 @@ public class LicenseWindow : Window
                 // Any failure is swallowed, so the click then does nothing.
                 try { Process.Start(new ProcessStartInfo("https://wa.me/" + whatsapp + "?text=" + text) { UseShellExecute = true }); }
                 catch { }
-            }, w: 160);
+            }, minWidth: 160);
             wa.Margin = new Thickness(0, 10, 0, 0);
             wa.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
             p.Children.Add(wa);

@@ -116,7 +116,7 @@ public partial class MainWindow
                 License.RefreshInternetTime();
                 // Both calls must fail for the till to sign out: when Check reports the licence
                 // unusable, EnsureLicense still gets a non-silent chance to recover it.
-                if (!License.IsUsable(License.Check()) && !App.EnsureLicense(silent: false))
+                if (!License.IsUsable(License.Check()) && !App.EnsureLicense(blocking: false))
                 {
                     // The timer stops before signing out, so no further tick runs against a window
                     // that is closing.
@@ -168,7 +168,7 @@ public partial class MainWindow
                 && Db.Scalar<long>("select count(*) from Document where ZReportId is null and UserId=@id",
                                    new { id = Session.User.Id }) == 0)
             {
-                new CashInOutWindow(firstOfDay: true).ShowDialog();   // first login of the day
+                new CashInOutWindow(starting: true).ShowDialog();   // first login of the day
             }
             // Focus goes to the search box so a scanner types straight into it.
             Search.Focus();
@@ -327,7 +327,7 @@ public partial class MainWindow
                 // still matches the unchanged order.
                 if (_order!.IsLocked) { _serviceBtn.IsChecked = !_serviceBtn.IsChecked; return; }
                 // Unchecking stores 0 rather than any other service type.
-                _order.ServiceType = _serviceBtn.IsChecked == true ? (int)ServiceType.TakeAway : 0;
+                _order.ServiceType = _serviceBtn.IsChecked == true ? (int)ServiceType.Takeaway : 0;
                 // Persist deletes rather than saves an order that has no lines, customer, table or
                 // name, so the service type alone does not keep a sale.
                 Persist();
@@ -911,7 +911,7 @@ public partial class MainWindow
         // header without creating an order.
         _order = o;
         Items.ItemsSource = o?.Items;
-        if (_serviceBtn != null) _serviceBtn.IsChecked = o?.ServiceType == (int)ServiceType.TakeAway;
+        if (_serviceBtn != null) _serviceBtn.IsChecked = o?.ServiceType == (int)ServiceType.Takeaway;
         Refresh();
     }
 

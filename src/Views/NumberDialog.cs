@@ -14,13 +14,14 @@ namespace ObdeTec.Views;
 public class NumberDialog : Window
 {
     private readonly TextBox _tb;
-    private readonly bool _allowZero;
+    private readonly bool _allowZero, _negative;
     public double Value { get; private set; }
 
-    public NumberDialog(string title, string info, double? initial, bool allowDecimal, bool allowZero)
+    public NumberDialog(string title, string info, double? initial, bool allowDecimal, bool allowZero, bool negative = false)
     {
         _tb = new TextBox { FontSize = 26, HorizontalContentAlignment = HorizontalAlignment.Right, MinHeight = 52, FlowDirection = FlowDirection.LeftToRight };
         _allowZero = allowZero;
+        _negative = negative;
         Ui.Setup(this, title, 400);
         var (body, btns) = Ui.Fill(this, title);
         var panel = new StackPanel();
@@ -43,9 +44,9 @@ public class NumberDialog : Window
 
     private void Ok()
     {
-        // Negative values are always rejected, and zero passes only when allowZero is set. For
-        // example, 0 with allowZero false shows the error and the dialog stays open.
-        if (Fmt.TryParse(_tb.Text, out var v) && v >= 0 && (_allowZero || v > 0))
+        // Negative values and zero pass only when negative is set, and zero alone when allowZero is
+        // set. For example, 0 with both false shows the error and the dialog stays open.
+        if (Fmt.TryParse(_tb.Text, out var v) && (_negative || v >= 0 && (_allowZero || v > 0)))
         {
             Value = v;
             DialogResult = true;
@@ -56,9 +57,9 @@ public class NumberDialog : Window
     /// <summary>
     /// Returns null on cancel or close, so callers can tell that apart from a valid zero.
     /// </summary>
-    public static double? Ask(string title, string? info = null, double? initial = null, bool allowDecimal = true, bool allowZero = false)
+    public static double? Ask(string title, string? info = null, double? initial = null, bool allowDecimal = true, bool allowZero = false, bool negative = false)
     {
-        var dlg = new NumberDialog(title, info ?? string.Empty, initial, allowDecimal, allowZero);
+        var dlg = new NumberDialog(title, info ?? string.Empty, initial, allowDecimal, allowZero, negative);
         return dlg.ShowDialog() == true ? dlg.Value : null;
     }
 }

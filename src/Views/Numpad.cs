@@ -104,7 +104,7 @@ public class PasswordDialog : Window
         pad.Children.Add(keyboard);
         host.Child = pad;
 
-        body.Children.Add(Ui.Btn(L.T("Btn.Cancel"), null, (_, _) => DialogResult = false, w: 110));
+        body.Children.Add(Ui.Btn(L.T("Btn.Cancel"), null, (_, _) => DialogResult = false, minWidth: 110));
         // Enter on a desktop keyboard confirms as well
         _pb.KeyDown += (_, e) => { if (e.Key == Key.Enter) DialogResult = true; };
 
@@ -156,8 +156,8 @@ public class PriceQtyDialog : Window
         host.Child = stack;
 
         // [Cancel] ..... [✓ Add]
-        body.Children.Add(Ui.Btn(L.T("Btn.Cancel"), null, (_, _) => DialogResult = false, w: 110));
-        body.Children.Add(Ui.Btn(L.T(""), "Accent", (_, _) => Submit(), w: 110));
+        body.Children.Add(Ui.Btn(L.T("Btn.Cancel"), null, (_, _) => DialogResult = false, minWidth: 110));
+        body.Children.Add(Ui.Btn(L.T(""), "Accent", (_, _) => Submit(), minWidth: 110));
 
         _price.KeyDown += (_, e) => { if (e.Key == Key.Enter) { enter(); e.Handled = true; } };
         _qty.KeyDown += (_, e) => { if (e.Key == Key.Enter) { Submit(); e.Handled = true; } };

@@ -87,7 +87,7 @@ public class RefundWindow : Window
 
         _grid = Grids.New(
             Grids.Check("✓", nameof(RefundLine.Selected), 50),
-            Grids.Col(L.T("Product.Name"), nameof(RefundLine.Name), 1, null, bound: false, star: true),
+            Grids.Col(L.T("Product.Name"), nameof(RefundLine.Name), 1, null, star: true),
             Grids.Col(L.T("Order.Quantity"), nameof(RefundLine.Sold), 80, "{0:0.###}"),
             Grids.Col(L.T("Refund.Refunded"), nameof(RefundLine.Refunded), 90, "{0:0.###}"),
             Grids.Col(L.T("Refund.Quantity"), nameof(RefundLine.Quantity), 90, "{0:0.###}"),
@@ -101,7 +101,7 @@ public class RefundWindow : Window
             {
                 return;
             }
-            var v = NumberDialog.Ask(L.T("Refund.Quantity"), l.Name, l.Quantity, true, intOnly: true);
+            var v = NumberDialog.Ask(L.T("Refund.Quantity"), l.Name, l.Quantity, allowDecimal: false, allowZero: true);
             if (v != null)
             {
                 // Capped at what is still refundable: with 5 sold and 2 already refunded, entering
@@ -243,7 +243,7 @@ public class RefundWindow : Window
             ProductId = l.Item.ProductId, Quantity = l.Quantity, Price = l.Item.Price,
             Discount = l.Item.Discount, DiscountType = l.Item.DiscountType, Taxes = l.Item.Taxes
         }).ToList();
-        DocumentService.Compute(probe, items, withCredit: false);
+        DocumentService.Compute(probe, items);
         _total.Text = L.T("Refund.Total") + ": " + Fmt.MoneyC(probe.Total);
     }
 }

@@ -69,7 +69,7 @@ public class SalesHistoryWindow : Window
         _grid = Grids.New(
             Grids.Col(L.T("Document.Number"), "Number", 115, resizable: false),
             Grids.Col(L.T("Document.Date"), "Date", 128, "{0:dd/MM/yyyy HH:mm}", resizable: false),
-            Grids.Col(L.T("Order.Customer"), "CustomerName", 1, fill: true),
+            Grids.Col(L.T("Order.Customer"), "CustomerName", 1, star: true),
             Grids.Col(L.T("Order.User"), "UserName", 80, resizable: false),
             Grids.Col(L.T("Payment.Type"), "PaymentTypes", 100, resizable: false),
             Grids.Col(L.T("Order.Total"), "Total", 85, "{0:N2}", right: true, resizable: false),
@@ -112,7 +112,7 @@ public class SalesHistoryWindow : Window
         };
         cols.Children.Add(_grid);
         _items = Grids.New(
-            Grids.Col(L.T("Product.Name"), "ProductName", 1, fill: true),
+            Grids.Col(L.T("Product.Name"), "ProductName", 1, star: true),
             Grids.Col(L.T("Order.Quantity"), "Quantity", 55, "{0:0.###}", right: true, resizable: false),
             Grids.Col(L.T("Order.Price"), "Price", 70, "{0:N2}", right: true, resizable: false),
             Grids.Col(L.T("Order.Total"), "Total", 75, "{0:N2}", right: true, resizable: false));
@@ -166,16 +166,16 @@ public class SalesHistoryWindow : Window
             {
                 if (_grid.SelectedItem is not Document d) return;
                 // Prefill with the customer's address.
-                var initial = d.CustomerId is { } cid ? Db.Scalar<string>("select Email from Customer where Id=@id", ("id", cid)) : "";
+                var initial = d.CustomerId is { } cid ? Db.Scalar<string>("select Email from Customer where Id=@id", new { id = cid }) : "";
                 var to = Ui.Ask(L.T("Payment.Email"), L.T("Payment.EmailTo"), initial);
                 if (!string.IsNullOrWhiteSpace(to)) Mailer.SendReceipt(d.Id, to.Trim());
             }, 110));
             actions.Children.Add(Ui.Btn(L.T("History.ChangeCustomer"), null, (_, _) =>
             {
                 if (_grid.SelectedItem is not Document d) return;
-                var dlg = new CustomerPickerWindow();
+                var dlg = new CustomerPickerWindow(d.CustomerId is { } ccid ? Db.One<Customer>("select * from Customer where Id=@id", new { id = ccid }) : null);
                 if (dlg.ShowDialog() != true) return;
-                Db.Exec("update Document set CustomerId=@c where Id=@id", ("c", dlg.Result?.Id), ("id", d.Id));
+                Db.Exec("update Document set CustomerId=@c where Id=@id", new { c = dlg.Result?.Id, id = d.Id });
                 Load();
             }, 110));
         }
@@ -201,7 +201,7 @@ public class SalesHistoryWindow : Window
         + (select coalesce(-sum(pp.Amount),0.0) from Payment pp join PaymentType tt on tt.Id=pp.PaymentTypeId join Document rr on rr.Id=pp.DocumentId where rr.ReferenceDocumentId=d.Id and rr.DocumentTypeId=4 and tt.MarkAsPaid=0)) else d.Total end as PaidAmount
             from Document d left join Customer c on c.Id=d.CustomerId left join User u on u.Id=d.UserId
             where d.DocumentTypeId in (3,4) and d.Date>=@from and d.Date<@to and (d.Number like @t or ifnull(c.Name,'') like @t or ifnull(d.OrderNumber,'') like @t)
-            order by d.Date desc", ("from", from), ("to", to), ("t", s));
+            order by d.Date desc", new { from, to, t = s });
         _grid.ItemsSource = rows;
         double sales = rows.Where(d => d.DocumentTypeId == 3).Sum(d => d.Total);
         double returns = rows.Where(d => d.DocumentTypeId == 4).Sum(d => d.Total);
@@ -226,7 +226,7 @@ public class SalesHistoryWindow : Window
     {
         if (sel.DocumentTypeId != 3) { Ui.Warn(L.T("History.EditOnlySales")); return false; }
         if (!Session.Authorize("EditSale")) return false;
-        if (Db.Scalar<long>("select count(*) from Document where ReferenceDocumentId=@id and DocumentTypeId=4", ("id", sel.Id)) > 0)
+        if (Db.Scalar<long>("select count(*) from Document where ReferenceDocumentId=@id and DocumentTypeId=4", new { id = sel.Id }) > 0)
         { Ui.Warn(L.T("History.EditRefunded")); return false; }
         if (sel.ZReportId.HasValue && !Ui.Confirm(L.T("History.EditClosed"))) return false;
         var doc = DocumentService.Load(sel.Id)!;
@@ -259,12 +259,12 @@ public class SalesHistoryWindow : Window
         double adj = Fmt.Round(doc.Total - oldTotal);
         var pays = Db.Query<EditPay>(
             "select p.Id, p.PaymentTypeId as TypeId, p.Amount, t.MarkAsPaid from Payment p join PaymentType t on t.Id=p.PaymentTypeId where p.DocumentId=@docId order by p.Id",
-            ("docId", docId));
+            new { docId });
         foreach (var p in pays.Where(p => !p.MarkAsPaid).Reverse())
         {
             if (Math.Abs(adj) < 0.005) break;
             double na = Math.Max(0, Fmt.Round(p.Amount + adj));
-            Db.Exec("update Payment set Amount=@na where Id=@Id", ("na", na), ("Id", p.Id));
+            Db.Exec("update Payment set Amount=@na where Id=@Id", new { na, p.Id });
             adj = Fmt.Round(adj - (na - p.Amount));
         }
         double remaining = 0;
@@ -273,11 +273,11 @@ public class SalesHistoryWindow : Window
             long typeId = pays.Where(p => p.MarkAsPaid).Select(p => (long?)p.TypeId).LastOrDefault()
                 ?? (Db.Scalar<long?>("select Id from PaymentType where Code='CASH'") ?? Db.Scalar<long>("select min(Id) from PaymentType where MarkAsPaid=1"));
             Db.Exec("insert into Payment(DocumentId,PaymentTypeId,Amount,Date,UserId) values(@docId,@type,@remaining,@now,@u)",
-                ("docId", docId), ("type", typeId), ("remaining", adj), ("now", Fmt.Now), ("u", Session.User?.Id));
+                new { docId, type = typeId, remaining = adj, now = Fmt.Now, u = Session.User?.Id });
             remaining = adj;
         }
-        double paid = Db.Scalar<double?>("select sum(p.Amount) from Payment p join PaymentType t on t.Id=p.PaymentTypeId where p.DocumentId=@docId and t.MarkAsPaid=1", ("docId", docId)) ?? 0;
-        Db.Exec("update Document set Paid=@paid where Id=@docId", ("paid", paid >= doc.Total - 0.005), ("docId", docId));
+        double paid = Db.Scalar<double?>("select sum(p.Amount) from Payment p join PaymentType t on t.Id=p.PaymentTypeId where p.DocumentId=@docId and t.MarkAsPaid=1", new { docId }) ?? 0;
+        Db.Exec("update Document set Paid=@paid where Id=@docId", new { paid = paid >= doc.Total - 0.005, docId });
         return remaining;
     }
 

@@ -40,7 +40,7 @@ public class TransferWindow : Window
         // untouched are skipped on confirm.
         var lines = order.Items.Select(i => new TransferLine { Item = i, Name = i.Name, Quantity = i.Quantity, Transfer = 0 }).ToList();
         var grid = Grids.New(
-            Grids.Col(L.T("Product.Name"), nameof(TransferLine.Name), 1, null, bound: false, star: true),
+            Grids.Col(L.T("Product.Name"), nameof(TransferLine.Name), 1, null, star: true),
             Grids.Col(L.T("Order.Quantity"), nameof(TransferLine.Quantity), 80, "{0:0.###}"),
             Grids.Col(L.T("Order.ToTransfer"), nameof(TransferLine.Transfer), 100, "{0:0.###}"));
         grid.ItemsSource = lines;
@@ -52,7 +52,7 @@ public class TransferWindow : Window
             }
             // The prompt is preset with the item's full quantity; a null result leaves the row
             // unchanged.
-            var v = NumberDialog.Ask(L.T("Order.ToTransfer"), l.Name, l.Quantity, true, intOnly: true);
+            var v = NumberDialog.Ask(L.T("Order.ToTransfer"), l.Name, l.Quantity, allowDecimal: false, allowZero: true);
             if (v != null)
             {
                 // Capped at the available quantity, so entering 5 for an item of 3 sets Transfer

@@ -47,7 +47,7 @@ public class DocumentsPage : DockPanel
 
         // The two match columns are captured while the column array is built, so Load can collapse
         // them when no search is active.
-        _list = new ListPage(L.T("Mgmt.Documents"), Load, new[]
+        _list = new ListPage(L.T("Mgmt.Documents"), Load, new DataGridColumn[]
         {
             Grids.Col(L.T("Document.Number"), nameof(Document.Number), 130),
             Grids.Col(L.T("Document.Type"), nameof(Document.TypeName), 120),

@@ -78,7 +78,7 @@ public static class QuantityPrice
         if (tp != null) tp.GotFocus += (_, _) => current = tp;
         Numpad.SelectAllOnFocus(tq);
         if (tp != null) Numpad.SelectAllOnFocus(tp);
-        var pad = Numpad.For(() => current, () => Accept(), onEnter: true, key: 54);
+        var pad = Numpad.For(() => current, () => Accept(), allowDecimal: true, keyHeight: 54);
         pad.Margin = new Thickness(-3, 10, -3, 0);
         numbers.Children.Add(pad);
         border.Child = numbers;
@@ -95,8 +95,8 @@ public static class QuantityPrice
             return true;
         }
 
-        stack.Children.Add(Ui.Btn(L.T("Btn.Cancel"), onClick: (_, _) => w.DialogResult = false, width: 110));
-        stack.Children.Add(Ui.Btn(L.T("Common.OK"), "Accent", (_, _) => Accept(), width: 110));
+        stack.Children.Add(Ui.Btn(L.T("Btn.Cancel"), click: (_, _) => w.DialogResult = false, minWidth: 110));
+        stack.Children.Add(Ui.Btn(L.T("Common.OK"), "Accent", (_, _) => Accept(), minWidth: 110));
 
         tq.KeyDown += (_, e) => { if (e.Key == Key.Return) { if (tp != null) { tp.Focus(); tp.SelectAll(); } else Accept(); e.Handled = true; } };
         if (tp != null) tp.KeyDown += (_, e) => { if (e.Key == Key.Return) { Accept(); e.Handled = true; } };

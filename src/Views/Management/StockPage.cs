@@ -74,7 +74,7 @@ public class StockPage : DockPanel
             // The new count is saved as Quantity and the old stock as ExpectedQuantity, and the
             // movement tab shows their difference. For example, stock 12 counted as 9 appears
             // there as -3. The page is reloaded afterwards so the grid shows the new quantity.
-            var doc = new Document { DocumentTypeId = (long)Dt.Inventaire, UserId = Session.User!.Id, Paid = true, Note = L.T("Stock.Adjust") };
+            var doc = new Document { DocumentTypeId = DocTypes.InventoryCount, UserId = Session.User!.Id, Paid = true, Note = L.T("Stock.Adjust") };
             DocumentService.Save(doc, new List<DocumentItem> { new() { ProductId = p.Id, Quantity = q.Value, ExpectedQuantity = p.Quantity, ProductCost = p.Cost } });
             page.Reload();
         }, "Accent");
@@ -175,7 +175,7 @@ public class StockPage : DockPanel
                 };
             }).ToList();
             // The purchase document is only opened in the editor; nothing is saved here.
-            DocumentEditor.Open(new Document { DocumentTypeId = (long)Dt.Achat, UserId = Session.User!.Id }, items);
+            DocumentEditor.Open(new Document { DocumentTypeId = DocTypes.Purchase, UserId = Session.User!.Id }, items);
         }));
         return page;
     }

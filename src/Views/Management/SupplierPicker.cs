@@ -44,8 +44,8 @@ public static class SupplierPicker
         list.MouseDoubleClick += (_, _) => Done();
         list.KeyDown += (_, e) => { if (e.Key == Key.Return) Done(); };
 
-        stack.Children.Add(Ui.Btn(L.T("Document.NoSupplierOption"), onClick: (_, _) => w.DialogResult = false, width: 0));
-        stack.Children.Add(Ui.Btn("+ " + L.T("Document.NewSupplier"), onClick: (_, _) =>
+        stack.Children.Add(Ui.Btn(L.T("Document.NoSupplierOption"), click: (_, _) => w.DialogResult = false, minWidth: 0));
+        stack.Children.Add(Ui.Btn("+ " + L.T("Document.NewSupplier"), click: (_, _) =>
         {
             var c = new Customer { Name = search.Text.Trim(), IsCustomer = false, IsSupplier = true };
             if (CustomerEditor.Edit(c))
@@ -53,8 +53,8 @@ public static class SupplierPicker
                 result = Db.One<Customer>("select * from Customer where Id=@Id", c);
                 w.DialogResult = true;
             }
-        }, width: 0));
-        stack.Children.Add(Ui.Btn(L.T("Common.OK"), "Accent", (_, _) => Done(), width: 110));
+        }, minWidth: 0));
+        stack.Children.Add(Ui.Btn(L.T("Common.OK"), "Accent", (_, _) => Done(), minWidth: 110));
 
         Refresh();
         w.Loaded += (_, _) => search.Focus();

@@ -1,0 +1,19 @@
+using System.Runtime.CompilerServices;
+using ObdeTec.Core;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ObdeTec.Tests;
+
+/// <summary>Db and Settings are static: every test of this run shares one fresh data folder.</summary>
+public static class TestData
+{
+    public static readonly string Folder = Path.Combine(Path.GetTempPath(), "obdetec-tests-" + Guid.NewGuid().ToString("N"));
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        Environment.SetEnvironmentVariable("TODOS_DATA", Folder);
+        Db.Init();
+    }
+}
