@@ -100,7 +100,7 @@ public static class Ui
         }
         else
         {
-            foot.Children.Add(Btn(L.T("Btn.OK"), "Accent", (_, _) => w.DialogResult = true));
+            foot.Children.Add(Btn(L.T("Btn.Ok"), "Accent", (_, _) => w.DialogResult = true));
         }
         w.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Enter) w.DialogResult = true; };
         return w.ShowDialog();
@@ -152,7 +152,7 @@ public static class Ui
             Height = multiline ? 110 : double.NaN, VerticalContentAlignment = multiline ? VerticalAlignment.Top : VerticalAlignment.Center };
         stack.Children.Add(tb);
         body.Child = stack;
-        foot.Children.Add(Btn(L.T("Btn.OK"), "Accent", (_, _) => w.DialogResult = true));
+        foot.Children.Add(Btn(L.T("Btn.Ok"), "Accent", (_, _) => w.DialogResult = true));
         foot.Children.Add(Btn(L.T("Btn.Cancel"), null, (_, _) => w.DialogResult = false));
         if (!multiline) tb.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Enter) w.DialogResult = true; };
         w.Loaded += (_, _) => { tb.Focus(); tb.SelectAll(); };
@@ -184,7 +184,7 @@ public static class Ui
         foreach (var it in items) list.Items.Add(new ListBoxItem { Content = text != null ? text(it) : it.ToString(), Tag = it });
         list.MouseDoubleClick += (_, _) => { if (list.SelectedItem != null) w.DialogResult = true; };
         body.Child = list;
-        foot.Children.Add(Btn(L.T("Btn.OK"), "Accent", (_, _) => { if (list.SelectedItem != null) w.DialogResult = true; }));
+        foot.Children.Add(Btn(L.T("Btn.Ok"), "Accent", (_, _) => { if (list.SelectedItem != null) w.DialogResult = true; }));
         foot.Children.Add(Btn(L.T("Btn.Cancel"), null, (_, _) => w.DialogResult = false));
         if (w.ShowDialog() != true) return null;
         return ((ListBoxItem)list.SelectedItem).Tag as T;

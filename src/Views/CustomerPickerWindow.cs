@@ -35,7 +35,7 @@ public class CustomerPickerWindow : Window
         if (current != null) body.Children.Add(Ui.Btn(L.T("Customer.Clear"), "Danger", (_, _) => { Result = null; DialogResult = true; }, 110));
         body.Children.Add(Ui.Btn("+ " + L.T("Customer.New"), null, (_, _) => NewCustomer(), 110));
         body.Children.Add(Ui.Btn(L.T("Btn.Cancel"), null, (_, _) => DialogResult = false, 110));
-        body.Children.Add(Ui.Btn(L.T("Btn.OK"), "Accent", (_, _) => Ok(), 110));
+        body.Children.Add(Ui.Btn(L.T("Btn.Ok"), "Accent", (_, _) => Ok(), 110));
 
         _search.TextChanged += (_, _) => Load();
         _search.KeyDown += (_, e) =>

@@ -46,7 +46,7 @@ public class DiscountDialog : Window
             DialogResult = true;
         }, 110));
         body.Children.Add(Ui.Btn(L.T("Btn.Cancel"), null, (_, _) => DialogResult = false, 110));
-        body.Children.Add(Ui.Btn(L.T("Btn.OK"), "Accent", (_, _) => apply(), 110));
+        body.Children.Add(Ui.Btn(L.T("Btn.Ok"), "Accent", (_, _) => apply(), 110));
         Loaded += (_, _) => { tb.Focus(); tb.SelectAll(); };
         tb.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Enter) apply(); };
         void apply()

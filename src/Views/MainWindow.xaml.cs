@@ -1424,7 +1424,7 @@ public partial class MainWindow
     }
 
     /// <summary>Opens an unfinished sale — park the current one and continue from any of them</summary>
-    private void OpenSales()
+    public void OpenSales()
     {
         // A sale with lines is stored before switching, so it can be taken up again.
         if (_order?.Items.Count > 0) Persist();

@@ -173,9 +173,9 @@ public class MenuWindow : Window
         });
         section(null);
         nav("\uE73E", L.T("Menu.SalesHistory"), () => { if (Session.Authorize("SalesHistory", "Menu.SalesHistoryAuth")) new SalesHistoryWindow(false).ShowDialog(); });
-        // There is no Authorize prompt here. A user whose AccessLevel is below the level required
-        // for OpenOrders passes their own Id to the window, and everyone else passes null.
-        nav("\uE8F1", L.T("Order.OpenSales"), () => { long? u = Session.User.AccessLevel < Session.RequiredLevel("OpenOrders") ? Session.User.Id : (long?)null; new OpenOrdersWindow(u).ShowDialog(); });
+        // There is no Authorize prompt here: the sale screen lists only a user's own sales when
+        // their AccessLevel is below the level required for OpenOrders.
+        nav("\uE8F1", L.T("Order.OpenSales"), main.OpenSales);
         nav("\uE896", L.T("Menu.CashInOut"), () => { if (Session.Authorize("StartingCash", null)) new CashInOutWindow(false).ShowDialog(); });
         nav("\uE70F", L.T("Menu.CreditPayments"), () => { if (Session.Authorize("CreditPayments", null)) new CreditPaymentsWindow().ShowDialog(); });
         nav("\uE823", L.T("Menu.EndOfDay"), () => { if (Session.Authorize("ClosingDay", "EndOfDay.Auth")) new EndOfDayWindow().ShowDialog(); });

@@ -157,7 +157,7 @@ public class PriceQtyDialog : Window
 
         // [Cancel] ..... [✓ Add]
         body.Children.Add(Ui.Btn(L.T("Btn.Cancel"), null, (_, _) => DialogResult = false, minWidth: 110));
-        body.Children.Add(Ui.Btn(L.T(""), "Accent", (_, _) => Submit(), minWidth: 110));
+        body.Children.Add(Ui.Btn(L.T("Document.AddItem"), "Accent", (_, _) => Submit(), minWidth: 110));
 
         _price.KeyDown += (_, e) => { if (e.Key == Key.Enter) { enter(); e.Handled = true; } };
         _qty.KeyDown += (_, e) => { if (e.Key == Key.Enter) { Submit(); e.Handled = true; } };

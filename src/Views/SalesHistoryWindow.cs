@@ -136,7 +136,7 @@ public class SalesHistoryWindow : Window
         if (pickMode)
         {
             // Pick mode: the document picked here comes back through DialogResult.
-            actions.Children.Add(Ui.Btn(L.T(""), "Accent", (_, _) =>
+            actions.Children.Add(Ui.Btn(L.T("Refund.Title"), "Accent", (_, _) =>
             {
                 if (_grid.SelectedItem is Document d) { Picked = d; DialogResult = true; }
             }, 110));

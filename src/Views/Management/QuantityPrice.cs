@@ -96,7 +96,7 @@ public static class QuantityPrice
         }
 
         stack.Children.Add(Ui.Btn(L.T("Btn.Cancel"), click: (_, _) => w.DialogResult = false, minWidth: 110));
-        stack.Children.Add(Ui.Btn(L.T("Common.OK"), "Accent", (_, _) => Accept(), minWidth: 110));
+        stack.Children.Add(Ui.Btn(L.T("Btn.Ok"), "Accent", (_, _) => Accept(), minWidth: 110));
 
         tq.KeyDown += (_, e) => { if (e.Key == Key.Return) { if (tp != null) { tp.Focus(); tp.SelectAll(); } else Accept(); e.Handled = true; } };
         if (tp != null) tp.KeyDown += (_, e) => { if (e.Key == Key.Return) { Accept(); e.Handled = true; } };

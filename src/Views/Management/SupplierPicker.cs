@@ -54,7 +54,7 @@ public static class SupplierPicker
                 w.DialogResult = true;
             }
         }, minWidth: 0));
-        stack.Children.Add(Ui.Btn(L.T("Common.OK"), "Accent", (_, _) => Done(), minWidth: 110));
+        stack.Children.Add(Ui.Btn(L.T("Btn.Ok"), "Accent", (_, _) => Done(), minWidth: 110));
 
         Refresh();
         w.Loaded += (_, _) => search.Focus();
