@@ -62,6 +62,7 @@ public partial class App
         }
 
         // ---- Database (local file, or the server's copy in network mode) ----
+        ShutdownMode = ShutdownMode.OnExplicitShutdown;   // the splash, wizard and licence windows close before the login opens
         var splash = SplashWindow.Start();
         try
         {
