@@ -252,7 +252,7 @@ namespace ObdeTec.Core
             session = Conn.Session,
             sql = CommandText,
             mode,
-            ps = _params.Items.Select(p => new object?[] { p.ParameterName, DbWire.Encode(p.Value) }).ToArray()
+            args = _params.Items.Select(p => new object?[] { p.ParameterName, DbWire.Encode(p.Value) }).ToArray()
         });
 
         public override int ExecuteNonQuery()
