@@ -51,8 +51,9 @@ namespace ObdeTec.Core
                 long mill = n / 1_000_000; n %= 1_000_000;
                 long th = n / 1000; int r = (int)(n % 1000);
                 if (mill > 0) parts.Add(Words(mill) + (mill > 1 ? " millions" : " million"));
-                // Exactly one thousand is "mille", never "un mille".
-                if (th > 0) parts.Add(th == 1 ? "mille" : Below1000((int)th) + " mille");
+                // Exactly one thousand is "mille", never "un mille". Before "mille", "cent" and
+                // "vingt" take no s: "deux cent mille", "quatre-vingt mille".
+                if (th > 0) parts.Add(th == 1 ? "mille" : Below1000((int)th).Replace("cents", "cent").Replace("vingts", "vingt") + " mille");
                 if (r > 0) parts.Add(Below1000(r));
                 return string.Join(" ", parts);
             }
