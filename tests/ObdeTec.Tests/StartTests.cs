@@ -11,6 +11,6 @@ public class StartTests
         Assert.True(File.Exists(Db.DbPath));
         Assert.Equal(7, Db.Scalar<long>("select count(*) from DocumentType"));
         Assert.Equal("CASH", Db.Scalar<string>("select Code from PaymentType where Id=1"));
-        Assert.Equal(0, Db.Scalar<long>("select count(*) from User"));
+        Assert.Equal(0, TestData.UsersAtStart);
     }
 }

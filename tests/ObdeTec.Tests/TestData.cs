@@ -8,6 +8,8 @@ namespace ObdeTec.Tests;
 /// <summary>Db and Settings are static: every test of this run shares one fresh data folder.</summary>
 public static class TestData
 {
+    /// <summary>Users right after the first start, before any test adds its own.</summary>
+    public static long UsersAtStart;
     public static readonly string Folder = Path.Combine(Path.GetTempPath(), "obdetec-tests-" + Guid.NewGuid().ToString("N"));
 
     [ModuleInitializer]
@@ -15,5 +17,6 @@ public static class TestData
     {
         Environment.SetEnvironmentVariable("TODOS_DATA", Folder);
         Db.Init();
+        UsersAtStart = Db.Scalar<long>("select count(*) from User");
     }
 }
