@@ -266,7 +266,7 @@ public static class MobileAdmin
         // customer for up to 300 customers.
         app.MapGet("/api/admin/customers", (HttpContext ctx, string q) => Guarded(ctx, u =>
             Db.Query<Customer>("select * from Customer where Name like @t or Phone like @t or Code like @t order by Name limit 300", new { t = "%" + q + "%" })
-                .Select(c => new { c.Id, c.Name, c.Phone, c.Email, c.Address, c.City, c.TaxNumber, c.ICE, c.Discount, c.IsCustomer, c.IsSupplier, c.IsEnabled,
+                .Select(c => new { c.Id, c.Code, c.Name, c.Phone, c.Email, c.Address, c.City, c.TaxNumber, c.ICE, c.Discount, c.IsCustomer, c.IsSupplier, c.IsEnabled,
                     balance = Db.Scalar<double?>(DebtSql + " where d.CustomerId=@Id and d.DocumentTypeId=3 and d.Paid=0", c) ?? 0 })));
 
         app.MapPost("/api/admin/customers", (HttpContext ctx, Customer r) => Guarded(ctx, u =>
