@@ -108,7 +108,7 @@ public static class MobileAdmin
             if (code.Length == 0) code = NextCode();
             // Id<>@id lets a product keep its own code on update; for a new product (Id 0) every
             // existing row is checked.
-            if (Db.Scalar<long>("select count(*) from Product where Code=@code and Id<>@id", new { code, r.Id }) > 0)
+            if (Db.Scalar<long>("select count(*) from Product where Code=@code and Id<>@id", new { code, id = r.Id }) > 0)
                 return Results.Json(new { error = L.T("Product.CodeExists", code) }, statusCode: 400);
             // Barcodes are trimmed, blanks dropped and repeats collapsed before the conflict
             // check, so a list like " 123", "123" stores one barcode.
@@ -118,7 +118,7 @@ public static class MobileAdmin
                 // A barcode already owned by another product rejects the whole save, and the error
                 // names that product. These checks run before any write, so a rejection leaves the
                 // database untouched.
-                var o = Db.Scalar<string?>("select p.Name from Barcode x join Product p on p.Id=x.ProductId where x.Value=@b and p.Id<>@id", new { b, r.Id });
+                var o = Db.Scalar<string?>("select p.Name from Barcode x join Product p on p.Id=x.ProductId where x.Value=@b and p.Id<>@id", new { b, id = r.Id });
                 if (o != null) return Results.Json(new { error = L.T("Product.BarcodeExists", b, o) }, statusCode: 400);
             }
             // A GroupId of 0 or less, or none, is stored as null (no group).
