@@ -108,7 +108,7 @@ public static class MobileAdmin
             if (code.Length == 0) code = NextCode();
             // Id<>@id lets a product keep its own code on update; for a new product (Id 0) every
             // existing row is checked.
-            if (Db.Scalar<long>("select count(*) from Product where Code=@code and Id<>@id", new { code, r.Id }) > 0)
+            if (Db.Scalar<long>("select count(*) from Product where Code=@code and Id<>@id", new { code, id = r.Id }) > 0)
                 return Results.Json(new { error = L.T("Product.CodeExists", code) }, statusCode: 400);
             // Barcodes are trimmed, blanks dropped and repeats collapsed before the conflict
             // check, so a list like " 123", "123" stores one barcode.
@@ -118,7 +118,7 @@ public static class MobileAdmin
                 // A barcode already owned by another product rejects the whole save, and the error
                 // names that product. These checks run before any write, so a rejection leaves the
                 // database untouched.
-                var o = Db.Scalar<string?>("select p.Name from Barcode x join Product p on p.Id=x.ProductId where x.Value=@b and p.Id<>@id", new { b, r.Id });
+                var o = Db.Scalar<string?>("select p.Name from Barcode x join Product p on p.Id=x.ProductId where x.Value=@b and p.Id<>@id", new { b, id = r.Id });
                 if (o != null) return Results.Json(new { error = L.T("Product.BarcodeExists", b, o) }, statusCode: 400);
             }
             // A GroupId of 0 or less, or none, is stored as null (no group).
@@ -266,7 +266,7 @@ public static class MobileAdmin
         // customer for up to 300 customers.
         app.MapGet("/api/admin/customers", (HttpContext ctx, string q) => Guarded(ctx, u =>
             Db.Query<Customer>("select * from Customer where Name like @t or Phone like @t or Code like @t order by Name limit 300", new { t = "%" + q + "%" })
-                .Select(c => new { c.Id, c.Name, c.Phone, c.Email, c.Address, c.City, c.TaxNumber, c.ICE, c.Discount, c.IsCustomer, c.IsSupplier, c.IsEnabled,
+                .Select(c => new { c.Id, c.Code, c.Name, c.Phone, c.Email, c.Address, c.City, c.TaxNumber, c.ICE, c.Discount, c.IsCustomer, c.IsSupplier, c.IsEnabled,
                     balance = Db.Scalar<double?>(DebtSql + " where d.CustomerId=@Id and d.DocumentTypeId=3 and d.Paid=0", c) ?? 0 })));
 
         app.MapPost("/api/admin/customers", (HttpContext ctx, Customer r) => Guarded(ctx, u =>
