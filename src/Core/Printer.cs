@@ -160,7 +160,7 @@ namespace ObdeTec.Core
             var bar = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(10) };
             DockPanel.SetDock(bar, Dock.Top);
             bar.Children.Add(Ui.Btn(L.T("Btn.Print"), "Accent", (_, _) => Print(doc, null, title, true), 110));
-            bar.Children.Add(Ui.Btn(L.T("Btn.Pdf"), null, (_, _) => SavePdf(doc, title), 110));
+            bar.Children.Add(Ui.Btn(L.T("Btn.SavePdf"), null, (_, _) => SavePdf(doc, title), 110));
             bar.Children.Add(Ui.Btn(L.T("Btn.Close"), null, (_, _) => win.Close(), 110));
             panel.Children.Add(bar);
 
@@ -611,10 +611,9 @@ namespace ObdeTec.Core
                 }
                 if (!string.IsNullOrWhiteSpace(o.Note)) { b.Sep('-'); b.Text(o.Note, bold: true); }
                 b.Space(20);
-                Print(b.Doc, g.Key, "Kitchen");
+                if (Print(b.Doc, g.Key, "Kitchen"))
+                    foreach (var i in g) i.IsPrinted = true;
             }
-
-            foreach (var i in items) i.IsPrinted = true;
         }
 
         /// <summary>Ticket générique Z / X / X-position (lignes libellé/valeur pré-formatées).</summary>
