@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 using ObdeTec.Core;
 using ObdeTec.Server;
@@ -15,8 +14,7 @@ public sealed class MobileServerFixture : IDisposable
 
     public MobileServerFixture()
     {
-        var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+        int port = TestData.FreePort();
         Settings.Set("Mobile.Port", port);
         Settings.Set("Mobile.Enabled", true);
         Db.Exec("insert into User(FirstName,Password,AccessLevel) values('Manager',@p,9)", new { p = Pwd.Hash("4711") });
@@ -40,11 +38,9 @@ public sealed class MobileServerFixture : IDisposable
     public async Task<string> Login(string pin) =>
         (await Send(HttpMethod.Post, "/api/login", null, new { password = pin })).GetProperty("token").GetString()!;
 
-    // The run shares one data folder: the users go again so the others see none.
     public void Dispose()
     {
         Http.Dispose(); MobileServer.Stop();
-        Db.Exec("delete from User where FirstName in ('Manager','Waiter')");
     }
 }
 

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using Dapper;
 using Microsoft.Data.Sqlite;
 using ObdeTec.Core;
@@ -14,8 +12,7 @@ public class NetworkTests
     [Fact]
     public void ClientSellsOnTheMainAndTakesABackup()
     {
-        var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+        int port = TestData.FreePort();
         var names = new[] { "Network.Enabled", "Network.Key", "Mobile.Port" };
         var old = names.Select(n => Settings.Get(n, null!)).ToList();
         var backup = Path.Combine(TestData.Folder, "network-backup.db");

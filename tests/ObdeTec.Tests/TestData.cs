@@ -19,4 +19,12 @@ public static class TestData
         Db.Init();
         UsersAtStart = Db.Scalar<long>("select count(*) from User");
     }
+
+    /// <summary>A port on 127.0.0.1 that nothing listens on now.</summary>
+    public static int FreePort()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0); l.Start();
+        int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+        return port;
+    }
 }
