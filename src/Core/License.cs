@@ -300,7 +300,7 @@ public static class License
         DateTime.TryParse(s, System.Globalization.CultureInfo.InvariantCulture,
             System.Globalization.DateTimeStyles.None, out var d) ? d : (DateTime?)null;
     public static string? StoredKey =>
-        Settings.Get("License.Key") ?? Reg("Key");
+        Settings.Get("License.Key", null!) ?? Reg("Key");
 
     // ───── الوقت الموثق: رأس Date لخوادم عالمية، يُجلب في الخلفية ─────
     public static void RefreshInternetTime()
@@ -379,7 +379,7 @@ public static class License
 
         // Stamps only move forward, except that a missing settings stamp is rewritten even when
         // now is behind the seal.
-        if (now > sealed_ || Settings.Get("License.LastSeen") is null)
+        if (now > sealed_ || Settings.Get("License.LastSeen", null!) is null)
         {
             Settings.Set("License.LastSeen", now.ToString(Stamp));
             SetReg("LastSeen", now.ToString(Stamp));

@@ -399,7 +399,7 @@ namespace ObdeTec.Core
             foreach (var p in pays) { b.Row(p.PaymentTypeName, Fmt.Money(p.Amount)); paid += p.Amount; }
             if (change > 0) b.Row(L.T("Payment.Change"), Fmt.Money(change), true);
             if (!d.Paid && d.DocumentTypeId == 3)
-                b.Row(L.T("Payment.Unpaid"), Fmt.Money(d.Total - pays.Sum(p => p.Amount)), true);
+                b.Row(L.T("Payment.Unpaid"), Fmt.Money(d.Total - d.PaidAmount), true);
 
             // Fidélité (points cumulés)
             if (d.CustomerId != null && Settings.GetBool("Loyalty.Enabled", false))
@@ -541,7 +541,7 @@ namespace ObdeTec.Core
             if (pays.Count > 0)
             {
                 foreach (var p in pays) trow(p.PaymentTypeName + " (" + Fmt.Day(p.Date) + ")", Fmt.Money(p.Amount));
-                trow(L.T("Payment.Balance"), Fmt.Money(d.Total - pays.Sum(p => p.Amount)), true);
+                trow(L.T("Payment.Balance"), Fmt.Money(d.Total - d.PaidAmount), true);
             }
             b.Doc.Blocks.Add(new BlockUIContainer(tot));
 

@@ -17,6 +17,7 @@ public class Promotion
     /// </summary>
     public int Days { get; set; } = 127;         // bitmask of week days
     public bool IsEnabled { get; set; } = true;
+    public override string ToString() => Name;
 }
 
 public class PromotionItem

@@ -94,7 +94,11 @@ public partial class MainWindow
         // The constructor builds the parts that do not depend on the sale. The first sale is
         // chosen in Loaded, because that step may open dialogs and needs the window to exist.
         InitializeComponent();
+        Style = Ui.Style("WindowBase");
         FlowDirection = L.Flow;
+        TxtSubL.Text = L.T("Order.Subtotal"); TxtDiscL.Text = L.T("Order.Discount"); TxtTaxL.Text = L.T("Order.Tax");
+        TxtTotalL.Text = L.T("Order.Total"); EmptyHint.Text = L.T("Order.Empty"); TxtNoProducts.Text = L.T("Order.NoProducts");
+        SearchHint.Text = L.T("Order.SearchHint");
         Icon = Brand.Icon;
         // Full screen is the default when the setting is absent. It removes the title bar, while
         // WindowState in the markup keeps the window maximised.
@@ -1411,16 +1415,17 @@ public partial class MainWindow
             Printer.PrintReceipt(doc.Id, change: w.Change);
         if (w.PrintInvoice) Printer.ShowDocument(doc.Id, doc.Number);
         if (w.EmailTo != null) Mailer.SendReceipt(doc.Id, w.EmailTo);
-        _display?.ShowThanks(w.Change);
         // Products are reloaded so stock on the tiles reflects the sale. The group is looked up
         // again by Id so it matches the reloaded list, and the view is left alone while search
         // results are shown.
         Pos.LoadProducts();
         if (Search.Text.Length == 0) ShowProducts(_group == null ? null : Pos.Groups.FirstOrDefault(x => x.Id == _group.Id));
-        // The paid sale is released and a new one started, or the floor plan shown in tables mode.
+        // The paid sale is released and a new one started, or the floor plan shown in tables mode;
+        // the thanks go on the customer display after the reset, which redraws it.
         SetOrder(null);
+        if (!TablesMode) { EnsureOrder(); SetOrder(_order); }
+        _display?.ShowThanks(w.Change);
         if (TablesMode) OpenTables();
-        else { EnsureOrder(); SetOrder(_order); }
     }
 
     /// <summary>Opens an unfinished sale — park the current one and continue from any of them</summary>

@@ -184,9 +184,9 @@ public class PaymentWindow : Window
             }
         };
 
-        // The type passed in by the caller wins. Otherwise the first enabled type is selected, and
-        // with no types at all nothing is selected.
-        var initial = quick ?? _types.FirstOrDefault();
+        // The type passed in by the caller wins, as this window's own instance of it (matched by
+        // Id). Otherwise the first enabled type is selected, and with no types nothing is.
+        var initial = _types.FirstOrDefault(t => t.Id == quick?.Id) ?? quick ?? _types.FirstOrDefault();
         if (initial != null)
         {
             var tb = typeButtons.FirstOrDefault(b => b.Tag == initial);

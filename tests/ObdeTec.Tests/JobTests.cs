@@ -166,6 +166,22 @@ public class JobTests
     }
 
     [Fact]
+    public void LicenceCheckWritesAMissingLastSeenStampEvenBehindTheSeal()
+    {
+        // A document an hour ahead (within the three-hour slack) puts now behind the seal.
+        var ahead = Db.Insert("insert into Document(DocumentTypeId,Date,DateCreated) values(6,@d,@d)",
+                              new { d = DateTime.Now.AddHours(1).ToString("yyyy-MM-dd HH:mm:ss") });
+        try
+        {
+            Db.Exec("delete from AppProperty where Name='License.LastSeen'");
+            Settings.Reload();
+            Assert.NotEqual(License.State.ClockTampered, License.Check().State);
+            Assert.NotEqual("", Settings.Get("License.LastSeen"));
+        }
+        finally { Db.Exec("delete from Document where Id=@ahead", new { ahead }); }
+    }
+
+    [Fact]
     public void AmountInFrenchWords()
     {
         Assert.Equal("deux mille sept cent cinquante et cinquante centimes", NumberToWords.French(2750.5));

@@ -376,7 +376,9 @@ public class ManagementWindow : Window
         }, () =>
         {
             // Id 0 marks a record not yet stored, so it is inserted; any other Id updates that
-            // row. The same rule holds in every editor below.
+            // row. The same rule holds in every editor below. A blank code is stored as "", since
+            // the list's Code<>'LOYALTY' drops a NULL one.
+            p.Code ??= "";
             if (p.Id == 0) Db.Exec("insert into PaymentType(Name,Code,IsCustomerRequired,IsFiscal,IsChangeAllowed,MarkAsPaid,OpenCashDrawer,IsQuickPayment,IsEnabled,Shortcut,Ordinal) values(@Name,@Code,@IsCustomerRequired,@IsFiscal,@IsChangeAllowed,@MarkAsPaid,@OpenCashDrawer,@IsQuickPayment,@IsEnabled,@Shortcut,@Ordinal)", p);
             else Db.Exec("update PaymentType set Name=@Name,Code=@Code,IsCustomerRequired=@IsCustomerRequired,IsFiscal=@IsFiscal,IsChangeAllowed=@IsChangeAllowed,MarkAsPaid=@MarkAsPaid,OpenCashDrawer=@OpenCashDrawer,IsQuickPayment=@IsQuickPayment,IsEnabled=@IsEnabled,Shortcut=@Shortcut,Ordinal=@Ordinal where Id=@Id", p);
             return true;
