@@ -19,6 +19,9 @@ public partial class App
     // is referenced) and leaves it named so we can wait out a previous run that is
     // shutting down.
     private static System.Threading.Mutex _instance;
+    // A file in the temp folder, named after the lock, that holds the id of the process holding
+    // it, so a second launch deals only with the instance of its own data folder.
+    private static string _instanceFile;
 
     protected override void OnStartup(StartupEventArgs e)
     {
@@ -47,6 +50,7 @@ public partial class App
             Shutdown();
             return;
         }
+        try { System.IO.File.WriteAllText(_instanceFile, Environment.ProcessId.ToString()); } catch { }
 
         // An EXE that fails the genuineness check will not start.
         if (!License.ExeIsGenuine())
@@ -124,12 +128,14 @@ public partial class App
         string data = (Environment.GetEnvironmentVariable("TODOS_DATA") ?? "default").ToUpperInvariant();
         string name = @"Local\ObdeTec-" + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
             System.Text.Encoding.UTF8.GetBytes(data))).Substring(0, 16);
+        _instanceFile = System.IO.Path.Combine(System.IO.Path.GetTempPath(), name[6..] + ".pid");
         _instance = new System.Threading.Mutex(true, name, out bool first);
         if (first) return true;
 
         var me = System.Diagnostics.Process.GetCurrentProcess();
+        string holder = System.IO.File.Exists(_instanceFile) ? System.IO.File.ReadAllText(_instanceFile) : "";
         var others = System.Diagnostics.Process.GetProcessesByName("ObdeTec")
-                        .Where(p => p.Id != me.Id).ToList();
+                        .Where(p => p.Id != me.Id && p.Id.ToString() == holder).ToList();
 
         // A running one: bring it forward and let this copy go.
         bool alive = false;
@@ -199,6 +205,9 @@ public partial class App
     public static void Restart()
     {
         var exe = Environment.ProcessPath;
+        // The lock is let go first, so the new process doesn't take this closing one for a
+        // running copy and end itself.
+        _instance.ReleaseMutex(); _instance.Dispose();
         if (exe != null) System.Diagnostics.Process.Start(exe);
         Current.Shutdown();
     }

@@ -37,9 +37,10 @@ public static class Discovery
     {
         // Closes any earlier socket first, so calling start twice leaves one listener.
         StopResponder();
+        UdpClient? u = null;
         try
         {
-            var u = new UdpClient();
+            u = new UdpClient();
             // `ReuseAddress` is set before `Bind` because the option only affects a bind that
             // happens after it.
             u.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
@@ -65,9 +66,9 @@ public static class Discovery
                     catch
                     {
                         // `StopResponder` closes the socket, which makes the blocking `Receive`
-                        // throw. The flag then ends the loop. Other errors just go on to the next
-                        // packet.
-                        if (!_running) break;
+                        // throw. The flag, or a newer responder's socket in its place, then ends
+                        // the loop. Other errors just go on to the next packet.
+                        if (!_running || _listener != u) break;
                     }
                 }
             });
@@ -75,7 +76,8 @@ public static class Discovery
         catch
         {
             // A failed bind, for example when the port is taken, leaves the responder off without
-            // raising an error.
+            // raising an error, and the socket is closed.
+            u?.Dispose();
             _running = false;
         }
     }

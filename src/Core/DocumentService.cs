@@ -162,7 +162,7 @@ public static class DocumentService
             c.Execute("delete from DocumentItem where DocumentId=@Id", new { d.Id }, tx);
             // Number, type and user are not rewritten on update. They keep their values from the
             // insert.
-            c.Execute("update Document set CustomerId=@CustomerId,Date=@Date,StockDate=@StockDate,DueDate=@DueDate,ExternalNumber=@ExternalNumber,OrderNumber=@OrderNumber,Total=@Total,TotalBeforeTax=@TotalBeforeTax,Tax=@Tax,\n                        Discount=@Discount,DiscountType=@DiscountType,DiscountApplyRule=@DiscountApplyRule,Paid=@Paid,Note=@Note,InternalNote=@InternalNote,DateUpdated=@now where Id=@Id", Params(d, now), tx);
+            c.Execute("update Document set CustomerId=@CustomerId,Date=@Date,StockDate=@StockDate,DueDate=@DueDate,ExternalNumber=@ExternalNumber,OrderNumber=@OrderNumber,Total=@Total,TotalBeforeTax=@TotalBeforeTax,Tax=@Tax,\n                        Discount=@Discount,DiscountType=@DiscountType,DiscountApplyRule=@DiscountApplyRule,Paid=@Paid,Note=@Note,InternalNote=@InternalNote,ServiceType=@ServiceType,RoundingAdjustment=@RoundingAdjustment,DateUpdated=@now where Id=@Id", Params(d, now), tx);
         }
         foreach (var i in items)
         {
@@ -288,7 +288,8 @@ public static class DocumentService
             Discount = l.line.Discount, DiscountType = l.line.DiscountType,
             ProductCost = l.line.ProductCost, Taxes = l.line.Taxes
         }).ToList();
-        Compute(d, items); // prices and taxes are taken from the original lines
+        bool exempt = IsTaxExempt(original);
+        Compute(d, items, exempt); // prices and taxes are taken from the original lines
         // Despite its name, `paid` holds the original's still-open amount: total minus what
         // `PaidSql` counts, never below zero.
         double paid = Math.Max(0, Fmt.Round(original.Total - Db.Scalar<double>("select " + PaidSql + " from Document d where d.Id=@Id", new { original.Id })));
@@ -304,13 +305,18 @@ public static class DocumentService
         // amount.
         if (credit > 0) payments.Add(new Payment { PaymentTypeId = creditType!.Value, Amount = -credit, UserId = Session.User?.Id, Date = DateTime.Now });
         if (d.Total - credit > 0.005) payments.Add(new Payment { PaymentTypeId = pt.Id, Amount = -Fmt.Round(d.Total - credit), UserId = Session.User?.Id, Date = DateTime.Now });
-        Save(d, items, payments);
+        Save(d, items, payments, exempt);
         // The unpaid part is cancelled by the store credit, so the invoice is settled.
         if (credit > 0 && paid - credit <= 0.005)
             Db.Exec("update Document set Paid=1 where Id=@Id", new { original.Id });
         d.CreditReduced = credit;
         return d;
     }
+
+    /// <summary>A tax exempt customer paid inclusive prices without their VAT, so a refund of the
+    /// document gives back the same.</summary>
+    public static bool IsTaxExempt(Document d) =>
+        d.CustomerId != null && Db.Scalar<bool>("select TaxExempt from Customer where Id=@id", new { id = d.CustomerId });
 
     /// <summary>Number of distinct documents and POS orders the product appears on.</summary>
     public static long ProductUsage(long productId) =>
@@ -379,9 +385,10 @@ public static class DocumentService
     {
         if (i.Discount <= 0) return 0;
         // For example, a 10% discount on 7.50 gives 0.75. A fixed discount of 10 on the same line
-        // is capped at 7.50. `Math.Abs` keeps the cap positive for negative quantities.
+        // is capped at 7.50. A negative quantity takes the fixed discount with its sign, as it does
+        // a percentage, so the discount always brings the line amount towards zero.
         return i.DiscountType == 0
             ? Fmt.Round(LineAmount(i) * i.Discount / 100)
-            : Math.Min(i.Discount, Math.Abs(LineAmount(i)));
+            : Math.Sign(LineAmount(i)) * Math.Min(i.Discount, Math.Abs(LineAmount(i)));
     }
 }

@@ -216,6 +216,10 @@ namespace ObdeTec.Core
             }
             var basePrice = PriceFor(i.Product, o.Customer);
             var promo = ActivePromotion(i.Product, i.Quantity);
+            // A percent discount that the product's promotion gave is taken back once that
+            // promotion no longer applies, for example when the quantity falls below its minimum.
+            var given = ActivePromotion(i.Product, double.MaxValue);
+            if (given != null && given.DiscountPercent > 0 && i.DiscountType == 0 && i.Discount == given.DiscountPercent && promo?.DiscountPercent != i.Discount) i.Discount = 0;
             // A promotion price replaces the price but leaves Discount at 0, so the customer
             // discount below can still stack on it.
             if (promo != null && promo.PromoPrice > 0) i.Price = promo.PromoPrice;

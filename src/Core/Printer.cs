@@ -492,9 +492,9 @@ namespace ObdeTec.Core
             if (!string.IsNullOrEmpty(d.ExternalNumber))
                 right.Children.Add(new TextBlock { Text = L.T("Document.ExternalNumber") + ": " + d.ExternalNumber, Foreground = Brushes.Black, HorizontalAlignment = HorizontalAlignment.Right });
 
-            if (d.CustomerId != null)
+            // A customer whose record is gone gets no address box.
+            if (d.CustomerId != null && Db.One<Customer>("select * from Customer where Id=@id", new { id = d.CustomerId }) is Customer c)
             {
-                var c = Db.One<Customer>("select * from Customer where Id=@id", new { id = d.CustomerId });
                 var box = new Border { BorderBrush = Brushes.Gray, BorderThickness = new Thickness(1), Padding = new Thickness(10), Margin = new Thickness(0, 12, 0, 0), MinWidth = 260 };
                 var cs = new StackPanel();
                 cs.Children.Add(new TextBlock { Text = c.Name, FontWeight = FontWeights.Bold, Foreground = Brushes.Black });

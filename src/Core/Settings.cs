@@ -15,20 +15,21 @@ namespace ObdeTec.Core
     {
         private static ConcurrentDictionary<string, string>? _cache;
 
-        private static void Load()
+        private static void Load(bool reload = false)
         {
-            // The table is loaded only while the cache is null. Null values are stored as "", so a
-            // key present with no value reads as empty text.
-            _cache ??= new ConcurrentDictionary<string, string>(
+            // The table is loaded only while the cache is null, or to replace it on a reload, so
+            // the cache is never null again once loaded. Null values are stored as "", so a key
+            // present with no value reads as empty text.
+            if (reload || _cache == null) _cache = new ConcurrentDictionary<string, string>(
                 Db.Query<(string Name, string? Value)>("select Name, Value from AppProperty")
                   .Select(x => new System.Collections.Generic.KeyValuePair<string, string>(x.Name, x.Value ?? "")));
         }
 
         public static string Get(string name, string def = "")
         {
-            // Local keys return here without touching the database; a local entry whose value is
-            // null yields the default.
-            if (Network.IsLocalKey(name) && Network.TryGet(name, out var local)) return local ?? def;
+            // Local keys return here without touching the database; a local entry that is missing
+            // or whose value is null yields the default.
+            if (Network.IsLocalKey(name)) return Network.TryGet(name, out var local) ? local ?? def : def;
             Load();
             return _cache!.TryGetValue(name, out var v) && v != null ? v : def;
         }
@@ -69,9 +70,9 @@ namespace ObdeTec.Core
         }
 
         /// <summary>
-        /// Drops the cache and reloads it at once, picking up changes written by other clients.
+        /// Replaces the cache with a fresh read at once, picking up changes written by other clients.
         /// </summary>
-        public static void Reload() { _cache = null; Load(); }
+        public static void Reload() => Load(reload: true);
 
         /// <summary>Workspace buttons: the default applies unless set in Settings > Buttons.
         /// Payment methods default on only for Cash and Cheque.</summary>

@@ -351,7 +351,23 @@ public static class MobileServer
         }
     }
 
-    private static bool DbAuth(HttpContext ctx) => NetworkEnabled && ctx.Request.Headers["X-Key"].ToString() == NetworkKey;
+    // Wrong keys per calling address: after five in a row the address is refused for a minute, so
+    // the six-digit key can't be found by trying them all.
+    private static readonly Dictionary<string, (int Count, DateTime Until)> _keyFailures = new();
+
+    private static bool DbAuth(HttpContext ctx)
+    {
+        if (!NetworkEnabled) return false;
+        var from = ctx.Connection.RemoteIpAddress?.ToString() ?? "";
+        lock (_keyFailures)
+        {
+            if (!_keyFailures.TryGetValue(from, out var f) || f.Until < DateTime.Now) f = default;
+            if (f.Count >= 5) return false;
+            if (ctx.Request.Headers["X-Key"].ToString() == NetworkKey) { _keyFailures.Remove(from); return true; }
+            _keyFailures[from] = (f.Count + 1, DateTime.Now.AddMinutes(1));
+            return false;
+        }
+    }
 
     // A transaction is a connection: the calls keep their connection until it is closed,
     // so interleaved callers never end up on someone else's transaction.

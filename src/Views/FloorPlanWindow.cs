@@ -127,9 +127,10 @@ public class FloorPlanWindow : Window
     {
         var plans = Db.Query<FloorPlan>("select * from FloorPlan order by Id");
         _tabs.Children.Clear();
-        // Keeps the current plan when its Id still exists, otherwise falls back to the first plan
-        // by Id, or null when there are none. AddPlan and DeletePlan rely on this.
-        if (_plan == null || !plans.Any(p => p.Id == _plan.Id)) _plan = plans.FirstOrDefault();
+        // Takes the fresh row of the current plan when its Id still exists, otherwise falls back to
+        // the first plan by Id, or null when there are none. AddPlan, RenamePlan and DeletePlan
+        // rely on this.
+        _plan = plans.FirstOrDefault(p => p.Id == _plan?.Id) ?? plans.FirstOrDefault();
         foreach (var p in plans)
         {
             var btn = new ToggleButton { Content = p.Name, IsChecked = p.Id == _plan?.Id, Margin = new Thickness(0, 0, 6, 0), MinWidth = 120, Height = 40 };
@@ -143,7 +144,9 @@ public class FloorPlanWindow : Window
 
     private void LoadTables()
     {
-        // With no plan the table list is emptied instead of queried, so Render draws nothing.
+        // With no plan the table list is emptied instead of queried, so Render draws nothing. The
+        // selection is dropped, since it points at an object that is no longer in _tables.
+        _selected = null;
         _tables = _plan == null ? new List<FloorTable>() : Db.Query<FloorTable>("select * from FloorTable where FloorPlanId=@Id order by Id", _plan);
         Render();
     }

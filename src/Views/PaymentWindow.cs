@@ -150,9 +150,9 @@ public class PaymentWindow : Window
         // ── actions ──
         var pay = Ui.Btn(T("Payment.PayPrint"), "Success", (_, _) => Complete(true), 170); pay.Height = 52; pay.FontSize = 16;
         var payNoPrint = Ui.Btn(T("Payment.PayNoPrint"), "Accent", (_, _) => Complete(false), 150); payNoPrint.Height = 52;
-        // The invoice flag is set before Complete runs. If Complete then returns early, the flag
-        // stays set for the next attempt.
-        var invoice = Ui.Btn(T("Payment.Invoice"), null, (_, _) => { PrintInvoice = true; Complete(false); }, 110); invoice.Height = 52;
+        // The invoice flag is set by Complete only when the sale completes, so an attempt that
+        // returns early does not carry it over to the next one.
+        var invoice = Ui.Btn(T("Payment.Invoice"), null, (_, _) => Complete(false, invoice: true), 110); invoice.Height = 52;
         var email = Ui.Btn(T("Payment.Email"), null, (_, _) => Complete(false, true), 100); email.Height = 52;
         var cancel = Ui.Btn(T("Btn.Cancel"), null, (_, _) => DialogResult = false, 100); cancel.Height = 52;
         actions.Children.Add(cancel);
@@ -344,7 +344,7 @@ public class PaymentWindow : Window
             : "👤 " + c.Name + (Settings.GetBool("Loyalty.Enabled") ? "  ·  " + T("Loyalty.Points") + ": " + Fmt.Qty(c.Points) : "");
     }
 
-    private void Complete(bool print, bool email = false)
+    private void Complete(bool print, bool email = false, bool invoice = false)
     {
         if (_selected == null) { Ui.Warn(T("Payment.NoType")); return; }
         // The final line is added to a copy, so if the checks fail, the committed split lines stay
@@ -396,6 +396,7 @@ public class PaymentWindow : Window
         // the cashier.
         Document = Pos.CompleteSale(_order, lines, _roundingAdj);
         PrintReceipt = print;
+        PrintInvoice = invoice;
         DialogResult = true;
     }
 }

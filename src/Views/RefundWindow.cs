@@ -136,9 +136,9 @@ public class RefundWindow : Window
 
         body.Children.Add(Ui.Btn(L.T("Refund.SelectAll"), null, (_, _) =>
         {
-            // Works as a toggle. If every row is ticked, all are cleared; otherwise every row with
-            // something left is ticked with its full remainder.
-            var all = !_lines.All(l => l.Selected);
+            // Works as a toggle. If every row with something left is ticked, all are cleared;
+            // otherwise every row with something left is ticked with its full remainder.
+            var all = !_lines.All(l => l.Selected || l.Sold - l.Refunded <= 0);
             foreach (var l in _lines)
             {
                 l.Selected = all && l.Sold - l.Refunded > 0;
@@ -243,7 +243,7 @@ public class RefundWindow : Window
             ProductId = l.Item.ProductId, Quantity = l.Quantity, Price = l.Item.Price,
             Discount = l.Item.Discount, DiscountType = l.Item.DiscountType, Taxes = l.Item.Taxes
         }).ToList();
-        DocumentService.Compute(probe, items);
+        DocumentService.Compute(probe, items, DocumentService.IsTaxExempt(_doc));
         _total.Text = L.T("Refund.Total") + ": " + Fmt.MoneyC(probe.Total);
     }
 }

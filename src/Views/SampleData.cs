@@ -52,7 +52,7 @@ public static class SampleData
                 long pid = Core.Db.Insert(
                     "insert into Product(GroupId,Code,Name,Unit,Cost,Price,Markup,DateCreated) values(@gid,@code,@name,'pcs',@cost,@price,@m,@d)",
                     new { gid, code = (code).ToString(), name = p.N, cost = p.Cost, price = p.Price,
-                        m = p.Cost > 0 ? Math.Round((p.Price / 1.1 - p.Cost) / p.Cost * 100, 2) : 0,
+                        m = p.Cost > 0 ? Math.Round((p.Price / (p.Tax == t20 ? 1.2 : 1.1) - p.Cost) / p.Cost * 100, 2) : 0,
                         d = Core.Fmt.Now });
                 if (p.Tax > 0) Core.Db.Exec("insert into ProductTax(ProductId,TaxId) values(@pid,@tax)", new { pid, tax = p.Tax });
                 // The barcode is the fixed prefix followed by the code padded to five digits, so

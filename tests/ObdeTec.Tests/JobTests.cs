@@ -79,6 +79,13 @@ public class JobTests
         var pay = Assert.Single(DocumentService.LoadPayments(r.Id));
         Assert.Equal((Make.Type("CASH").Id, -24.0), (pay.PaymentTypeId, pay.Amount));
         Assert.Equal(2, DocumentService.RefundedQuantity(sale.Id, p.Id));
+
+        // A tax exempt customer paid 12 less its 20% VAT, and gets back no more than that.
+        var exempt = Make.Customer();
+        Db.Exec("update Customer set TaxExempt=1 where Id=@Id", exempt); exempt.TaxExempt = true;
+        var exemptSale = DocumentService.Load(Make.Sale(p, 1, c: exempt).Id);
+        var back = DocumentService.CreateRefund(exemptSale, new() { (DocumentService.LoadItems(exemptSale.Id)[0], 1) }, Make.Type("CASH"));
+        Assert.Equal((10.0, 10.0), (exemptSale.Total, back.Total));
     }
 
     [Fact]
@@ -94,6 +101,26 @@ public class JobTests
         var pay = Assert.Single(DocumentService.LoadPayments(r.Id));
         Assert.Equal((Make.Type("CREDIT").Id, -36.0, 36.0), (pay.PaymentTypeId, pay.Amount, r.CreditReduced));
         Assert.True(DocumentService.Load(sale.Id).Paid);
+    }
+
+    [Fact]
+    public void PercentPromotionIsGivenAtItsMinimumQuantityAndTakenBackBelowIt()
+    {
+        var p = Make.Product(price: 10, stock: 10);
+        var promo = Db.Insert("insert into Promotion(Name) values('T')");
+        Db.Exec("insert into PromotionItem(PromotionId,ProductId,DiscountPercent,MinQuantity) values(@promo,@Id,10,3)", new { promo, p.Id });
+        var o = new Order();
+        var i = new OrderItem { ProductId = p.Id, Product = p, Quantity = 3 };
+
+        Pos.ApplyPricing(o, i);
+        Assert.Equal(10, i.Discount);
+        i.Quantity = 2;
+        Pos.ApplyPricing(o, i);
+        Assert.Equal(0, i.Discount);
+        // A discount keyed by hand stays.
+        i.Discount = 5;
+        Pos.ApplyPricing(o, i);
+        Assert.Equal(5, i.Discount);
     }
 
     [Fact]

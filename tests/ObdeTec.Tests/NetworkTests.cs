@@ -53,4 +53,19 @@ public class NetworkTests
             for (int i = 0; i < names.Length; i++) Settings.Set(names[i], old[i]);
         }
     }
+
+    [Fact]
+    public void DiscoveryResponderStartedAgainEndsTheEarlierLoop()
+    {
+        Discovery.StartResponder();
+        Discovery.StartResponder();
+        int thrown = 0;
+        EventHandler<System.Runtime.ExceptionServices.FirstChanceExceptionEventArgs> count = (_, _) => Interlocked.Increment(ref thrown);
+        AppDomain.CurrentDomain.FirstChanceException += count;
+        Thread.Sleep(500);
+        AppDomain.CurrentDomain.FirstChanceException -= count;
+        Discovery.StopResponder();
+        // The earlier loop, left on its closed socket, would throw again and again.
+        Assert.True(thrown < 50, thrown + " exceptions in half a second");
+    }
 }

@@ -315,6 +315,9 @@ public class ManagementWindow : Window
             cb.SelectionChanged += (_, _) =>
             {
                 var lv = (int)cb.SelectedItem!;
+                // Putting the old value back below fires this handler again with the stored level,
+                // which is no change, so it returns before a second warning.
+                if (lv == Session.RequiredLevel(key)) return;
                 // The user's own level must reach both the new level and the current one. A
                 // level-5 user may move a key from 4 to 2 or 5, but not to 6, and cannot change a
                 // key set at 7. A refused change puts the old value back.

@@ -329,6 +329,18 @@ public static class ProductEditor
             // Text still in the barcode box is run through AddBc. If AddBc rejects it, the save
             // still goes on without it.
             if (bcInput.Text.Trim().Length > 0) AddBc();
+            // الطرد/العلبة — إن تم تفعيله يجب أن يوجد حجم صحيح أكبر من 1، وباركود العلبة لا يتكرر.
+            bool hasPack = packOn.IsChecked == true && Fmt.Parse(packSize.Text) > 1;
+            if (packOn.IsChecked == true && !hasPack) { Ui.Warn(L.T("Pack.SizeRequired")); packSize.Focus(); return; }
+            string pb = packBarcode.Text.Trim();
+            if (hasPack && pb.Length > 0)
+            {
+                // The pack barcode must not match a barcode in the list, any row in Barcode,
+                // including this product's current ones, nor another product's pack barcode.
+                if (bcList.Items.Contains(pb) || Db.Scalar<long>("select count(*) from Barcode where Value=@pb", new { pb }) > 0
+                    || Db.Scalar<long>("select count(*) from Product where PackBarcode=@pb and Id<>@Id", new { pb, p.Id }) > 0)
+                { Ui.Error(L.T("Pack.BarcodeUsed", pb)); packBarcode.Focus(); return; }
+            }
             p.Name = name.Text.Trim(); p.Code = codeVal; p.Unit = unit.Text.Trim();
             p.Description = desc.Text;
             // The "—" entry (0) and a missing selection both store a null group.
@@ -338,18 +350,6 @@ public static class ProductEditor
             p.Price = Fmt.Parse(price.Text);
             p.IsService = isService.IsChecked == true;
             p.AllowNoStock = allowNoStock.IsChecked == true;
-            // الطرد/العلبة — إن تم تفعيله يجب أن يوجد حجم صحيح أكبر من 1، وباركود العلبة لا يتكرر.
-            bool hasPack = packOn.IsChecked == true && Fmt.Parse(packSize.Text) > 1;
-            if (packOn.IsChecked == true && !hasPack) { Ui.Warn(L.T("Pack.SizeRequired")); packSize.Focus(); return; }
-            string pb = packBarcode.Text.Trim();
-            if (hasPack && pb.Length > 0)
-            {
-                // The pack barcode must not match any row in Barcode, including this product's
-                // current ones, nor another product's pack barcode.
-                if (Db.Scalar<long>("select count(*) from Barcode where Value=@pb", new { pb }) > 0
-                    || Db.Scalar<long>("select count(*) from Product where PackBarcode=@pb and Id<>@Id", new { pb, p.Id }) > 0)
-                { Ui.Error(L.T("Pack.BarcodeUsed", pb)); packBarcode.Focus(); return; }
-            }
             // When the pack is off, size, price and barcode are reset to 0 and null, so stale pack
             // data is not saved; a negative pack price is stored as 0.
             p.PackSize = hasPack ? Fmt.Parse(packSize.Text) : 0;

@@ -210,10 +210,11 @@ public class ProductsPage : DockPanel
     {
         // Turns the -1 "no group" value into null so it is never saved as a parent.
         if (g.ParentId == -1) g.ParentId = null;
-        // The "—" entry maps to a null ParentId, making the group a root; the group itself is left
-        // out of the parent choices.
+        // The "—" entry maps to a null ParentId, making the group a root; the group itself and its
+        // subgroups are left out of the parent choices, so no cycle can be saved.
         var parents = new List<object> { new { Id = (long?)null, Name = "—" } };
-        parents.AddRange(Db.Query<ProductGroup>("select * from ProductGroup where Id<>@Id order by Name", new { g.Id }).Select(x => (object)new { Id = (long?)x.Id, x.Name }));
+        var own = new List<long>(); if (g.Id > 0) Descendants(g.Id, own);
+        parents.AddRange(Db.Query<ProductGroup>("select * from ProductGroup where Id<>@Id order by Name", new { g.Id }).Where(x => !own.Contains(x.Id)).Select(x => (object)new { Id = (long?)x.Id, x.Name }));
         if (Editor.Edit(g, $"{L.T("Product.Group")}", new[] { new Field($"Name", $"{L.T("Common.Name")}", FK.Text) { Required = true }, new Field($"ParentId", $"{L.T("Product.ParentGroup")}", FK.Combo) { Items = parents },
             new Field($"Color", L.T("Common.Color"), FK.Color), new Field($"Rank", L.T("Common.Order"), FK.Int) }, () =>
             {

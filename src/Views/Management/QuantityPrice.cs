@@ -28,6 +28,8 @@ public static class QuantityPrice
 
         // مفاتيح حبّة/كرتونة (تبعئة > 1)
         bool byPack = false; double packSize0 = packSize;
+        // الكمية الدقيقة وراء النص الذي كتبه set، تُستعمل ما دام النص لم يتغيّر (النص مقرّب لثلاثة أرقام عشرية).
+        double qExact = 0; string qShown = null;
         TextBlock packInfo = null;
         if (packSize0 > 1)
         {
@@ -53,7 +55,11 @@ public static class QuantityPrice
                 byPack = pack;
                 bPiece.IsChecked = !pack; bPack.IsChecked = pack;
                 if (Fmt.TryParse(tqRef.Text, out double q))
-                    tqRef.Text = (pack ? q / packSize0 : q * packSize0).ToString("0.###", Fmt.Culture);
+                {
+                    if (tqRef.Text == qShown) q = qExact;
+                    qExact = pack ? q / packSize0 : q * packSize0;
+                    tqRef.Text = qShown = qExact.ToString("0.###", Fmt.Culture);
+                }
                 if (tpRef != null && Fmt.TryParse(tpRef.Text, out double pr))
                     tpRef.Text = (pack ? pr * packSize0 : pr / packSize0).ToString("0.00##", Fmt.Culture);
                 packInfo.Text = pack ? L.T("Pack.CountCartons", Fmt.Qty(packSize0)) : "";
@@ -87,6 +93,7 @@ public static class QuantityPrice
         bool Accept()
         {
             if (!Fmt.TryParse(tq.Text, out double q) || q < 0) { Ui.Error(L.T("Common.InvalidNumber")); tq.Focus(); return false; }
+            if (byPack && tq.Text == qShown) q = qExact;
             double p = byPack ? price * packSize0 : price;
             if (tp != null && (!Fmt.TryParse(tp.Text, out p) || p < 0)) { Ui.Error(L.T("Common.InvalidNumber")); tp.Focus(); return false; }
             if (byPack) { q *= packSize0; p /= packSize0; } // تصبح بالحبّة قبل الإعادة

@@ -27,6 +27,8 @@ public class ReportsPage : DockPanel
     /// <summary>
     /// Every report that uses this filter also multiplies each amount by -1 when DocumentTypeId is
     /// 4, so returns count against sales: selling 10 of a product and taking back 3 nets to 7.
+    /// Payment amounts are the exception: CreateRefund already stores refund payments as negative,
+    /// so the two payment reports sum them as stored.
     /// </summary>
     private const string NetDocs   = "d.DocumentTypeId in (3,4)";
     private static readonly List<Report> Reports = new()
