@@ -218,8 +218,9 @@ namespace ObdeTec.Core
             var promo = ActivePromotion(i.Product, i.Quantity);
             // A percent discount that the product's promotion gave is taken back once that
             // promotion no longer applies, for example when the quantity falls below its minimum.
-            var given = ActivePromotion(i.Product, double.MaxValue);
-            if (given != null && given.DiscountPercent > 0 && i.DiscountType == 0 && i.Discount == given.DiscountPercent && promo?.DiscountPercent != i.Discount) i.Discount = 0;
+            // The extra lookup runs only for a line that carries a percent discount.
+            if (i.Discount > 0 && i.DiscountType == 0 && promo?.DiscountPercent != i.Discount
+                && ActivePromotion(i.Product, double.MaxValue)?.DiscountPercent == i.Discount) i.Discount = 0;
             // A promotion price replaces the price but leaves Discount at 0, so the customer
             // discount below can still stack on it.
             if (promo != null && promo.PromoPrice > 0) i.Price = promo.PromoPrice;
