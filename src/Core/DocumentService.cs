@@ -107,7 +107,7 @@ public static class DocumentService
 
     /// <summary>Stock change of a line; a stock check (type 6) adjusts by the variance.</summary>
     private static double StockDelta(long typeId, DocumentItem i) =>
-        typeId == 6 ? i.Quantity - i.ExpectedQuantity : DocTypes.StockDirection(typeId) * i.Quantity;
+        typeId == DocTypes.InventoryCount ? i.Quantity - i.ExpectedQuantity : DocTypes.StockDirection(typeId) * i.Quantity;
 
     /// <summary>
     /// `sign` -1 reverses a stored change. `Save` and `Delete` pass the stored lines with -1 so the
@@ -151,7 +151,7 @@ public static class DocumentService
             // Costs are updated before stock is applied, so the moving average reads the stock
             // level from before this purchase. This happens only when a type-1 document is first
             // inserted, not when it is edited.
-            if (d.DocumentTypeId == 1) UpdateCosts(c, tx, items);
+            if (d.DocumentTypeId == DocTypes.Purchase) UpdateCosts(c, tx, items);
         }
         else
         {
@@ -276,7 +276,7 @@ public static class DocumentService
         // refund gets none.
         var d = new Document
         {
-            DocumentTypeId = 4, UserId = Session.User?.Id, CustomerId = original.CustomerId,
+            DocumentTypeId = DocTypes.Refund, UserId = Session.User?.Id, CustomerId = original.CustomerId,
             Date = DateTime.Now, ReferenceDocumentId = original.Id,
             Discount = original.DiscountType == 0 ? original.Discount : 0, DiscountType = 0, Paid = true,
             Note = original.Number
