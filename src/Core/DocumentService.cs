@@ -63,7 +63,7 @@ public static class DocumentService
         double docTax = 0, docBefore = 0, docTotal = 0;
         foreach (var line in items)
         {
-            double gross2 = (LineAmount(line) - LineDiscount(line)) * f;
+            double amount = (LineAmount(line) - LineDiscount(line)) * f;
             // Several taxes on a line add up their rates and are applied as one rate.
             double rate = line.Taxes.Sum(t => t.Rate);
             double before, tax;
@@ -76,21 +76,21 @@ public static class DocumentService
                     // The product's current tax rate is removed from the price but no tax is
                     // charged. For example, 54 at a product rate of 20% gives a before-tax amount
                     // of 45 and tax 0.
-                    before = gross2 / (1 + itemRate / 100); tax = 0;
+                    before = amount / (1 + itemRate / 100); tax = 0;
                 }
                 else
                 {
                     // Inclusive prices take the tax out. For example, 54 at 20% gives 45 before
                     // tax and 9 tax. Exclusive prices add it, so 54 becomes 54 plus 10.8.
-                    before = gross2 / (1 + rate / 100);
-                    tax = gross2 - before;
+                    before = amount / (1 + rate / 100);
+                    tax = amount - before;
                 }
                 line.PriceBeforeTax = Fmt.Round(line.Price / (1 + rate / 100));
             }
             else
             {
-                before = gross2;
-                tax = gross2 * rate / 100;
+                before = amount;
+                tax = amount * rate / 100;
                 line.PriceBeforeTax = line.Price;
             }
             line.TotalBeforeTax = Fmt.Round(before);
