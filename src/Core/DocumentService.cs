@@ -290,12 +290,12 @@ public static class DocumentService
         }).ToList();
         bool exempt = IsTaxExempt(original);
         Compute(d, items, exempt); // prices and taxes are taken from the original lines
-        // Despite its name, `paid` holds the original's still-open amount: total minus what
+        // `unpaid` holds the original's still-open amount: total minus what
         // `PaidSql` counts, never below zero.
-        double paid = Math.Max(0, Fmt.Round(original.Total - Db.Scalar<double>("select " + PaidSql + " from Document d where d.Id=@Id", new { original.Id })));
+        double unpaid = Math.Max(0, Fmt.Round(original.Total - Db.Scalar<double>("select " + PaidSql + " from Document d where d.Id=@Id", new { original.Id })));
         // For example, an original of 100 with 30 paid leaves 70 open. A refund of 50 is all
         // credit. A refund of 90 gives 70 credit and 20 through `pt`.
-        double credit = Math.Min(paid, d.Total);
+        double credit = Math.Min(unpaid, d.Total);
         // Credit under half a cent is ignored. With no credit payment type, the whole refund goes
         // through `pt`.
         long? creditType = credit > 0.005 ? CreditTypeId() : null;
@@ -307,7 +307,7 @@ public static class DocumentService
         if (d.Total - credit > 0.005) payments.Add(new Payment { PaymentTypeId = pt.Id, Amount = -Fmt.Round(d.Total - credit), UserId = Session.User?.Id, Date = DateTime.Now });
         Save(d, items, payments, exempt);
         // The unpaid part is cancelled by the store credit, so the invoice is settled.
-        if (credit > 0 && paid - credit <= 0.005)
+        if (credit > 0 && unpaid - credit <= 0.005)
             Db.Exec("update Document set Paid=1 where Id=@Id", new { original.Id });
         d.CreditReduced = credit;
         return d;
@@ -344,12 +344,12 @@ public static class DocumentService
                 var inv = Load(r.ReferenceDocumentId!.Value)!;
                 // The open amount is read again for each refund. Credit moved for an earlier
                 // refund of the same invoice already counts through `PaidSql` and lowers it.
-                double paid = Math.Max(0, Fmt.Round(inv.Total - Db.Scalar<double>("select " + PaidSql + " from Document d where d.Id=@Id", new { inv.Id })));
-                double c = Math.Min(paid, r.Total);
+                double unpaid = Math.Max(0, Fmt.Round(inv.Total - Db.Scalar<double>("select " + PaidSql + " from Document d where d.Id=@Id", new { inv.Id })));
+                double credit = Math.Min(unpaid, r.Total);
                 foreach (var p in LoadPayments(r.Id).Where(p => p.Amount < 0))
                 {
-                    if (c <= 0.005) break;
-                    double shift = Math.Min(c, -p.Amount);
+                    if (credit <= 0.005) break;
+                    double shift = Math.Min(credit, -p.Amount);
                     // A payment that is fully covered just changes type. Otherwise it is split.
                     // For example, -30 with 20 to shift becomes -10 plus a new -20 credit payment
                     // with the same date, user and `ZReportId`.
@@ -362,11 +362,11 @@ public static class DocumentService
                             new { p.DocumentId, creditType, a = -shift, Date = Fmt.D(p.Date), p.UserId, p.ZReportId });
                     }
                     // Each statement runs on its own connection call, outside any transaction.
-                    c = Fmt.Round(c - shift);
+                    credit = Fmt.Round(credit - shift);
                 }
                 // The invoice is marked paid when this refund's total alone covers the open
                 // amount.
-                if (paid - Math.Min(paid, r.Total) <= 0.005)
+                if (unpaid - Math.Min(unpaid, r.Total) <= 0.005)
                     Db.Exec("update Document set Paid=1 where Id=@Id", new { inv.Id });
             }
         }
