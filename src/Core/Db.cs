@@ -139,7 +139,7 @@ namespace ObdeTec.Core
             {
                 var dr = dt.NewRow();
                 for (int i = 0; i < row.Length; i++)
-                    dr[i] = row[i] is DBNull || row[i] == null ? DBNull.Value : dt.Columns[i].DataType == typeof(double) ? (object)Convert.ToDouble(row[i]) : row[i];
+                    dr[i] = row[i] is DBNull || row[i] == null ? DBNull.Value : dt.Columns[i].DataType == typeof(double) ? Convert.ToDouble(row[i]) : row[i];
                 dt.Rows.Add(dr);
             }
             return dt;
