@@ -36,7 +36,7 @@ public class Document
     public string? InternalNote { get; set; }
     public long? ZReportId { get; set; }
     public long? ReferenceDocumentId { get; set; }   // مستند مرجعي (فاتورة الأصل في المردودات والرد للمخزون)
-    public int ServiceType { get; set; }             // 0 عدم تحديد · 1 داخل المحل · 2 التوصيل · 3 الوجبات الجاهزة
+    public int ServiceType { get; set; }             // 0 عدم تحديد · 1 داخل المحل · 2 الوجبات الجاهزة · 3 التوصيل
     public double RoundingAdjustment { get; set; }
     public string? CustomerName { get; set; }        // joined
     public string? UserName { get; set; }
