@@ -260,7 +260,7 @@ namespace ObdeTec.Core
         {
             using var cn = Db.Open();
             using var tr = cn.BeginTransaction();
-            var args = new { o.Number, UserId = o.UserId, CustomerId = o.Customer?.Id, o.Discount, DiscountType = (int)o.DiscountType, ServiceType = (int)o.ServiceType, o.Name, o.Note, IsLocked = o.IsLocked, TableId = o.TableId, DateCreated = Fmt.D(o.DateCreated), o.Id };
+            var args = new { o.Number, UserId = o.UserId, CustomerId = o.Customer?.Id, o.Discount, DiscountType = o.DiscountType, ServiceType = o.ServiceType, o.Name, o.Note, IsLocked = o.IsLocked, TableId = o.TableId, DateCreated = Fmt.D(o.DateCreated), o.Id };
             if (o.Id == 0)
             {
                 cn.Execute(@"insert into PosOrder(Number,UserId,CustomerId,Discount,DiscountType,ServiceType,Name,Note,IsLocked,TableId,DateCreated)
@@ -278,7 +278,7 @@ namespace ObdeTec.Core
             foreach (var i in o.Items)
                 cn.Execute(@"insert into PosOrderItem(OrderId,ProductId,Quantity,Price,Discount,DiscountType,Comment,Round,IsPrinted,TaxOverride,DateCreated,Pack,PriceManual)
                     values(@OrderId,@ProductId,@Quantity,@Price,@Discount,@DiscountType,@Comment,@Round,@IsPrinted,@TaxOverride,@DateCreated,@Pack,@PriceManual)",
-                    new { OrderId = o.Id, i.ProductId, i.Quantity, i.Price, i.Discount, DiscountType = (int)i.DiscountType, i.Comment, i.Round, i.IsPrinted,
+                    new { OrderId = o.Id, i.ProductId, i.Quantity, i.Price, i.Discount, DiscountType = i.DiscountType, i.Comment, i.Round, i.IsPrinted,
                         TaxOverride = i.TaxRemoved ? "none" : null, DateCreated = Fmt.D(i.DateCreated),
                         Pack = i.Pack, PriceManual = i.PriceManual }, transaction: tr);
             tr.Commit();
