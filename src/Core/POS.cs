@@ -361,7 +361,7 @@ namespace ObdeTec.Core
             o.Recalculate();
             var doc = new Document
             {
-                DocumentTypeId = 3, UserId = userId ?? Session.User?.Id, CustomerId = o.Customer?.Id, Date = DateTime.Now,
+                DocumentTypeId = DocTypes.Sales, UserId = userId ?? Session.User?.Id, CustomerId = o.Customer?.Id, Date = DateTime.Now,
                 OrderNumber = o.Number, Discount = o.Discount, DiscountType = o.DiscountType, ServiceType = o.ServiceType, Note = o.Note,
                 RoundingAdjustment = rounding
             };

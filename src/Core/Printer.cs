@@ -331,7 +331,7 @@ namespace ObdeTec.Core
 
             b.Sep('=');
             if (copy) b.Center(L.T("Print.Copy"), true);
-            b.Center(d.DocumentTypeId == 4 ? L.T("Doc.Refund").ToUpper() : L.T("Print.Receipt").ToUpper(), true, 13);
+            b.Center(d.DocumentTypeId == DocTypes.Refund ? L.T("Doc.Refund").ToUpper() : L.T("Print.Receipt").ToUpper(), true, 13);
             b.Row(L.T("Print.Number"), d.Number);
             b.Row(L.T("Print.Date"), Fmt.DayTime(d.Date));
             b.Row(L.T("Print.User"), d.UserName);
@@ -398,7 +398,7 @@ namespace ObdeTec.Core
             double paid = 0;
             foreach (var p in pays) { b.Row(p.PaymentTypeName, Fmt.Money(p.Amount)); paid += p.Amount; }
             if (change > 0) b.Row(L.T("Payment.Change"), Fmt.Money(change), true);
-            if (!d.Paid && d.DocumentTypeId == 3)
+            if (!d.Paid && d.DocumentTypeId == DocTypes.Sales)
                 b.Row(L.T("Payment.Unpaid"), Fmt.Money(d.Total - d.PaidAmount), true);
 
             // Fidélité (points cumulés)
@@ -483,7 +483,7 @@ namespace ObdeTec.Core
             Grid.SetColumn(right, 1);
             right.Children.Add(new TextBlock
             {
-                Text = (d.DocumentTypeId == 3 ? L.T("Print.Invoice") : d.TypeName).ToUpper(),
+                Text = (d.DocumentTypeId == DocTypes.Sales ? L.T("Print.Invoice") : d.TypeName).ToUpper(),
                 FontSize = 22, FontWeight = FontWeights.Bold, Foreground = Brushes.Black, HorizontalAlignment = HorizontalAlignment.Right
             });
             right.Children.Add(new TextBlock { Text = L.T("Print.Number") + ": " + d.Number, Foreground = Brushes.Black, HorizontalAlignment = HorizontalAlignment.Right });
