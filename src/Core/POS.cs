@@ -142,14 +142,14 @@ namespace ObdeTec.Core
             var p = ByCode(pc.TrimStart('0')) ?? ByCode(pc);
             if (p == null) return null;
             // A non-numeric value part rejects the label.
-            if (!long.TryParse(code.Substring(prefix.Length + clen, 12 - prefix.Length - clen), out long val)) return null;
+            if (!long.TryParse(code.Substring(prefix.Length + clen, 12 - prefix.Length - clen), out long raw)) return null;
             int dec = Settings.GetInt("Scale.Decimals", 3);
             // Example: 1234 with 3 decimals becomes 1.234.
-            double num = val / Math.Pow(10, dec);
+            double value = raw / Math.Pow(10, dec);
             // Değer okutma modunda okutulan rakam tutardır: miktar = tutar / birim fiyat
             if (Settings.Get("Scale.Mode", "weight") == "price")
-                return (p, p.Price > 0 ? Math.Round(num / p.Price, 3) : 1, null);
-            return (p, num, null);
+                return (p, p.Price > 0 ? Math.Round(value / p.Price, 3) : 1, null);
+            return (p, value, null);
         }
 
         /// <summary>
@@ -295,9 +295,9 @@ namespace ObdeTec.Core
         /// </summary>
         public static List<Order> LoadOrders(long? userId = null)
         {
-            var ko = Db.Query<dynamic>("select * from PosOrder" + (userId != null ? " where UserId=@userId" : "") + " order by Id", new { userId });
+            var rows = Db.Query<dynamic>("select * from PosOrder" + (userId != null ? " where UserId=@userId" : "") + " order by Id", new { userId });
             var list = new List<Order>();
-            foreach (var r in ko)
+            foreach (var r in rows)
             {
                 // A null UserId reads as 0, and a missing DateCreated falls back to the current
                 // time.
