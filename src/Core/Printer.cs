@@ -307,7 +307,7 @@ namespace ObdeTec.Core
             win.ShowDialog();
 
             viewer.Document = null;
-            if (ticketHost.Content is Border b1) b1.Child = null;
+            if (ticketHost.Content is Border border) border.Child = null;
         }
 
         /// <summary>
