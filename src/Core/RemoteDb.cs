@@ -287,8 +287,8 @@ namespace ObdeTec.Core
                     : typeof(string);
                 // DataTable needs unique column names, so a repeated "Id" becomes "Id_1", "Id_2"
                 // and so on. NamedReader still reports the original names.
-                string cn = names[i]; int k = 1; while (dt.Columns.Contains(cn)) cn = names[i] + "_" + (k++);
-                dt.Columns.Add(cn, t);
+                string name = names[i]; int k = 1; while (dt.Columns.Contains(name)) name = names[i] + "_" + (k++);
+                dt.Columns.Add(name, t);
                 // Row values are converted to the chosen column type before the rows are added.
                 // Longs are widened in double columns, and non-text values are turned into
                 // invariant text in string columns.
