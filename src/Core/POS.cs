@@ -142,14 +142,14 @@ namespace ObdeTec.Core
             var p = ByCode(pc.TrimStart('0')) ?? ByCode(pc);
             if (p == null) return null;
             // A non-numeric value part rejects the label.
-            if (!long.TryParse(code.Substring(prefix.Length + clen, 12 - prefix.Length - clen), out long val)) return null;
+            if (!long.TryParse(code.Substring(prefix.Length + clen, 12 - prefix.Length - clen), out long raw)) return null;
             int dec = Settings.GetInt("Scale.Decimals", 3);
             // Example: 1234 with 3 decimals becomes 1.234.
-            double num = val / Math.Pow(10, dec);
+            double value = raw / Math.Pow(10, dec);
             // Değer okutma modunda okutulan rakam tutardır: miktar = tutar / birim fiyat
             if (Settings.Get("Scale.Mode", "weight") == "price")
-                return (p, p.Price > 0 ? Math.Round(num / p.Price, 3) : 1, null);
-            return (p, num, null);
+                return (p, p.Price > 0 ? Math.Round(value / p.Price, 3) : 1, null);
+            return (p, value, null);
         }
 
         /// <summary>
@@ -260,7 +260,7 @@ namespace ObdeTec.Core
         {
             using var cn = Db.Open();
             using var tr = cn.BeginTransaction();
-            var args = new { o.Number, UserId = o.UserId, CustomerId = o.Customer?.Id, o.Discount, DiscountType = (int)o.DiscountType, ServiceType = (int)o.ServiceType, o.Name, o.Note, IsLocked = o.IsLocked, TableId = o.TableId, DateCreated = Fmt.D(o.DateCreated), o.Id };
+            var args = new { o.Number, UserId = o.UserId, CustomerId = o.Customer?.Id, o.Discount, DiscountType = o.DiscountType, ServiceType = o.ServiceType, o.Name, o.Note, IsLocked = o.IsLocked, TableId = o.TableId, DateCreated = Fmt.D(o.DateCreated), o.Id };
             if (o.Id == 0)
             {
                 cn.Execute(@"insert into PosOrder(Number,UserId,CustomerId,Discount,DiscountType,ServiceType,Name,Note,IsLocked,TableId,DateCreated)
@@ -278,7 +278,7 @@ namespace ObdeTec.Core
             foreach (var i in o.Items)
                 cn.Execute(@"insert into PosOrderItem(OrderId,ProductId,Quantity,Price,Discount,DiscountType,Comment,Round,IsPrinted,TaxOverride,DateCreated,Pack,PriceManual)
                     values(@OrderId,@ProductId,@Quantity,@Price,@Discount,@DiscountType,@Comment,@Round,@IsPrinted,@TaxOverride,@DateCreated,@Pack,@PriceManual)",
-                    new { OrderId = o.Id, i.ProductId, i.Quantity, i.Price, i.Discount, DiscountType = (int)i.DiscountType, i.Comment, i.Round, i.IsPrinted,
+                    new { OrderId = o.Id, i.ProductId, i.Quantity, i.Price, i.Discount, DiscountType = i.DiscountType, i.Comment, i.Round, i.IsPrinted,
                         TaxOverride = i.TaxRemoved ? "none" : null, DateCreated = Fmt.D(i.DateCreated),
                         Pack = i.Pack, PriceManual = i.PriceManual }, transaction: tr);
             tr.Commit();
@@ -295,9 +295,9 @@ namespace ObdeTec.Core
         /// </summary>
         public static List<Order> LoadOrders(long? userId = null)
         {
-            var ko = Db.Query<dynamic>("select * from PosOrder" + (userId != null ? " where UserId=@userId" : "") + " order by Id", new { userId });
+            var rows = Db.Query<dynamic>("select * from PosOrder" + (userId != null ? " where UserId=@userId" : "") + " order by Id", new { userId });
             var list = new List<Order>();
-            foreach (var r in ko)
+            foreach (var r in rows)
             {
                 // A null UserId reads as 0, and a missing DateCreated falls back to the current
                 // time.
@@ -361,7 +361,7 @@ namespace ObdeTec.Core
             o.Recalculate();
             var doc = new Document
             {
-                DocumentTypeId = 3, UserId = userId ?? Session.User?.Id, CustomerId = o.Customer?.Id, Date = DateTime.Now,
+                DocumentTypeId = DocTypes.Sales, UserId = userId ?? Session.User?.Id, CustomerId = o.Customer?.Id, Date = DateTime.Now,
                 OrderNumber = o.Number, Discount = o.Discount, DiscountType = o.DiscountType, ServiceType = o.ServiceType, Note = o.Note,
                 RoundingAdjustment = rounding
             };
