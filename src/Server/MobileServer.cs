@@ -442,10 +442,10 @@ public static class MobileServer
                 cmd.Transaction = s.Tx;
                 cmd.CommandText = r.Sql;
                 foreach (var kv in r.Args ?? new List<JsonElement[]>())
-                    cmd.Parameters.AddWithValue((string)kv[0].GetString()!, DbWire.Decode(kv[1]));
+                    cmd.Parameters.AddWithValue(kv[0].GetString()!, DbWire.Decode(kv[1]));
                 switch (r.Mode)
                 {
-                    case "nonquery": return (object)new { n = cmd.ExecuteNonQuery() };
+                    case "nonquery": return new { n = cmd.ExecuteNonQuery() };
                     case "scalar":   return new { value = DbWire.Encode(cmd.ExecuteScalar()) };
                     default:
                         using (var rd = cmd.ExecuteReader())
