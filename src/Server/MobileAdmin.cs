@@ -155,14 +155,14 @@ public static class MobileAdmin
             // example, InitialStock 12 records quantity 12 against an expected 0.
             if (r.Id == 0 && r.InitialStock is > 0) Adjust(id, r.InitialStock.Value, u.Id, L.T("Product.InitialStock"));
             // The code is echoed back so the client learns a generated one.
-            return (object)new { id, code };
+            return new { id, code };
         }));
 
         // image: base64 (png/jpeg), max ~3MB
         app.MapPost("/api/admin/products/{id:long}/image", (HttpContext ctx, long id, ImageRequest r) => Guarded(ctx, u =>
         {
             // An empty or missing Data clears the image.
-            if (string.IsNullOrEmpty(r?.Data)) { Db.Exec("update Product set Image=null where Id=@id", new { id }); return (object)new { ok = true }; }
+            if (string.IsNullOrEmpty(r?.Data)) { Db.Exec("update Product set Image=null where Id=@id", new { id }); return new { ok = true }; }
             // Anything up to the first comma is treated as a data-URL prefix and dropped, e.g.
             // "data:image/png;base64,XXXX" keeps "XXXX".
             var b64 = r.Data.Contains(',') ? r.Data[(r.Data.IndexOf(',') + 1)..] : r.Data;
@@ -191,7 +191,7 @@ public static class MobileAdmin
             if (n > 0) return Results.Json(new { error = L.T("Product.InUseNoDelete",
                 Db.Scalar<string>("select Name from Product where Id=@id", new { id }), n) }, statusCode: 400);
             Db.Exec("delete from Product where Id=@id", new { id });
-            return (object)new { deleted = true };
+            return new { deleted = true };
         }));
 
         app.MapPost("/api/admin/groups", (HttpContext ctx, GroupSave r) => Guarded(ctx, u =>
@@ -211,7 +211,7 @@ public static class MobileAdmin
             if (r is null || r.Quantity < 0) return Results.Json(new { error = L.T("Common.InvalidNumber") }, statusCode: 400);
             Adjust(r.ProductId, r.Quantity, u.Id, string.IsNullOrWhiteSpace(r.Note) ? L.T("Stock.Adjust") : r.Note);
             // Reads the resulting stock back after the adjustment, 0 when no Stock row exists.
-            return (object)new { stock = Db.Scalar<double?>("select Quantity from Stock where ProductId=@ProductId", r) ?? 0 };
+            return new { stock = Db.Scalar<double?>("select Quantity from Stock where ProductId=@ProductId", r) ?? 0 };
         }));
 
         // stock documents: receipt (1) / return (2) / loss (7), all through DocumentService
@@ -250,7 +250,7 @@ public static class MobileAdmin
             }
             DocumentService.Save(doc, docItems, payments);
             // Save fills doc.Id; the document number is read back from the saved row.
-            return (object)new { doc.Id, number = Db.Scalar<string>("select Number from Document where Id=@Id", doc), doc.Total };
+            return new { doc.Id, number = Db.Scalar<string>("select Number from Document where Id=@Id", doc), doc.Total };
         }));
 
         // Delta signs by type: 6 gives counted minus expected (setting 10 to 7 gives -3), 1 and 4
@@ -279,7 +279,7 @@ public static class MobileAdmin
                     values(@Code,@Name,@TaxNumber,@ICE,@Address,@City,@Phone,@Email,@Discount,@IsCustomer,@IsSupplier,@IsEnabled)", r);
             else Db.Exec(@"update Customer set Code=@Code,Name=@Name,TaxNumber=@TaxNumber,ICE=@ICE,Address=@Address,City=@City,Phone=@Phone,Email=@Email,Discount=@Discount,
                     IsCustomer=@IsCustomer,IsSupplier=@IsSupplier,IsEnabled=@IsEnabled where Id=@Id", r);
-            return (object)new { id = r.Id };
+            return new { id = r.Id };
         }));
 
         app.MapGet("/api/admin/reports", (HttpContext ctx, string? from, string? to) => Guarded(ctx, u =>
