@@ -293,10 +293,10 @@ public static class MobileAdmin
             double sales = Db.Scalar<double?>("select sum(Total) from Document where DocumentTypeId=3 and Date>=@f and Date<@t", fr) ?? 0;
             double returns = Db.Scalar<double?>("select sum(Total) from Document where DocumentTypeId=4 and Date>=@f and Date<@t", fr) ?? 0;
             long count = Db.Scalar<long>("select count(*) from Document where DocumentTypeId=3 and Date>=@f and Date<@t", fr);
-            // Despite its name, cost holds gross profit: before-tax line total minus quantity ×
+            // Gross profit: before-tax line total minus quantity ×
             // product cost, negated for type 4. A line of 200 with 2 units at cost 60 gives 80, or
             // -80 on a type-4 document.
-            double cost = Db.Scalar<double?>(@"select sum((case when d.DocumentTypeId=4 then -1 else 1 end)*(i.TotalBeforeTax - i.Quantity*i.ProductCost)) from DocumentItem i join Document d on d.Id=i.DocumentId
+            double profit = Db.Scalar<double?>(@"select sum((case when d.DocumentTypeId=4 then -1 else 1 end)*(i.TotalBeforeTax - i.Quantity*i.ProductCost)) from DocumentItem i join Document d on d.Id=i.DocumentId
                     where d.DocumentTypeId in (3,4) and d.Date>=@f and d.Date<@t", fr) ?? 0;
             double tax = Db.Scalar<double?>("select sum(Tax) from Document where DocumentTypeId=3 and Date>=@f and Date<@t", fr) ?? 0;
             double purchases = Db.Scalar<double?>("select sum(Total) from Document where DocumentTypeId=1 and Date>=@f and Date<@t", fr) ?? 0;
@@ -308,7 +308,7 @@ public static class MobileAdmin
             // StartingCash entries of Type 1 and subtracts those of Type -1.
             return new
             {
-                sales, refunds = returns, net = sales - returns, count, avg = count > 0 ? sales / count : 0, profit = cost, tax, purchases,
+                sales, refunds = returns, net = sales - returns, count, avg = count > 0 ? sales / count : 0, profit, tax, purchases,
                 products = Db.Query<NameValue>(@"select p.Name as Name, sum(i.Quantity) as Qty, sum(i.Total) as Value from DocumentItem i join Document d on d.Id=i.DocumentId join Product p on p.Id=i.ProductId
                     where d.DocumentTypeId=3 and d.Date>=@f and d.Date<@t group by p.Id order by Value desc limit 50", fr),
                 payments = Db.Query<NameValue>(@"select pt.Name as Name, count(*) as Qty, sum(pa.Amount) as Value from Payment pa join PaymentType pt on pt.Id=pa.PaymentTypeId
