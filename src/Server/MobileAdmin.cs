@@ -73,13 +73,13 @@ public static class MobileAdmin
         // results stop at 500 rows ordered by name.
         app.MapGet("/api/admin/products", (HttpContext ctx, string q, bool? all) => Guarded(ctx, u =>
         {
-            var p = "%" + q + "%";
+            var pattern = "%" + q + "%";
             return Db.Query<ProductRow>(
                 @"select p.Id, p.Code, p.Name, p.Price, p.Cost, p.Unit, p.IsService, p.IsEnabled, g.Name as GroupName, coalesce(s.Quantity,0.0) as Quantity,
                     (select group_concat(Value, ', ') from Barcode where ProductId=p.Id) as Barcodes
                     from Product p left join ProductGroup g on g.Id=p.GroupId left join Stock s on s.ProductId=p.Id
                     where (@all=1 or p.IsEnabled=1) and (p.Name like @t or p.Code like @t or exists(select 1 from Barcode b where b.ProductId=p.Id and b.Value like @t))
-                    order by p.Name limit 500", new { t = p, all = all == true ? 1 : 0 });
+                    order by p.Name limit 500", new { t = pattern, all = all == true ? 1 : 0 });
         }));
 
         // Returns only a hasImage flag, not the image bytes. A missing product yields a 404
@@ -118,8 +118,8 @@ public static class MobileAdmin
                 // A barcode already owned by another product rejects the whole save, and the error
                 // names that product. These checks run before any write, so a rejection leaves the
                 // database untouched.
-                var o = Db.Scalar<string?>("select p.Name from Barcode x join Product p on p.Id=x.ProductId where x.Value=@b and p.Id<>@id", new { b, id = r.Id });
-                if (o != null) return Results.Json(new { error = L.T("Product.BarcodeExists", b, o) }, statusCode: 400);
+                var owner = Db.Scalar<string?>("select p.Name from Barcode x join Product p on p.Id=x.ProductId where x.Value=@b and p.Id<>@id", new { b, id = r.Id });
+                if (owner != null) return Results.Json(new { error = L.T("Product.BarcodeExists", b, owner) }, statusCode: 400);
             }
             // A GroupId of 0 or less, or none, is stored as null (no group).
             long? gid = r.GroupId > 0 ? r.GroupId : null;
