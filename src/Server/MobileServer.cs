@@ -381,7 +381,7 @@ public static class MobileServer
     private static readonly ConcurrentDictionary<string, DbSession> _sessions = new();
 
     // Company name of the local database, returned by /db/ping.
-    internal static string AppId() { using var c = Db.OpenLocal(); return c.ExecuteScalar<string>("select Name from Company where Id=1")!; }
+    internal static string CompanyName() { using var c = Db.OpenLocal(); return c.ExecuteScalar<string>("select Name from Company where Id=1")!; }
 
     private static IResult WithSession(HttpContext ctx, string? id, Func<DbSession, object> f)
     {
@@ -403,7 +403,7 @@ public static class MobileServer
                 if (_sessions.TryRemove(kv.Key, out var s)) { lock (s.Lock) { try { s.Tx?.Rollback(); } catch { } s.Conn.Dispose(); } }
         }, null, 60000, 60000);
 
-        app.MapPost("/db/ping", (HttpContext ctx) => DbAuth(ctx) ? Results.Json(new { ok = true, company = AppId() }) : Results.Json(new { error = "auth" }, statusCode: 401));
+        app.MapPost("/db/ping", (HttpContext ctx) => DbAuth(ctx) ? Results.Json(new { ok = true, company = CompanyName() }) : Results.Json(new { error = "auth" }, statusCode: 401));
 
         app.MapPost("/db/print", (HttpContext ctx, PrintRequest r) =>
         {
