@@ -73,13 +73,13 @@ public static class MobileAdmin
         // results stop at 500 rows ordered by name.
         app.MapGet("/api/admin/products", (HttpContext ctx, string q, bool? all) => Guarded(ctx, u =>
         {
-            var p = "%" + q + "%";
+            var pattern = "%" + q + "%";
             return Db.Query<ProductRow>(
                 @"select p.Id, p.Code, p.Name, p.Price, p.Cost, p.Unit, p.IsService, p.IsEnabled, g.Name as GroupName, coalesce(s.Quantity,0.0) as Quantity,
                     (select group_concat(Value, ', ') from Barcode where ProductId=p.Id) as Barcodes
                     from Product p left join ProductGroup g on g.Id=p.GroupId left join Stock s on s.ProductId=p.Id
                     where (@all=1 or p.IsEnabled=1) and (p.Name like @t or p.Code like @t or exists(select 1 from Barcode b where b.ProductId=p.Id and b.Value like @t))
-                    order by p.Name limit 500", new { t = p, all = all == true ? 1 : 0 });
+                    order by p.Name limit 500", new { t = pattern, all = all == true ? 1 : 0 });
         }));
 
         // Returns only a hasImage flag, not the image bytes. A missing product yields a 404
@@ -118,8 +118,8 @@ public static class MobileAdmin
                 // A barcode already owned by another product rejects the whole save, and the error
                 // names that product. These checks run before any write, so a rejection leaves the
                 // database untouched.
-                var o = Db.Scalar<string?>("select p.Name from Barcode x join Product p on p.Id=x.ProductId where x.Value=@b and p.Id<>@id", new { b, id = r.Id });
-                if (o != null) return Results.Json(new { error = L.T("Product.BarcodeExists", b, o) }, statusCode: 400);
+                var owner = Db.Scalar<string?>("select p.Name from Barcode x join Product p on p.Id=x.ProductId where x.Value=@b and p.Id<>@id", new { b, id = r.Id });
+                if (owner != null) return Results.Json(new { error = L.T("Product.BarcodeExists", b, owner) }, statusCode: 400);
             }
             // A GroupId of 0 or less, or none, is stored as null (no group).
             long? gid = r.GroupId > 0 ? r.GroupId : null;
@@ -155,14 +155,14 @@ public static class MobileAdmin
             // example, InitialStock 12 records quantity 12 against an expected 0.
             if (r.Id == 0 && r.InitialStock is > 0) Adjust(id, r.InitialStock.Value, u.Id, L.T("Product.InitialStock"));
             // The code is echoed back so the client learns a generated one.
-            return (object)new { id, code };
+            return new { id, code };
         }));
 
         // image: base64 (png/jpeg), max ~3MB
         app.MapPost("/api/admin/products/{id:long}/image", (HttpContext ctx, long id, ImageRequest r) => Guarded(ctx, u =>
         {
             // An empty or missing Data clears the image.
-            if (string.IsNullOrEmpty(r?.Data)) { Db.Exec("update Product set Image=null where Id=@id", new { id }); return (object)new { ok = true }; }
+            if (string.IsNullOrEmpty(r?.Data)) { Db.Exec("update Product set Image=null where Id=@id", new { id }); return new { ok = true }; }
             // Anything up to the first comma is treated as a data-URL prefix and dropped, e.g.
             // "data:image/png;base64,XXXX" keeps "XXXX".
             var b64 = r.Data.Contains(',') ? r.Data[(r.Data.IndexOf(',') + 1)..] : r.Data;
@@ -191,7 +191,7 @@ public static class MobileAdmin
             if (n > 0) return Results.Json(new { error = L.T("Product.InUseNoDelete",
                 Db.Scalar<string>("select Name from Product where Id=@id", new { id }), n) }, statusCode: 400);
             Db.Exec("delete from Product where Id=@id", new { id });
-            return (object)new { deleted = true };
+            return new { deleted = true };
         }));
 
         app.MapPost("/api/admin/groups", (HttpContext ctx, GroupSave r) => Guarded(ctx, u =>
@@ -211,7 +211,7 @@ public static class MobileAdmin
             if (r is null || r.Quantity < 0) return Results.Json(new { error = L.T("Common.InvalidNumber") }, statusCode: 400);
             Adjust(r.ProductId, r.Quantity, u.Id, string.IsNullOrWhiteSpace(r.Note) ? L.T("Stock.Adjust") : r.Note);
             // Reads the resulting stock back after the adjustment, 0 when no Stock row exists.
-            return (object)new { stock = Db.Scalar<double?>("select Quantity from Stock where ProductId=@ProductId", r) ?? 0 };
+            return new { stock = Db.Scalar<double?>("select Quantity from Stock where ProductId=@ProductId", r) ?? 0 };
         }));
 
         // stock documents: receipt (1) / return (2) / loss (7), all through DocumentService
@@ -250,7 +250,7 @@ public static class MobileAdmin
             }
             DocumentService.Save(doc, docItems, payments);
             // Save fills doc.Id; the document number is read back from the saved row.
-            return (object)new { doc.Id, number = Db.Scalar<string>("select Number from Document where Id=@Id", doc), doc.Total };
+            return new { doc.Id, number = Db.Scalar<string>("select Number from Document where Id=@Id", doc), doc.Total };
         }));
 
         // Delta signs by type: 6 gives counted minus expected (setting 10 to 7 gives -3), 1 and 4
@@ -279,7 +279,7 @@ public static class MobileAdmin
                     values(@Code,@Name,@TaxNumber,@ICE,@Address,@City,@Phone,@Email,@Discount,@IsCustomer,@IsSupplier,@IsEnabled)", r);
             else Db.Exec(@"update Customer set Code=@Code,Name=@Name,TaxNumber=@TaxNumber,ICE=@ICE,Address=@Address,City=@City,Phone=@Phone,Email=@Email,Discount=@Discount,
                     IsCustomer=@IsCustomer,IsSupplier=@IsSupplier,IsEnabled=@IsEnabled where Id=@Id", r);
-            return (object)new { id = r.Id };
+            return new { id = r.Id };
         }));
 
         app.MapGet("/api/admin/reports", (HttpContext ctx, string? from, string? to) => Guarded(ctx, u =>
@@ -293,10 +293,10 @@ public static class MobileAdmin
             double sales = Db.Scalar<double?>("select sum(Total) from Document where DocumentTypeId=3 and Date>=@f and Date<@t", fr) ?? 0;
             double returns = Db.Scalar<double?>("select sum(Total) from Document where DocumentTypeId=4 and Date>=@f and Date<@t", fr) ?? 0;
             long count = Db.Scalar<long>("select count(*) from Document where DocumentTypeId=3 and Date>=@f and Date<@t", fr);
-            // Despite its name, cost holds gross profit: before-tax line total minus quantity ×
+            // Gross profit: before-tax line total minus quantity ×
             // product cost, negated for type 4. A line of 200 with 2 units at cost 60 gives 80, or
             // -80 on a type-4 document.
-            double cost = Db.Scalar<double?>(@"select sum((case when d.DocumentTypeId=4 then -1 else 1 end)*(i.TotalBeforeTax - i.Quantity*i.ProductCost)) from DocumentItem i join Document d on d.Id=i.DocumentId
+            double profit = Db.Scalar<double?>(@"select sum((case when d.DocumentTypeId=4 then -1 else 1 end)*(i.TotalBeforeTax - i.Quantity*i.ProductCost)) from DocumentItem i join Document d on d.Id=i.DocumentId
                     where d.DocumentTypeId in (3,4) and d.Date>=@f and d.Date<@t", fr) ?? 0;
             double tax = Db.Scalar<double?>("select sum(Tax) from Document where DocumentTypeId=3 and Date>=@f and Date<@t", fr) ?? 0;
             double purchases = Db.Scalar<double?>("select sum(Total) from Document where DocumentTypeId=1 and Date>=@f and Date<@t", fr) ?? 0;
@@ -308,7 +308,7 @@ public static class MobileAdmin
             // StartingCash entries of Type 1 and subtracts those of Type -1.
             return new
             {
-                sales, refunds = returns, net = sales - returns, count, avg = count > 0 ? sales / count : 0, profit = cost, tax, purchases,
+                sales, refunds = returns, net = sales - returns, count, avg = count > 0 ? sales / count : 0, profit, tax, purchases,
                 products = Db.Query<NameValue>(@"select p.Name as Name, sum(i.Quantity) as Qty, sum(i.Total) as Value from DocumentItem i join Document d on d.Id=i.DocumentId join Product p on p.Id=i.ProductId
                     where d.DocumentTypeId=3 and d.Date>=@f and d.Date<@t group by p.Id order by Value desc limit 50", fr),
                 payments = Db.Query<NameValue>(@"select pt.Name as Name, count(*) as Qty, sum(pa.Amount) as Value from Payment pa join PaymentType pt on pt.Id=pa.PaymentTypeId
