@@ -13,7 +13,7 @@ using ObdeTec.Core;
 
 namespace ObdeTec.Views;
 
-// Mise en service (parité TODOS) : 1) bienvenue + l'entreprise, 2) création du code
+// Mise en service : 1) bienvenue + l'entreprise, 2) création du code
 // d'accès administrateur, en double saisie.
 public class OnboardingWindow : Window
 {

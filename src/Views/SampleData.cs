@@ -8,7 +8,7 @@ using System;
 
 namespace ObdeTec.Views;
 
-// Jeu d'essai (parité TODOS) : catégories, produits avec codes-barres, stock, TVA,
+// Jeu d'essai : catégories, produits avec codes-barres, stock, TVA,
 // un client, un fournisseur, des tables de salle.
 public static class SampleData
 {
