@@ -235,7 +235,7 @@ public class RefundWindow : Window
         }
         // A throwaway Document that is never saved; it exists only so Compute can price the
         // selection. The receipt's discount is carried only when its DiscountType is 0.
-        var probe = new Document { DocumentTypeId = 4, Discount = _doc.DiscountType == 0 ? _doc.Discount : 0 };
+        var probe = new Document { DocumentTypeId = DocTypes.Refund, Discount = _doc.DiscountType == 0 ? _doc.Discount : 0 };
         // Each ticked row is priced from the original item's price, discount, discount type and
         // taxes at the chosen return quantity.
         var items = _lines.Where(l => l.Selected && l.Quantity > 0).Select(l => new DocumentItem

@@ -19,7 +19,7 @@ public class SalesHistoryWindow : Window
     {
         // Kind: 0 = paid, 1 = open credit, 2 = return (DocumentTypeId==4).
         public double Balance => Kind == 1 ? Fmt.Round(Total - PaidAmount) : 0;
-        public int Kind => DocumentTypeId == 4 ? 2
+        public int Kind => DocumentTypeId == DocTypes.Refund ? 2
                           : Fmt.Round(Total - PaidAmount) > 0.005 ? 1 : 0;
         public string Status => L.T(Kind switch { 1 => "History.StatusCredit", 2 => "History.StatusReturn", _ => "History.StatusPaid" });
     }
@@ -203,8 +203,8 @@ public class SalesHistoryWindow : Window
             where d.DocumentTypeId in (3,4) and d.Date>=@from and d.Date<@to and (d.Number like @t or ifnull(c.Name,'') like @t or ifnull(d.OrderNumber,'') like @t)
             order by d.Date desc", new { from, to, t = s });
         _grid.ItemsSource = rows;
-        double sales = rows.Where(d => d.DocumentTypeId == 3).Sum(d => d.Total);
-        double returns = rows.Where(d => d.DocumentTypeId == 4).Sum(d => d.Total);
+        double sales = rows.Where(d => d.DocumentTypeId == DocTypes.Sales).Sum(d => d.Total);
+        double returns = rows.Where(d => d.DocumentTypeId == DocTypes.Refund).Sum(d => d.Total);
         double credit = rows.Where(d => d.Kind == 1).Sum(d => d.Balance);
         _summary.Inlines.Clear();
         Sum($"{L.T("History.Count")}: {rows.Count}");
@@ -224,7 +224,7 @@ public class SalesHistoryWindow : Window
     /// </summary>
     public static bool EditSale(Document sel)
     {
-        if (sel.DocumentTypeId != 3) { Ui.Warn(L.T("History.EditOnlySales")); return false; }
+        if (sel.DocumentTypeId != DocTypes.Sales) { Ui.Warn(L.T("History.EditOnlySales")); return false; }
         if (!Session.Authorize("EditSale")) return false;
         if (Db.Scalar<long>("select count(*) from Document where ReferenceDocumentId=@id and DocumentTypeId=4", new { id = sel.Id }) > 0)
         { Ui.Warn(L.T("History.EditRefunded")); return false; }
