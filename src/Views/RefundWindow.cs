@@ -76,10 +76,9 @@ public class RefundWindow : Window
             Width = 220,
             SelectedIndex = 0
         };
-        var ptCb = pt;
         var leftPane = new StackPanel { Orientation = Orientation.Horizontal };
         leftPane.Children.Add(new TextBlock { Text = L.T("Refund.PaymentType") + "  ", VerticalAlignment = VerticalAlignment.Center });
-        leftPane.Children.Add(ptCb);
+        leftPane.Children.Add(pt);
         bottom.Children.Add(leftPane);
         _total.HorizontalAlignment = HorizontalAlignment.Right;
         bottom.Children.Add(_total);
@@ -161,7 +160,7 @@ public class RefundWindow : Window
                 Ui.Warn(L.T("Refund.NoItems"));
                 return;
             }
-            if (ptCb.SelectedItem is not PaymentType pay)
+            if (pt.SelectedItem is not PaymentType pay)
             {
                 return;
             }
