@@ -163,9 +163,8 @@ public class CreditPaymentsWindow : Window
         var rows = Db.Query<PayRow>(@"select p.DocumentId, p.Amount, p.Date, t.Name, t.MarkAsPaid
             from Payment p join PaymentType t on t.Id=p.PaymentTypeId join Document d on d.Id=p.DocumentId where d.DocumentTypeId=3 and d.CustomerId=@cid", new { cid });
         var lines = new List<StatementLine>();
-        foreach (var d in docs)
+        foreach (var doc in docs)
         {
-            var doc = d;
             var pays = rows.Where(p => p.DocumentId == doc.Id && p.MarkAsPaid).ToList();
             // Ό,τι δεν είναι καταβολή δεν παίρνει μέρος
             double debit = Fmt.Round(doc.Total - pays.Where(p => p.Date <= doc.Date.AddSeconds(60)).Sum(p => p.Amount));

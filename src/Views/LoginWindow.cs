@@ -142,9 +142,8 @@ public class LoginWindow : Window
         var pad = new System.Windows.Controls.Primitives.UniformGrid { Columns = 3, Margin = new Thickness(0, 18, 0, 0), FlowDirection = FlowDirection.LeftToRight, HorizontalAlignment = HorizontalAlignment.Center };
         // With three columns these twelve keys form four rows; C and ⌫ sit on either side of 0 on
         // the bottom row.
-        foreach (var k in new[] { "1", "2", "3", "4", "5", "6", "7", "8", "9", "C", "0", "⌫" })
+        foreach (var key in new[] { "1", "2", "3", "4", "5", "6", "7", "8", "9", "C", "0", "⌫" })
         {
-            var key = k;
             // C gets the DangerBrush foreground. A null value lets RoundKey fall back to the
             // normal text brush.
             var kb = RoundKey(key, key == "C" ? Core.Ui.Res("DangerBrush") : null);

@@ -112,10 +112,8 @@ public class PaymentWindow : Window
         mid.Children.Add(_changeLabel);
         mid.Children.Add(_change);
         var quickBar = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
-        foreach (var amt in new[] { 20, 50, 100, 200, 500 })
+        foreach (var amount in new[] { 20, 50, 100, 200, 500 })
         {
-            // Copies the loop value so each button's handler holds its own amount.
-            int amount = amt;
             // Quick buttons add to the amount already typed rather than replace it. With 15 typed,
             // pressing 50 gives 65.
             var b = Ui.Btn(amount.ToString(), null, (_, _) => _paid.Text = (Fmt.Parse(_paid.Text) + amount).ToString("0.##", Fmt.Culture), 70);
