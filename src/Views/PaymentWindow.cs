@@ -355,7 +355,7 @@ public class PaymentWindow : Window
         if (amount > 0 || lines.Count == 0)
         {
             if (!Validate(_selected, amount, true)) return;
-            double token = amount;
+            double lineAmount = amount;
             if (amount > remaining)
             {
                 // Overpaying is allowed only with types that allow change. The recorded line is
@@ -363,9 +363,9 @@ public class PaymentWindow : Window
                 // payment.
                 if (!_selected.IsChangeAllowed && remaining > 0 && (amount - remaining) > 0.001)
                 { Ui.Warn(T("Payment.NoChangeAllowed")); return; }
-                token = remaining;
+                lineAmount = remaining;
             }
-            if (token > 0 || lines.Count == 0) lines.Add(new PaymentLine { Type = _selected, Amount = token });
+            if (lineAmount > 0 || lines.Count == 0) lines.Add(new PaymentLine { Type = _selected, Amount = lineAmount });
         }
         double paidTotal = lines.Sum(l => l.Amount);
         // An underpaid total is recorded as customer credit. This requires a customer, a
