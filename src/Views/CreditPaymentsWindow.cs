@@ -231,7 +231,7 @@ public class CreditPaymentsWindow : Window
         // For example, balances of 30 and 50 with 100 entered give 80 to spread.
         double amount = Math.Min(given.Value, remaining);   // όχι πάνω από το συνολικό υπόλοιπο
         // amount is reduced inside the loop, so the collected total is kept here for the receipt.
-        double given0 = amount;   // ποσό είσπραξης για την απόδειξη
+        double collected = amount;   // ποσό είσπραξης για την απόδειξη
         // All payment rows written by this collection share this one timestamp.
         string now = Fmt.Now;
         var done = new List<(string Number, string Amount, bool Bold)>();
@@ -262,10 +262,10 @@ public class CreditPaymentsWindow : Window
             var lines = new List<(string, string, bool)> { (L.T("Order.Customer"), who, false), (L.T("Print.Date"), Fmt.DayTime(DateTime.Now), false), ("---", "", false) };
             lines.AddRange(done);
             lines.Add(("---", "", false));
-            lines.Add((type.Name, Fmt.Money(given0), true));
+            lines.Add((type.Name, Fmt.Money(collected), true));
             // The remaining figure on the receipt is the total due before the collection minus
             // what was collected.
-            lines.Add((L.T("Credit.Remaining"), Fmt.Money(remaining - given0), true));
+            lines.Add((L.T("Credit.Remaining"), Fmt.Money(remaining - collected), true));
             Printer.Print(Printer.BuildTextReport(L.T("Credit.Receipt"), lines), receipt, "Credit");
         }
         Ui.Toast(L.T("Credit.Collected"));
