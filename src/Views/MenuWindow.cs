@@ -93,7 +93,7 @@ public class MenuWindow : Window
 
         // Like nav below, the button stores the action and closes the panel, so any dialog it
         // opens appears only after the menu is gone.
-        void bar2(string glyph, string tip, Action a)
+        void barButton(string glyph, string tip, Action a)
         {
             var b = new Button
             {
@@ -103,11 +103,11 @@ public class MenuWindow : Window
             b.Click += (_, _) => { Action = a; Close(); };
             bar.Children.Add(b);
         }
-        bar2("\uE713", L.T("Menu.Settings"), () =>
+        barButton("\uE713", L.T("Menu.Settings"), () =>
         {
             if (Session.Authorize("Settings", "Menu.SettingsAuth")) { new SettingsWindow().ShowDialog(); main.AfterManagement(); }
         });
-        bar2("\uE740", L.T("Settings.FullScreen"), () =>
+        barButton("\uE740", L.T("Settings.FullScreen"), () =>
         {
             // exit is true when the main window still has a border, meaning it is not yet full
             // screen. For example, from a bordered maximized window the style becomes None and
@@ -120,7 +120,7 @@ public class MenuWindow : Window
             main.WindowState = WindowState.Maximized;
             Settings.Set("FullScreen", exit);
         });
-        bar2("\uE7E8", L.T("App.Exit"), () =>
+        barButton("\uE7E8", L.T("App.Exit"), () =>
         {
             // The choice is matched by comparing translated labels, so each branch relies on L.T
             // giving the same text as the labels passed here.
