@@ -62,7 +62,7 @@ public class TransferWindow : Window
             }
         };
         var leftPanel = new DockPanel();
-        var bar = Ui.Btn(L.T("Order.TransferAll"), null, (_, _) =>
+        var transferAll = Ui.Btn(L.T("Order.TransferAll"), null, (_, _) =>
         {
             foreach (var l in lines)
             {
@@ -70,9 +70,9 @@ public class TransferWindow : Window
             }
             grid.Items.Refresh();
         }, 0);
-        DockPanel.SetDock(bar, Dock.Bottom);
-        bar.Margin = new Thickness(0, 8, 0, 0);
-        leftPanel.Children.Add(bar);
+        DockPanel.SetDock(transferAll, Dock.Bottom);
+        transferAll.Margin = new Thickness(0, 8, 0, 0);
+        leftPanel.Children.Add(transferAll);
         leftPanel.Children.Add(grid);
         g.Children.Add(leftPanel);
 
