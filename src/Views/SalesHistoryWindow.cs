@@ -90,12 +90,12 @@ public class SalesHistoryWindow : Window
         stBal.Setters.Add(new Setter(TextBlock.ForegroundProperty, new SolidColorBrush(cRed)));
         foreach (var (k, c) in new[] { (0, cGreen), (1, cRed), (2, cOrange) })
         {
-            var t = new DataTrigger { Binding = new System.Windows.Data.Binding("Kind"), Value = k };
-            t.Setters.Add(new Setter(Control.BackgroundProperty, Tint(c, 0x2E)));
-            rowStyle.Triggers.Add(t);
-            var t2 = new DataTrigger { Binding = new System.Windows.Data.Binding("Kind"), Value = k };
-            t2.Setters.Add(new Setter(TextBlock.ForegroundProperty, new SolidColorBrush(c)));
-            stStatus.Triggers.Add(t2);
+            var rowTrigger = new DataTrigger { Binding = new System.Windows.Data.Binding("Kind"), Value = k };
+            rowTrigger.Setters.Add(new Setter(Control.BackgroundProperty, Tint(c, 0x2E)));
+            rowStyle.Triggers.Add(rowTrigger);
+            var statusTrigger = new DataTrigger { Binding = new System.Windows.Data.Binding("Kind"), Value = k };
+            statusTrigger.Setters.Add(new Setter(TextBlock.ForegroundProperty, new SolidColorBrush(c)));
+            stStatus.Triggers.Add(statusTrigger);
         }
         // Selected line: theme selection color (highlighted) instead of the default blue.
         var sel = new Trigger { Property = DataGridRow.IsSelectedProperty, Value = true };
