@@ -215,28 +215,28 @@ public class UserProfileWindow : Window
         // for the rest of the session, not only the database row.
         var u = Session.User;
         var sp = new StackPanel();
-        void gl(string l, UIElement e) { sp.Children.Add(new TextBlock { Text = l, Style = Ui.Style("FieldLabel") }); sp.Children.Add(e); }
+        void field(string l, UIElement e) { sp.Children.Add(new TextBlock { Text = l, Style = Ui.Style("FieldLabel") }); sp.Children.Add(e); }
         var first = new TextBox { Text = u.FirstName };
         var last = new TextBox { Text = u.LastName };
         var email = new TextBox { Text = u.Email };
-        var p1 = new PasswordBox(); var p2 = new PasswordBox();
-        gl(L.T("User.FirstName"), first);
-        gl(L.T("User.LastName"), last);
-        gl(L.T("User.Email"), email);
-        gl(L.T("User.NewPassword"), p1);
-        gl(L.T("User.PasswordConfirm"), p2);
+        var newPassword = new PasswordBox(); var confirmPassword = new PasswordBox();
+        field(L.T("User.FirstName"), first);
+        field(L.T("User.LastName"), last);
+        field(L.T("User.Email"), email);
+        field(L.T("User.NewPassword"), newPassword);
+        field(L.T("User.PasswordConfirm"), confirmPassword);
         var save = Ui.Btn(L.T("Btn.Save"), "Accent", (_, _) =>
         {
             // An empty new password leaves u.Password holding the existing hash, which the update
             // then writes back unchanged.
-            if (p1.Password.Length > 0)
+            if (newPassword.Password.Length > 0)
             {
-                if (p1.Password != p2.Password) { Ui.Error(L.T("User.PasswordMismatch")); return; }
-                var used = Session.FindByPassword(p1.Password);
+                if (newPassword.Password != confirmPassword.Password) { Ui.Error(L.T("User.PasswordMismatch")); return; }
+                var used = Session.FindByPassword(newPassword.Password);
                 // The match is allowed when it is the user's own password, so the user can save
                 // the same password again.
                 if (used != null && used.Id != u.Id) { Ui.Error(L.T("User.PasswordInUse")); return; }  // sign-in by password stays distinct
-                u.Password = Pwd.Hash(p1.Password);
+                u.Password = Pwd.Hash(newPassword.Password);
             }
             u.FirstName = first.Text.Trim(); u.LastName = last.Text.Trim(); u.Email = email.Text.Trim();
             // u serves as the parameter object, and each @name is filled from the property of the
