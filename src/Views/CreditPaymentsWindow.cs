@@ -75,9 +75,9 @@ public class CreditPaymentsWindow : Window
             Grids.Col(L.T("Document.Number"), nameof(Document.Number), 120),
             Grids.Col(L.T("Document.Date"), nameof(Document.Date), 140, "{0:dd/MM/yyyy HH:mm}"),
             Grids.Col(L.T("Order.Customer"), nameof(Document.CustomerName), 1, star: true),
-            Grids.Col(L.T("Order.Total"), nameof(Document.Total), 90, "{0:N2}", right: true),
-            Grids.Col(L.T("Document.PaidAmount"), nameof(Document.PaidAmount), 90, "{0:N2}", right: true),
-            Grids.Col(L.T("Credit.Balance"), nameof(Unpaid.Balance), 90, "{0:N2}", right: true));
+            Grids.Col(L.T("Order.Total"), nameof(Document.Total), 90, "{0:N2}", center: true),
+            Grids.Col(L.T("Document.PaidAmount"), nameof(Document.PaidAmount), 90, "{0:N2}", center: true),
+            Grids.Col(L.T("Credit.Balance"), nameof(Unpaid.Balance), 90, "{0:N2}", center: true));
         // Column 2 is the customer-name fill column, and this minimum keeps it readable when the
         // window is narrow.
         _grid.Columns[2].MinWidth = 100;
@@ -89,9 +89,9 @@ public class CreditPaymentsWindow : Window
         _statement = Grids.New(
             Grids.Col(L.T("Document.Date"), nameof(StatementLine.Date), 140, "{0:dd/MM/yyyy HH:mm}"),
             Grids.Col(L.T("Credit.Operation"), nameof(StatementLine.Text), 1, star: true),
-            Grids.Col(L.T("Credit.Debit"), nameof(StatementLine.Debit), 90, "{0:N2}", right: true),
-            Grids.Col(L.T("Credit.Paid"), nameof(StatementLine.Credit), 90, "{0:N2}", right: true),
-            Grids.Col(L.T("Credit.Balance"), nameof(StatementLine.Balance), 95, "{0:N2}", right: true));
+            Grids.Col(L.T("Credit.Debit"), nameof(StatementLine.Debit), 90, "{0:N2}", center: true),
+            Grids.Col(L.T("Credit.Paid"), nameof(StatementLine.Credit), 90, "{0:N2}", center: true),
+            Grids.Col(L.T("Credit.Balance"), nameof(StatementLine.Balance), 95, "{0:N2}", center: true));
         _statement.Columns[1].MinWidth = 120;
         var statementPane = TopBottom(L.T("Credit.Statement"), _statement, below: _hint);
         Grid.SetColumn(statementPane, 2);

@@ -26,7 +26,7 @@ public class CustomerPickerWindow : Window
             Grids.Col(L.T("Customer.TaxNumber"), "TaxNumber", 120),
             Grids.Col(L.T("Customer.Phone"), "Phone", 130),
             Grids.Col(L.T("Customer.LoyaltyCard"), "LoyaltyCard", 120),
-            Grids.Col(L.T("Customer.Discount"), "Discount", 80, "{0:0.##}%", right: true));
+            Grids.Col(L.T("Customer.Discount"), "Discount", 80, "{0:0.##}%", center: true));
         _grid.Margin = new Thickness(0, 10, 0, 0);
         _grid.MouseDoubleClick += (_, _) => Ok();
         root.Children.Add(_grid);

@@ -7,13 +7,13 @@ namespace ObdeTec.Views;
 
 public static class Grids
 {
-    public static DataGridTextColumn Col(string header, string path, double width = double.NaN, string format = null, bool right = false, bool star = false, bool resizable = true)
+    public static DataGridTextColumn Col(string header, string path, double width = double.NaN, string format = null, bool center = false, bool star = false, bool resizable = true)
     {
         var col = new DataGridTextColumn { Header = header, Binding = new Binding(path) };
         if (format != null) col.Binding.StringFormat = format;
         if (star) { col.Width = new DataGridLength(double.IsNaN(width) ? 1 : width, DataGridLengthUnitType.Star); col.MinWidth = 130; }
         else if (!double.IsNaN(width)) col.Width = width;
-        if (right) Center(col);
+        if (center) Center(col);
         col.CanUserResize = resizable;
         return col;
     }

@@ -65,15 +65,15 @@ public class SalesHistoryWindow : Window
         cols.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(3, GridUnitType.Star), MinWidth = 260 });
         var colStatus = Grids.Col(L.T("History.Status"), "Status", 95, resizable: false);
         // Remaining balance; empty when nothing remains.
-        var colBalance = Grids.Col(L.T("Credit.Balance"), "Balance", 85, "{0:#,##0.00;-#,##0.00;''}", right: true, resizable: false);
+        var colBalance = Grids.Col(L.T("Credit.Balance"), "Balance", 85, "{0:#,##0.00;-#,##0.00;''}", center: true, resizable: false);
         _grid = Grids.New(
             Grids.Col(L.T("Document.Number"), "Number", 115, resizable: false),
             Grids.Col(L.T("Document.Date"), "Date", 128, "{0:dd/MM/yyyy HH:mm}", resizable: false),
             Grids.Col(L.T("Order.Customer"), "CustomerName", 1, star: true),
             Grids.Col(L.T("Order.User"), "UserName", 80, resizable: false),
             Grids.Col(L.T("Payment.Type"), "PaymentTypes", 100, resizable: false),
-            Grids.Col(L.T("Order.Total"), "Total", 85, "{0:N2}", right: true, resizable: false),
-            Grids.Col(L.T("Document.PaidAmount"), "PaidAmount", 85, "{0:N2}", right: true, resizable: false),
+            Grids.Col(L.T("Order.Total"), "Total", 85, "{0:N2}", center: true, resizable: false),
+            Grids.Col(L.T("Document.PaidAmount"), "PaidAmount", 85, "{0:N2}", center: true, resizable: false),
             colBalance,
             colStatus);
         _grid.Columns[2].MinWidth = 90;
@@ -113,9 +113,9 @@ public class SalesHistoryWindow : Window
         cols.Children.Add(_grid);
         _items = Grids.New(
             Grids.Col(L.T("Product.Name"), "ProductName", 1, star: true),
-            Grids.Col(L.T("Order.Quantity"), "Quantity", 55, "{0:0.###}", right: true, resizable: false),
-            Grids.Col(L.T("Order.Price"), "Price", 70, "{0:N2}", right: true, resizable: false),
-            Grids.Col(L.T("Order.Total"), "Total", 75, "{0:N2}", right: true, resizable: false));
+            Grids.Col(L.T("Order.Quantity"), "Quantity", 55, "{0:0.###}", center: true, resizable: false),
+            Grids.Col(L.T("Order.Price"), "Price", 70, "{0:N2}", center: true, resizable: false),
+            Grids.Col(L.T("Order.Total"), "Total", 75, "{0:N2}", center: true, resizable: false));
         _items.Columns[0].MinWidth = 90;
         Grid.SetColumn(_items, 2);
         cols.Children.Add(_items);

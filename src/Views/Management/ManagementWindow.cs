@@ -234,7 +234,7 @@ public class ManagementWindow : Window
         var page = new ListPage(L.T("Mgmt.Users"),
             search => Db.Query<User>("select * from User where FirstName like @t or LastName like @t order by FirstName", new { t = "%" + search + "%" }),
             Grids.Col(L.T("User.FirstName"), "FirstName", 1, star: true), Grids.Col(L.T("User.LastName"), "LastName", 1, star: true),
-            Grids.Col(L.T("User.Email"), "Email", 1, star: true), Grids.Col(L.T("User.AccessLevel"), "AccessLevel", 110, right: true),
+            Grids.Col(L.T("User.Email"), "Email", 1, star: true), Grids.Col(L.T("User.AccessLevel"), "AccessLevel", 110, center: true),
             Grids.Check(L.T("Common.Enabled"), "IsEnabled", 80));
         // New users start at access level 1.
         page.Crud(() => EditUser(new User { AccessLevel = 1 }), o => EditUser((User)o), o =>

@@ -59,8 +59,8 @@ public class ProductsPage : DockPanel
             Grids.Col($"{L.T("Product.Code")}", "Code", 80), Grids.Col($"{L.T("Product.Name")}", "Name", 2, null, false, true),
             Grids.Col($"{L.T("Product.Group")}", "GroupName"), Grids.Col($"{L.T("Product.Barcode")}", "Barcodes", 120),
             Grids.Col($"{L.T("Product.Unit")}", "Unit", 55),
-            Grids.Col($"{L.T("Product.Cost")}", "Cost", 85, format: "{0:N2}", right: true), Grids.Col($"{L.T("Product.Price")}", "Price", 85, format: "{0:N2}", right: true),
-            Grids.Col($"{L.T("Stock.Quantity")}", "Quantity", 75, format: "{0:0.###}", right: true),
+            Grids.Col($"{L.T("Product.Cost")}", "Cost", 85, format: "{0:N2}", center: true), Grids.Col($"{L.T("Product.Price")}", "Price", 85, format: "{0:N2}", center: true),
+            Grids.Col($"{L.T("Stock.Quantity")}", "Quantity", 75, format: "{0:0.###}", center: true),
             Grids.Col($"{L.T("Pack.InCartons")}", "PackStock", 120), Grids.Check($"{L.T("Common.Enabled")}", "IsEnabled", 55));
         // A new product goes into the selected group, but gets no group when "all products" or the
         // -1 "no group" node is selected.
