@@ -51,13 +51,13 @@ public static class SampleData
             {
                 long pid = Core.Db.Insert(
                     "insert into Product(GroupId,Code,Name,Unit,Cost,Price,Markup,DateCreated) values(@gid,@code,@name,'pcs',@cost,@price,@m,@d)",
-                    new { gid, code = (code).ToString(), name = p.N, cost = p.Cost, price = p.Price,
+                    new { gid, code = code.ToString(), name = p.N, cost = p.Cost, price = p.Price,
                         m = p.Cost > 0 ? Math.Round((p.Price / (p.Tax == t20 ? 1.2 : 1.1) - p.Cost) / p.Cost * 100, 2) : 0,
                         d = Core.Fmt.Now });
                 if (p.Tax > 0) Core.Db.Exec("insert into ProductTax(ProductId,TaxId) values(@pid,@tax)", new { pid, tax = p.Tax });
                 // The barcode is the fixed prefix followed by the code padded to five digits, so
                 // code 7 gives 6110000000007.
-                Core.Db.Exec("insert into Barcode(ProductId,Value) values(@pid,@v)", new { pid, v = "61100000" + (code).ToString("00000") });
+                Core.Db.Exec("insert into Barcode(ProductId,Value) values(@pid,@v)", new { pid, v = "61100000" + code.ToString("00000") });
                 Core.Db.Exec("insert into Stock(ProductId,Quantity) values(@pid,100)", new { pid });
                 code++;
             }
