@@ -18,7 +18,7 @@ public static class SampleData
         // products.
         long t20 = Core.Db.Scalar<long>("select Id from Tax where Rate=20 limit 1");
         long t10 = Core.Db.Scalar<long>("select Id from Tax where Rate=10 limit 1");
-        var groups = new (string Name, string Color, (string N, double Price, double Cost, long Tax)[] P)[]
+        var groups = new (string Name, string Color, (string Name, double Price, double Cost, long Tax)[] Products)[]
         {
             ("Boissons", "#1E88E5", new (string, double, double, long)[]
             {
@@ -47,11 +47,11 @@ public static class SampleData
         foreach (var g in groups)
         {
             long gid = Core.Db.Insert("insert into ProductGroup(Name,Color) values(@gname,@color)", new { gname = g.Name, color = g.Color });
-            foreach (var p in g.P)
+            foreach (var p in g.Products)
             {
                 long pid = Core.Db.Insert(
                     "insert into Product(GroupId,Code,Name,Unit,Cost,Price,Markup,DateCreated) values(@gid,@code,@name,'pcs',@cost,@price,@m,@d)",
-                    new { gid, code = code.ToString(), name = p.N, cost = p.Cost, price = p.Price,
+                    new { gid, code = code.ToString(), name = p.Name, cost = p.Cost, price = p.Price,
                         m = p.Cost > 0 ? Math.Round((p.Price / (p.Tax == t20 ? 1.2 : 1.1) - p.Cost) / p.Cost * 100, 2) : 0,
                         d = Core.Fmt.Now });
                 if (p.Tax > 0) Core.Db.Exec("insert into ProductTax(ProductId,TaxId) values(@pid,@tax)", new { pid, tax = p.Tax });
