@@ -75,9 +75,9 @@ public class CreditPaymentsWindow : Window
             Grids.Col(L.T("Document.Number"), nameof(Document.Number), 120),
             Grids.Col(L.T("Document.Date"), nameof(Document.Date), 140, "{0:dd/MM/yyyy HH:mm}"),
             Grids.Col(L.T("Order.Customer"), nameof(Document.CustomerName), 1, star: true),
-            Grids.Col(L.T("Order.Total"), nameof(Document.Total), 90, "{0:N2}", right: true),
-            Grids.Col(L.T("Document.PaidAmount"), nameof(Document.PaidAmount), 90, "{0:N2}", right: true),
-            Grids.Col(L.T("Credit.Balance"), nameof(Unpaid.Balance), 90, "{0:N2}", right: true));
+            Grids.Col(L.T("Order.Total"), nameof(Document.Total), 90, "{0:N2}", center: true),
+            Grids.Col(L.T("Document.PaidAmount"), nameof(Document.PaidAmount), 90, "{0:N2}", center: true),
+            Grids.Col(L.T("Credit.Balance"), nameof(Unpaid.Balance), 90, "{0:N2}", center: true));
         // Column 2 is the customer-name fill column, and this minimum keeps it readable when the
         // window is narrow.
         _grid.Columns[2].MinWidth = 100;
@@ -89,9 +89,9 @@ public class CreditPaymentsWindow : Window
         _statement = Grids.New(
             Grids.Col(L.T("Document.Date"), nameof(StatementLine.Date), 140, "{0:dd/MM/yyyy HH:mm}"),
             Grids.Col(L.T("Credit.Operation"), nameof(StatementLine.Text), 1, star: true),
-            Grids.Col(L.T("Credit.Debit"), nameof(StatementLine.Debit), 90, "{0:N2}", right: true),
-            Grids.Col(L.T("Credit.Paid"), nameof(StatementLine.Credit), 90, "{0:N2}", right: true),
-            Grids.Col(L.T("Credit.Balance"), nameof(StatementLine.Balance), 95, "{0:N2}", right: true));
+            Grids.Col(L.T("Credit.Debit"), nameof(StatementLine.Debit), 90, "{0:N2}", center: true),
+            Grids.Col(L.T("Credit.Paid"), nameof(StatementLine.Credit), 90, "{0:N2}", center: true),
+            Grids.Col(L.T("Credit.Balance"), nameof(StatementLine.Balance), 95, "{0:N2}", center: true));
         _statement.Columns[1].MinWidth = 120;
         var statementPane = TopBottom(L.T("Credit.Statement"), _statement, below: _hint);
         Grid.SetColumn(statementPane, 2);
@@ -163,9 +163,8 @@ public class CreditPaymentsWindow : Window
         var rows = Db.Query<PayRow>(@"select p.DocumentId, p.Amount, p.Date, t.Name, t.MarkAsPaid
             from Payment p join PaymentType t on t.Id=p.PaymentTypeId join Document d on d.Id=p.DocumentId where d.DocumentTypeId=3 and d.CustomerId=@cid", new { cid });
         var lines = new List<StatementLine>();
-        foreach (var d in docs)
+        foreach (var doc in docs)
         {
-            var doc = d;
             var pays = rows.Where(p => p.DocumentId == doc.Id && p.MarkAsPaid).ToList();
             // Ό,τι δεν είναι καταβολή δεν παίρνει μέρος
             double debit = Fmt.Round(doc.Total - pays.Where(p => p.Date <= doc.Date.AddSeconds(60)).Sum(p => p.Amount));
@@ -232,7 +231,7 @@ public class CreditPaymentsWindow : Window
         // For example, balances of 30 and 50 with 100 entered give 80 to spread.
         double amount = Math.Min(given.Value, remaining);   // όχι πάνω από το συνολικό υπόλοιπο
         // amount is reduced inside the loop, so the collected total is kept here for the receipt.
-        double given0 = amount;   // ποσό είσπραξης για την απόδειξη
+        double collected = amount;   // ποσό είσπραξης για την απόδειξη
         // All payment rows written by this collection share this one timestamp.
         string now = Fmt.Now;
         var done = new List<(string Number, string Amount, bool Bold)>();
@@ -263,10 +262,10 @@ public class CreditPaymentsWindow : Window
             var lines = new List<(string, string, bool)> { (L.T("Order.Customer"), who, false), (L.T("Print.Date"), Fmt.DayTime(DateTime.Now), false), ("---", "", false) };
             lines.AddRange(done);
             lines.Add(("---", "", false));
-            lines.Add((type.Name, Fmt.Money(given0), true));
+            lines.Add((type.Name, Fmt.Money(collected), true));
             // The remaining figure on the receipt is the total due before the collection minus
             // what was collected.
-            lines.Add((L.T("Credit.Remaining"), Fmt.Money(remaining - given0), true));
+            lines.Add((L.T("Credit.Remaining"), Fmt.Money(remaining - collected), true));
             Printer.Print(Printer.BuildTextReport(L.T("Credit.Receipt"), lines), receipt, "Credit");
         }
         Ui.Toast(L.T("Credit.Collected"));

@@ -93,7 +93,7 @@ public class MenuWindow : Window
 
         // Like nav below, the button stores the action and closes the panel, so any dialog it
         // opens appears only after the menu is gone.
-        void bar2(string glyph, string tip, Action a)
+        void barButton(string glyph, string tip, Action a)
         {
             var b = new Button
             {
@@ -103,11 +103,11 @@ public class MenuWindow : Window
             b.Click += (_, _) => { Action = a; Close(); };
             bar.Children.Add(b);
         }
-        bar2("\uE713", L.T("Menu.Settings"), () =>
+        barButton("\uE713", L.T("Menu.Settings"), () =>
         {
             if (Session.Authorize("Settings", "Menu.SettingsAuth")) { new SettingsWindow().ShowDialog(); main.AfterManagement(); }
         });
-        bar2("\uE740", L.T("Settings.FullScreen"), () =>
+        barButton("\uE740", L.T("Settings.FullScreen"), () =>
         {
             // exit is true when the main window still has a border, meaning it is not yet full
             // screen. For example, from a bordered maximized window the style becomes None and
@@ -120,7 +120,7 @@ public class MenuWindow : Window
             main.WindowState = WindowState.Maximized;
             Settings.Set("FullScreen", exit);
         });
-        bar2("\uE7E8", L.T("App.Exit"), () =>
+        barButton("\uE7E8", L.T("App.Exit"), () =>
         {
             // The choice is matched by comparing translated labels, so each branch relies on L.T
             // giving the same text as the labels passed here.
@@ -215,28 +215,28 @@ public class UserProfileWindow : Window
         // for the rest of the session, not only the database row.
         var u = Session.User;
         var sp = new StackPanel();
-        void gl(string l, UIElement e) { sp.Children.Add(new TextBlock { Text = l, Style = Ui.Style("FieldLabel") }); sp.Children.Add(e); }
+        void field(string l, UIElement e) { sp.Children.Add(new TextBlock { Text = l, Style = Ui.Style("FieldLabel") }); sp.Children.Add(e); }
         var first = new TextBox { Text = u.FirstName };
         var last = new TextBox { Text = u.LastName };
         var email = new TextBox { Text = u.Email };
-        var p1 = new PasswordBox(); var p2 = new PasswordBox();
-        gl(L.T("User.FirstName"), first);
-        gl(L.T("User.LastName"), last);
-        gl(L.T("User.Email"), email);
-        gl(L.T("User.NewPassword"), p1);
-        gl(L.T("User.PasswordConfirm"), p2);
+        var newPassword = new PasswordBox(); var confirmPassword = new PasswordBox();
+        field(L.T("User.FirstName"), first);
+        field(L.T("User.LastName"), last);
+        field(L.T("User.Email"), email);
+        field(L.T("User.NewPassword"), newPassword);
+        field(L.T("User.PasswordConfirm"), confirmPassword);
         var save = Ui.Btn(L.T("Btn.Save"), "Accent", (_, _) =>
         {
             // An empty new password leaves u.Password holding the existing hash, which the update
             // then writes back unchanged.
-            if (p1.Password.Length > 0)
+            if (newPassword.Password.Length > 0)
             {
-                if (p1.Password != p2.Password) { Ui.Error(L.T("User.PasswordMismatch")); return; }
-                var used = Session.FindByPassword(p1.Password);
+                if (newPassword.Password != confirmPassword.Password) { Ui.Error(L.T("User.PasswordMismatch")); return; }
+                var used = Session.FindByPassword(newPassword.Password);
                 // The match is allowed when it is the user's own password, so the user can save
                 // the same password again.
                 if (used != null && used.Id != u.Id) { Ui.Error(L.T("User.PasswordInUse")); return; }  // sign-in by password stays distinct
-                u.Password = Pwd.Hash(p1.Password);
+                u.Password = Pwd.Hash(newPassword.Password);
             }
             u.FirstName = first.Text.Trim(); u.LastName = last.Text.Trim(); u.Email = email.Text.Trim();
             // u serves as the parameter object, and each @name is filled from the property of the

@@ -112,10 +112,8 @@ public class PaymentWindow : Window
         mid.Children.Add(_changeLabel);
         mid.Children.Add(_change);
         var quickBar = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
-        foreach (var amt in new[] { 20, 50, 100, 200, 500 })
+        foreach (var amount in new[] { 20, 50, 100, 200, 500 })
         {
-            // Copies the loop value so each button's handler holds its own amount.
-            int amount = amt;
             // Quick buttons add to the amount already typed rather than replace it. With 15 typed,
             // pressing 50 gives 65.
             var b = Ui.Btn(amount.ToString(), null, (_, _) => _paid.Text = (Fmt.Parse(_paid.Text) + amount).ToString("0.##", Fmt.Culture), 70);
@@ -357,7 +355,7 @@ public class PaymentWindow : Window
         if (amount > 0 || lines.Count == 0)
         {
             if (!Validate(_selected, amount, true)) return;
-            double token = amount;
+            double lineAmount = amount;
             if (amount > remaining)
             {
                 // Overpaying is allowed only with types that allow change. The recorded line is
@@ -365,9 +363,9 @@ public class PaymentWindow : Window
                 // payment.
                 if (!_selected.IsChangeAllowed && remaining > 0 && (amount - remaining) > 0.001)
                 { Ui.Warn(T("Payment.NoChangeAllowed")); return; }
-                token = remaining;
+                lineAmount = remaining;
             }
-            if (token > 0 || lines.Count == 0) lines.Add(new PaymentLine { Type = _selected, Amount = token });
+            if (lineAmount > 0 || lines.Count == 0) lines.Add(new PaymentLine { Type = _selected, Amount = lineAmount });
         }
         double paidTotal = lines.Sum(l => l.Amount);
         // An underpaid total is recorded as customer credit. This requires a customer, a

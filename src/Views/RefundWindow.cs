@@ -76,10 +76,9 @@ public class RefundWindow : Window
             Width = 220,
             SelectedIndex = 0
         };
-        var ptCb = pt;
         var leftPane = new StackPanel { Orientation = Orientation.Horizontal };
         leftPane.Children.Add(new TextBlock { Text = L.T("Refund.PaymentType") + "  ", VerticalAlignment = VerticalAlignment.Center });
-        leftPane.Children.Add(ptCb);
+        leftPane.Children.Add(pt);
         bottom.Children.Add(leftPane);
         _total.HorizontalAlignment = HorizontalAlignment.Right;
         bottom.Children.Add(_total);
@@ -161,7 +160,7 @@ public class RefundWindow : Window
                 Ui.Warn(L.T("Refund.NoItems"));
                 return;
             }
-            if (ptCb.SelectedItem is not PaymentType pay)
+            if (pt.SelectedItem is not PaymentType pay)
             {
                 return;
             }
@@ -235,7 +234,7 @@ public class RefundWindow : Window
         }
         // A throwaway Document that is never saved; it exists only so Compute can price the
         // selection. The receipt's discount is carried only when its DiscountType is 0.
-        var probe = new Document { DocumentTypeId = 4, Discount = _doc.DiscountType == 0 ? _doc.Discount : 0 };
+        var probe = new Document { DocumentTypeId = DocTypes.Refund, Discount = _doc.DiscountType == 0 ? _doc.Discount : 0 };
         // Each ticked row is priced from the original item's price, discount, discount type and
         // taxes at the chosen return quantity.
         var items = _lines.Where(l => l.Selected && l.Quantity > 0).Select(l => new DocumentItem

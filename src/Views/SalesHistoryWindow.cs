@@ -19,7 +19,7 @@ public class SalesHistoryWindow : Window
     {
         // Kind: 0 = paid, 1 = open credit, 2 = return (DocumentTypeId==4).
         public double Balance => Kind == 1 ? Fmt.Round(Total - PaidAmount) : 0;
-        public int Kind => DocumentTypeId == 4 ? 2
+        public int Kind => DocumentTypeId == DocTypes.Refund ? 2
                           : Fmt.Round(Total - PaidAmount) > 0.005 ? 1 : 0;
         public string Status => L.T(Kind switch { 1 => "History.StatusCredit", 2 => "History.StatusReturn", _ => "History.StatusPaid" });
     }
@@ -65,15 +65,15 @@ public class SalesHistoryWindow : Window
         cols.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(3, GridUnitType.Star), MinWidth = 260 });
         var colStatus = Grids.Col(L.T("History.Status"), "Status", 95, resizable: false);
         // Remaining balance; empty when nothing remains.
-        var colBalance = Grids.Col(L.T("Credit.Balance"), "Balance", 85, "{0:#,##0.00;-#,##0.00;''}", right: true, resizable: false);
+        var colBalance = Grids.Col(L.T("Credit.Balance"), "Balance", 85, "{0:#,##0.00;-#,##0.00;''}", center: true, resizable: false);
         _grid = Grids.New(
             Grids.Col(L.T("Document.Number"), "Number", 115, resizable: false),
             Grids.Col(L.T("Document.Date"), "Date", 128, "{0:dd/MM/yyyy HH:mm}", resizable: false),
             Grids.Col(L.T("Order.Customer"), "CustomerName", 1, star: true),
             Grids.Col(L.T("Order.User"), "UserName", 80, resizable: false),
             Grids.Col(L.T("Payment.Type"), "PaymentTypes", 100, resizable: false),
-            Grids.Col(L.T("Order.Total"), "Total", 85, "{0:N2}", right: true, resizable: false),
-            Grids.Col(L.T("Document.PaidAmount"), "PaidAmount", 85, "{0:N2}", right: true, resizable: false),
+            Grids.Col(L.T("Order.Total"), "Total", 85, "{0:N2}", center: true, resizable: false),
+            Grids.Col(L.T("Document.PaidAmount"), "PaidAmount", 85, "{0:N2}", center: true, resizable: false),
             colBalance,
             colStatus);
         _grid.Columns[2].MinWidth = 90;
@@ -90,12 +90,12 @@ public class SalesHistoryWindow : Window
         stBal.Setters.Add(new Setter(TextBlock.ForegroundProperty, new SolidColorBrush(cRed)));
         foreach (var (k, c) in new[] { (0, cGreen), (1, cRed), (2, cOrange) })
         {
-            var t = new DataTrigger { Binding = new System.Windows.Data.Binding("Kind"), Value = k };
-            t.Setters.Add(new Setter(Control.BackgroundProperty, Tint(c, 0x2E)));
-            rowStyle.Triggers.Add(t);
-            var t2 = new DataTrigger { Binding = new System.Windows.Data.Binding("Kind"), Value = k };
-            t2.Setters.Add(new Setter(TextBlock.ForegroundProperty, new SolidColorBrush(c)));
-            stStatus.Triggers.Add(t2);
+            var rowTrigger = new DataTrigger { Binding = new System.Windows.Data.Binding("Kind"), Value = k };
+            rowTrigger.Setters.Add(new Setter(Control.BackgroundProperty, Tint(c, 0x2E)));
+            rowStyle.Triggers.Add(rowTrigger);
+            var statusTrigger = new DataTrigger { Binding = new System.Windows.Data.Binding("Kind"), Value = k };
+            statusTrigger.Setters.Add(new Setter(TextBlock.ForegroundProperty, new SolidColorBrush(c)));
+            stStatus.Triggers.Add(statusTrigger);
         }
         // Selected line: theme selection color (highlighted) instead of the default blue.
         var sel = new Trigger { Property = DataGridRow.IsSelectedProperty, Value = true };
@@ -113,9 +113,9 @@ public class SalesHistoryWindow : Window
         cols.Children.Add(_grid);
         _items = Grids.New(
             Grids.Col(L.T("Product.Name"), "ProductName", 1, star: true),
-            Grids.Col(L.T("Order.Quantity"), "Quantity", 55, "{0:0.###}", right: true, resizable: false),
-            Grids.Col(L.T("Order.Price"), "Price", 70, "{0:N2}", right: true, resizable: false),
-            Grids.Col(L.T("Order.Total"), "Total", 75, "{0:N2}", right: true, resizable: false));
+            Grids.Col(L.T("Order.Quantity"), "Quantity", 55, "{0:0.###}", center: true, resizable: false),
+            Grids.Col(L.T("Order.Price"), "Price", 70, "{0:N2}", center: true, resizable: false),
+            Grids.Col(L.T("Order.Total"), "Total", 75, "{0:N2}", center: true, resizable: false));
         _items.Columns[0].MinWidth = 90;
         Grid.SetColumn(_items, 2);
         cols.Children.Add(_items);
@@ -203,8 +203,8 @@ public class SalesHistoryWindow : Window
             where d.DocumentTypeId in (3,4) and d.Date>=@from and d.Date<@to and (d.Number like @t or ifnull(c.Name,'') like @t or ifnull(d.OrderNumber,'') like @t)
             order by d.Date desc", new { from, to, t = s });
         _grid.ItemsSource = rows;
-        double sales = rows.Where(d => d.DocumentTypeId == 3).Sum(d => d.Total);
-        double returns = rows.Where(d => d.DocumentTypeId == 4).Sum(d => d.Total);
+        double sales = rows.Where(d => d.DocumentTypeId == DocTypes.Sales).Sum(d => d.Total);
+        double returns = rows.Where(d => d.DocumentTypeId == DocTypes.Refund).Sum(d => d.Total);
         double credit = rows.Where(d => d.Kind == 1).Sum(d => d.Balance);
         _summary.Inlines.Clear();
         Sum($"{L.T("History.Count")}: {rows.Count}");
@@ -224,7 +224,7 @@ public class SalesHistoryWindow : Window
     /// </summary>
     public static bool EditSale(Document sel)
     {
-        if (sel.DocumentTypeId != 3) { Ui.Warn(L.T("History.EditOnlySales")); return false; }
+        if (sel.DocumentTypeId != DocTypes.Sales) { Ui.Warn(L.T("History.EditOnlySales")); return false; }
         if (!Session.Authorize("EditSale")) return false;
         if (Db.Scalar<long>("select count(*) from Document where ReferenceDocumentId=@id and DocumentTypeId=4", new { id = sel.Id }) > 0)
         { Ui.Warn(L.T("History.EditRefunded")); return false; }
