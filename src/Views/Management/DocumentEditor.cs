@@ -54,7 +54,7 @@ public static class DocumentEditor {
     var taxes = Db.Query<Tax>("select * from Tax where IsEnabled=1");
     bool usesCost = DocTypes.UsesCost(d.DocumentTypeId);
     bool supplier = DocTypes.IsSupplierDoc(d.DocumentTypeId);
-    bool inventory = d.DocumentTypeId == 6;
+    bool inventory = d.DocumentTypeId == DocTypes.InventoryCount;
 
     var head = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
     // The partner query also matches the document's current CustomerId, so an existing document
@@ -164,7 +164,7 @@ public static class DocumentEditor {
       grid.Columns.Add(Col(L.T("Order.Total"), "Total", 95, "{0:N2}", ro: true));
     }
     // Expiration date per line — purchase invoices only (and only if enabled).
-    if (d.DocumentTypeId == 1 && Settings.GetBool("ExpirationDate.Enabled", true)) {
+    if (d.DocumentTypeId == DocTypes.Purchase && Settings.GetBool("ExpirationDate.Enabled", true)) {
       // The templates are parsed from XAML so the cell shows a formatted date and editing uses a
       // DatePicker bound with PropertyChanged.
       grid.Columns.Add(new DataGridTemplateColumn {
@@ -200,8 +200,8 @@ public static class DocumentEditor {
       discType.SelectionChanged += delegate { recalc(); };
     }
     summary.Children.Add(totals);
-    // Payment history — not for inventory or receipts.
-    if (!inventory && d.DocumentTypeId != 5) {
+    // Payment history — not for inventory or proformas.
+    if (!inventory && d.DocumentTypeId != DocTypes.Proforma) {
       summary.Children.Add(new TextBlock { Text = L.T("Document.Payments"), Style = Ui.Style("FieldLabel"), Margin = new Thickness(0, 14, 0, 4) });
       summary.Children.Add(payGrid);
       var payLine = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 0) };

@@ -66,7 +66,7 @@ public class DocumentsPage : DockPanel
         _list.Grid.SelectionMode = DataGridSelectionMode.Extended;   // multi-select for delete
 
         foreach (var tt in DocTypes.All)
-            if (tt != 4) { var t = tt; _list.Add("+ " + DocTypes.Name(t), () => { if (DocumentEditor.Open(new Document { DocumentTypeId = t, UserId = Session.User.Id }, null)) _list.Reload(); }, t == 1 ? "Accent" : null); }
+            if (tt != DocTypes.Refund) { var t = tt; _list.Add("+ " + DocTypes.Name(t), () => { if (DocumentEditor.Open(new Document { DocumentTypeId = t, UserId = Session.User.Id }, null)) _list.Reload(); }, t == DocTypes.Purchase ? "Accent" : null); }
         var actions = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
         void A(string text, Action a, string? style = null)
         { var b = Btn(text, style, (_, _) => a()); b.Margin = new Thickness(0, 0, 6, 0); actions.Children.Add(b); }
@@ -133,9 +133,9 @@ public class DocumentsPage : DockPanel
             // The type 1 share is added only when both type 1 and other types matched. For
             // example, type 1 quantities of 3 and other quantities of 2 show 5 in total and 3 for
             // type 1.
-            if (rows.Any(x => x.DocumentTypeId == 1 && x.MatchQty.HasValue)
-                && rows.Any(x => x.DocumentTypeId != 1 && x.MatchQty.HasValue))
-                summary += "   ·   " + L.T("Document.ProductPurchased", Fmt.Qty(matched.Where(x => x.DocumentTypeId == 1).Sum(x => x.MatchQty ?? 0)));
+            if (rows.Any(x => x.DocumentTypeId == DocTypes.Purchase && x.MatchQty.HasValue)
+                && rows.Any(x => x.DocumentTypeId != DocTypes.Purchase && x.MatchQty.HasValue))
+                summary += "   ·   " + L.T("Document.ProductPurchased", Fmt.Qty(matched.Where(x => x.DocumentTypeId == DocTypes.Purchase).Sum(x => x.MatchQty ?? 0)));
         }
         _sum.Text = summary;
         return rows;
@@ -181,7 +181,7 @@ public class DocumentsPage : DockPanel
     {
         if (_list.Selected is not Document src) return;
         // The target type must differ from the source's type and cannot be type 4.
-        var t = Ui.Pick(L.T("Document.Convert"), DocTypes.All.Where(t => t != src.DocumentTypeId && t != 4).Select(t => new TypeItem { Id = t }));
+        var t = Ui.Pick(L.T("Document.Convert"), DocTypes.All.Where(t => t != src.DocumentTypeId && t != DocTypes.Refund).Select(t => new TypeItem { Id = t }));
         if (t is null) return;
         // The new document copies partner, discount and note, and links back to the source through
         // ReferenceDocumentId. Nothing is saved until the editor confirms.
