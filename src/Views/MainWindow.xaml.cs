@@ -201,7 +201,7 @@ public partial class MainWindow
         {
             Text = glyph,
             FontFamily = new FontFamily(iconIsText ? "Segoe UI" : IconFont),
-            FontSize = iconIsText ? 28 : 28,
+            FontSize = 28,
             FontWeight = FontWeights.Bold,
             Foreground = Ui.Res("AccentBrush"),
             HorizontalAlignment = HorizontalAlignment.Center,

@@ -118,7 +118,7 @@ public class ManagementWindow : Window
         var row = new StackPanel { Orientation = Orientation.Horizontal };
         row.Children.Add(new TextBlock
         {
-            Text = icon, Width = 40, FontSize = textIcon ? 22 : 22, FontWeight = textIcon ? FontWeights.Bold : FontWeights.Normal,
+            Text = icon, Width = 40, FontSize = 22, FontWeight = textIcon ? FontWeights.Bold : FontWeights.Normal,
             FontFamily = textIcon ? new FontFamily("Segoe UI") : new FontFamily(Icons), VerticalAlignment = VerticalAlignment.Center
         });
         row.Children.Add(new TextBlock { Text = text, FontSize = 15, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis });
