@@ -1006,7 +1006,7 @@ public partial class MainWindow
         // Age-restricted products need the cashier's confirmation before anything else is asked.
         if (p.AgeRestriction > 0 && !AgeCheck(p)) return;
 
-        double? packPriceChange = null;
+        double? manualPrice = null;
         if (p.HasPack && pack == null)                       // piece or carton?
         {
             // Cancelling the pack question aborts the add. The returned price is a manual piece or
@@ -1014,7 +1014,7 @@ public partial class MainWindow
             var mode = AskPack(p);
             if (mode == null) return;
             pack = mode.Value.pack;
-            packPriceChange = mode.Value.price;
+            manualPrice = mode.Value.price;
         }
         // Pieces per line unit: the pack size for a carton line, else 1.
         var packSize = pack == true && p.HasPack ? p.PackSize : 1;
@@ -1024,7 +1024,7 @@ public partial class MainWindow
         {
             // The dialog starts from any price entered in the pack question, else the carton price
             // for a carton line, else the customer's price for one piece.
-            var defaultPrice = packPriceChange ?? (packSize > 1 ? p.PackSalePrice : Pos.PriceFor(p, _order!.Customer));
+            var defaultPrice = manualPrice ?? (packSize > 1 ? p.PackSalePrice : Pos.PriceFor(p, _order!.Customer));
             var dlg = new PriceQtyDialog(p.Name + (packSize > 1 ? "  📦 " + L.T("Pack.Carton") : ""),
                                          defaultPrice,
                                          p.DefaultQuantity > 0 ? p.DefaultQuantity : 1);
@@ -1035,7 +1035,7 @@ public partial class MainWindow
             {
                 if (!p.IsPriceChangeAllowed && p.Price != 0 && !Session.Authorize("ChangePrice", "Order.ChangePriceAuth"))
                     return;
-                packPriceChange = dlg.Price;
+                manualPrice = dlg.Price;
             }
             // The dialog's quantity makes qty non-null, so the quantity question below is skipped.
             qty = dlg.Quantity;
@@ -1056,20 +1056,20 @@ public partial class MainWindow
         var q = qty ?? (p.DefaultQuantity > 0 ? p.DefaultQuantity : 1);
 
         // a zero-priced product asks for its price
-        if (packPriceChange == null && p.Price == 0 && !Settings.GetBool("Order.AskPriceQty")
+        if (manualPrice == null && p.Price == 0 && !Settings.GetBool("Order.AskPriceQty")
             && Settings.GetBool("Order.AskPriceIfZero", true))
         {
             // A zero list price asks for a price only when none was given yet and the combined
             // price-and-quantity dialog is off; cancelling aborts the add.
-            packPriceChange = NumberDialog.Ask(L.T("Order.Price"), p.Name, null);
-            if (packPriceChange == null) return;
+            manualPrice = NumberDialog.Ask(L.T("Order.Price"), p.Name, null);
+            if (manualPrice == null) return;
         }
 
         // Stock is checked in pieces, e.g. 2 cartons of 12 check 24 pieces.
         if (!CheckStock(p, q * packSize, packSize)) return;
 
         // merge into the last item if it's the same product, pack, unconfirmed and same round
-        var existing = Settings.GetBool("Order.MergeItems", true) && packPriceChange == null
+        var existing = Settings.GetBool("Order.MergeItems", true) && manualPrice == null
             ? _order!.Items.LastOrDefault(i => i.ProductId == p.Id && i.Pack == packSize && !i.PriceManual && !i.IsPrinted && !i.HasComment
                                               && i.Round == _order.CurrentRound)
             : null;
@@ -1088,7 +1088,7 @@ public partial class MainWindow
             Pos.ApplyPricing(_order, item);
             // Pricing runs first and a manual price then overrides it. PriceManual keeps later
             // adds from merging into this line.
-            if (packPriceChange != null) { item.Price = packPriceChange.Value; item.PriceManual = true; }
+            if (manualPrice != null) { item.Price = manualPrice.Value; item.PriceManual = true; }
             _order.Items.Add(item);
             Items.SelectedItem = item;
         }
