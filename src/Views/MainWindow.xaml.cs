@@ -851,19 +851,19 @@ public partial class MainWindow
 
         // Exact lookups for each mode. Mode 0 tries barcode before code, so a value that is both
         // finds the barcode's product.
-        var ln = _searchMode switch
+        var found = _searchMode switch
         {
             1 => Pos.ByBarcode(text),
             2 => Pos.ByCode(text),
             3 => null,                            // name only — Enter opens the matching list below
             _ => Pos.ByBarcode(text) ?? Pos.ByCode(text),
         };
-        if (ln != null)
+        if (found != null)
         {
             // pack is false when the product has a pack barcode and the text matched its piece
             // barcode, so such a scan adds pieces without asking. Otherwise it stays null and
             // AddProduct may ask, as it does for a code match on the same product.
-            AddProduct(ln, qty > 0 ? qty : null, pack: ln.HasPack && !string.IsNullOrEmpty(ln.PackBarcode) && Pos.ByBarcode(text) == ln ? false : null);
+            AddProduct(found, qty > 0 ? qty : null, pack: found.HasPack && !string.IsNullOrEmpty(found.PackBarcode) && Pos.ByBarcode(text) == found ? false : null);
             Search.Clear();
             return;
         }
