@@ -653,12 +653,12 @@ public partial class MainWindow
         // 1e-9 stops a quotient that lands just below a whole number through rounding error from
         // losing a carton. E.g. 28 pieces in packs of 12 give 2 cartons and 4 pieces, shown as 2📦
         // + 4, while 10 pieces show just 10.
-        var u = Math.Floor(pieces / pack + 1e-9);
+        var cartons = Math.Floor(pieces / pack + 1e-9);
         // The remainder is rounded to three places to hide floating-point noise from fractional
         // stock.
-        var p = Math.Round(pieces - u * pack, 3);
-        return u <= 0 ? Fmt.Qty(p)
-            : Fmt.Qty(u) + "📦" + (p > 0 ? " + " + Fmt.Qty(p) : "");
+        var loose = Math.Round(pieces - cartons * pack, 3);
+        return cartons <= 0 ? Fmt.Qty(loose)
+            : Fmt.Qty(cartons) + "📦" + (loose > 0 ? " + " + Fmt.Qty(loose) : "");
     }
 
     private Button GroupTile(ProductGroup s)
