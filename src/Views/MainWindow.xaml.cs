@@ -414,7 +414,7 @@ public partial class MainWindow
             var b = new ToggleButton { Width = 72, IsChecked = i == _searchMode, ToolTip = tip,
                 Margin = new Thickness(0, 0, 1, 0) };
             b.Content = font == "barcode"
-                ? (FrameworkElement)BarcodeIcon()
+                ? BarcodeIcon()
                 : new TextBlock { Text = glyph, FontFamily = new FontFamily(font), FontSize = 24,
                     HorizontalAlignment = HorizontalAlignment.Center };
             b.Click += (_, _) =>

@@ -20,7 +20,7 @@ public static class CustomerEditor
         var lists = new List<object> { new { Id = (long?)null, Name = "—" } };
         // Only enabled price lists are offered. Dapper fills the value tuple by column position,
         // so Id and Name must stay in this order in the select.
-        lists.AddRange(Db.Query<(long Id, string Name)>("select Id, Name from PriceList where IsEnabled=1 order by Name").Select(x => (object)new { Id = (long?)x.Id, Name = x.Name }));
+        lists.AddRange(Db.Query<(long Id, string Name)>("select Id, Name from PriceList where IsEnabled=1 order by Name").Select(x => new { Id = (long?)x.Id, Name = x.Name }));
 
         // The fields from Phone onward set Column = 1. This keeps them apart from the first eight
         // fields, which leave Column unset, and goes with columns: 2.

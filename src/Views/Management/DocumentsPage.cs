@@ -30,7 +30,7 @@ public class DocumentsPage : DockPanel
         // The "all" entry uses 0L so that its SelectedValue is a long, which Load's pattern test
         // accepts and passes as @type=0, the query's "every type" case.
         var items = new List<object> { new { Id = 0L, Name = L.T("Common.All") } };
-        items.AddRange(DocTypes.All.Select(t => (object)new { Id = t, Name = DocTypes.Name(t) }));
+        items.AddRange(DocTypes.All.Select(t => new { Id = t, Name = DocTypes.Name(t) }));
         _type.ItemsSource = items; _type.SelectedIndex = 0;
         // The order of these entries is significant: Load passes SelectedIndex as @paid, so 0
         // means all, 1 means Paid=1 and 2 means Paid=0.

@@ -214,7 +214,7 @@ public class ProductsPage : DockPanel
         // subgroups are left out of the parent choices, so no cycle can be saved.
         var parents = new List<object> { new { Id = (long?)null, Name = "—" } };
         var own = new List<long>(); if (g.Id > 0) Descendants(g.Id, own);
-        parents.AddRange(Db.Query<ProductGroup>("select * from ProductGroup where Id<>@Id order by Name", new { g.Id }).Where(x => !own.Contains(x.Id)).Select(x => (object)new { Id = (long?)x.Id, x.Name }));
+        parents.AddRange(Db.Query<ProductGroup>("select * from ProductGroup where Id<>@Id order by Name", new { g.Id }).Where(x => !own.Contains(x.Id)).Select(x => new { Id = (long?)x.Id, x.Name }));
         if (Editor.Edit(g, $"{L.T("Product.Group")}", new[] { new Field($"Name", $"{L.T("Common.Name")}", FK.Text) { Required = true }, new Field($"ParentId", $"{L.T("Product.ParentGroup")}", FK.Combo) { Items = parents },
             new Field($"Color", L.T("Common.Color"), FK.Color), new Field($"Rank", L.T("Common.Order"), FK.Int) }, () =>
             {
