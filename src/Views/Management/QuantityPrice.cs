@@ -19,19 +19,19 @@ public static class QuantityPrice
         var (w, border, stack) = Ui.Frame(product, 460);
         var numbers = new StackPanel();
 
-        var tqRef = new TextBox { FontSize = 26, FlowDirection = FlowDirection.LeftToRight,
-                                  HorizontalContentAlignment = HorizontalAlignment.Center };
-        var tpRef = priceLabel == null ? null : new TextBox { FontSize = 22, FlowDirection = FlowDirection.LeftToRight,
-                                                               HorizontalContentAlignment = HorizontalAlignment.Center };
+        var tq = new TextBox { FontSize = 26, FlowDirection = FlowDirection.LeftToRight,
+                               HorizontalContentAlignment = HorizontalAlignment.Center };
+        var tp = priceLabel == null ? null : new TextBox { FontSize = 22, FlowDirection = FlowDirection.LeftToRight,
+                                                            HorizontalContentAlignment = HorizontalAlignment.Center };
         if (info != null) numbers.Children.Add(new TextBlock { Text = info, Foreground = Ui.Res("Warning"),
                 Margin = new Thickness(0, 0, 0, 6), TextWrapping = TextWrapping.Wrap });
 
         // مفاتيح حبّة/كرتونة (تبعئة > 1)
-        bool byPack = false; double packSize0 = packSize;
+        bool byPack = false;
         // الكمية الدقيقة وراء النص الذي كتبه set، تُستعمل ما دام النص لم يتغيّر (النص مقرّب لثلاثة أرقام عشرية).
         double qExact = 0; string qShown = null;
         TextBlock packInfo = null;
-        if (packSize0 > 1)
+        if (packSize > 1)
         {
             var row = new UniformGrid { Columns = 2, Margin = new Thickness(0, 0, 0, 8) };
             var bPiece = new ToggleButton
@@ -41,7 +41,7 @@ public static class QuantityPrice
             };
             var bPack = new ToggleButton
             {
-                Content = "📦 " + L.T("Pack.Carton") + " (" + Fmt.Qty(packSize0) + ")", Height = 46, FontSize = 16,
+                Content = "📦 " + L.T("Pack.Carton") + " (" + Fmt.Qty(packSize) + ")", Height = 46, FontSize = 16,
                 FontWeight = FontWeights.Bold, Margin = new Thickness(4, 0, 0, 0)
             };
             row.Children.Add(bPiece); row.Children.Add(bPack);
@@ -54,24 +54,23 @@ public static class QuantityPrice
                 if (pack == byPack) { bPiece.IsChecked = !pack; bPack.IsChecked = pack; return; }
                 byPack = pack;
                 bPiece.IsChecked = !pack; bPack.IsChecked = pack;
-                if (Fmt.TryParse(tqRef.Text, out double q))
+                if (Fmt.TryParse(tq.Text, out double q))
                 {
-                    if (tqRef.Text == qShown) q = qExact;
-                    qExact = pack ? q / packSize0 : q * packSize0;
-                    tqRef.Text = qShown = qExact.ToString("0.###", Fmt.Culture);
+                    if (tq.Text == qShown) q = qExact;
+                    qExact = pack ? q / packSize : q * packSize;
+                    tq.Text = qShown = qExact.ToString("0.###", Fmt.Culture);
                 }
-                if (tpRef != null && Fmt.TryParse(tpRef.Text, out double pr))
-                    tpRef.Text = (pack ? pr * packSize0 : pr / packSize0).ToString("0.00##", Fmt.Culture);
-                packInfo.Text = pack ? L.T("Pack.CountCartons", Fmt.Qty(packSize0)) : "";
+                if (tp != null && Fmt.TryParse(tp.Text, out double pr))
+                    tp.Text = (pack ? pr * packSize : pr / packSize).ToString("0.00##", Fmt.Culture);
+                packInfo.Text = pack ? L.T("Pack.CountCartons", Fmt.Qty(packSize)) : "";
             }
             bPiece.Click += (_, _) => set(false);
             bPack.Click += (_, _) => set(true);
         }
 
         numbers.Children.Add(new TextBlock { Text = qtyLabel, Style = Ui.Style("FieldLabel") });
-        tqRef.Text = qty.ToString("0.###", Fmt.Culture); TextBox tq = tqRef;
+        tq.Text = qty.ToString("0.###", Fmt.Culture);
         numbers.Children.Add(tq);
-        TextBox tp = tpRef;
         if (priceLabel != null)
         {
             numbers.Children.Add(new TextBlock { Text = priceLabel, Style = Ui.Style("FieldLabel") });
@@ -94,9 +93,9 @@ public static class QuantityPrice
         {
             if (!Fmt.TryParse(tq.Text, out double q) || q < 0) { Ui.Error(L.T("Common.InvalidNumber")); tq.Focus(); return false; }
             if (byPack && tq.Text == qShown) q = qExact;
-            double p = byPack ? price * packSize0 : price;
+            double p = byPack ? price * packSize : price;
             if (tp != null && (!Fmt.TryParse(tp.Text, out p) || p < 0)) { Ui.Error(L.T("Common.InvalidNumber")); tp.Focus(); return false; }
-            if (byPack) { q *= packSize0; p /= packSize0; } // تصبح بالحبّة قبل الإعادة
+            if (byPack) { q *= packSize; p /= packSize; } // تصبح بالحبّة قبل الإعادة
             w.Tag = (q, p);
             w.DialogResult = true;
             return true;
