@@ -319,10 +319,10 @@ public static class DocumentEditor {
 
       // New lines are added only after the prompt is confirmed, so cancelling never leaves an
       // empty line behind.
-      if (existing == null) { item.Quantity = answer.Value.Item1; items.Add(item); }
-      else item.Quantity = inventory ? answer.Value.Item1 : item.Quantity + answer.Value.Item1;
+      if (existing == null) { item.Quantity = answer.Value.qty; items.Add(item); }
+      else item.Quantity = inventory ? answer.Value.qty : item.Quantity + answer.Value.qty;
       // Inventory lines keep the price set in newItem, because no price is asked for.
-      if (!inventory) item.Price = answer.Value.Item2;
+      if (!inventory) item.Price = answer.Value.price;
 
       grid.SelectedItem = item; grid.ScrollIntoView(item);
       recalc(); search.Clear(); search.Focus();
