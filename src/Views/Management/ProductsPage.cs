@@ -42,7 +42,7 @@ public class ProductsPage : DockPanel
         arr.Children.Add(Ui.Btn("▲", null, (_, _) => MoveGroup(-1), 44));
         arr.Children.Add(Ui.Btn("▼", null, (_, _) => MoveGroup(1), 44));
         side.Children.Add(arr);
-        var gt = new TextBlock { Text = $"{L.T("Product.Groups")}", Style = Ui.Style("Title"), FontSize = 16, Margin = new Thickness(0, 6, 0, 10) };
+        var gt = new TextBlock { Text = L.T("Product.Groups"), Style = Ui.Style("Title"), FontSize = 16, Margin = new Thickness(0, 6, 0, 10) };
         DockPanel.SetDock(gt, Dock.Top);
         side.Children.Add(gt);
         side.Children.Add(_tree);
@@ -55,13 +55,13 @@ public class ProductsPage : DockPanel
             var it = _tree.SelectedItem as TreeViewItem;
             _all = it?.Tag == null; _groupId = (it?.Tag as ProductGroup)?.Id; _list?.Reload();
         };
-        _list = new ListPage($"{L.T("Mgmt.Products")}", Load,
-            Grids.Col($"{L.T("Product.Code")}", "Code", 80), Grids.Col($"{L.T("Product.Name")}", "Name", 2, null, false, true),
-            Grids.Col($"{L.T("Product.Group")}", "GroupName"), Grids.Col($"{L.T("Product.Barcode")}", "Barcodes", 120),
-            Grids.Col($"{L.T("Product.Unit")}", "Unit", 55),
-            Grids.Col($"{L.T("Product.Cost")}", "Cost", 85, format: "{0:N2}", right: true), Grids.Col($"{L.T("Product.Price")}", "Price", 85, format: "{0:N2}", right: true),
-            Grids.Col($"{L.T("Stock.Quantity")}", "Quantity", 75, format: "{0:0.###}", right: true),
-            Grids.Col($"{L.T("Pack.InCartons")}", "PackStock", 120), Grids.Check($"{L.T("Common.Enabled")}", "IsEnabled", 55));
+        _list = new ListPage(L.T("Mgmt.Products"), Load,
+            Grids.Col(L.T("Product.Code"), "Code", 80), Grids.Col(L.T("Product.Name"), "Name", 2, null, false, true),
+            Grids.Col(L.T("Product.Group"), "GroupName"), Grids.Col(L.T("Product.Barcode"), "Barcodes", 120),
+            Grids.Col(L.T("Product.Unit"), "Unit", 55),
+            Grids.Col(L.T("Product.Cost"), "Cost", 85, format: "{0:N2}", right: true), Grids.Col(L.T("Product.Price"), "Price", 85, format: "{0:N2}", right: true),
+            Grids.Col(L.T("Stock.Quantity"), "Quantity", 75, format: "{0:0.###}", right: true),
+            Grids.Col(L.T("Pack.InCartons"), "PackStock", 120), Grids.Check(L.T("Common.Enabled"), "IsEnabled", 55));
         // A new product goes into the selected group, but gets no group when "all products" or the
         // -1 "no group" node is selected.
         _list.Crud(
@@ -72,10 +72,10 @@ public class ProductsPage : DockPanel
                 // Deletion is refused while DocumentService.ProductUsage reports any use of the
                 // product.
                 var p = (Product)o; var used = DocumentService.ProductUsage(p.Id);
-                if (used > 0) { Ui.Warn($"{L.T("Product.InUseNoDelete", p.Name, used)}"); return; }
+                if (used > 0) { Ui.Warn(L.T("Product.InUseNoDelete", p.Name, used)); return; }
                 Db.Exec("delete from Product where Id=@Id", p);
             });
-        _list.Add($"{L.T("Product.Copy")}", () =>
+        _list.Add(L.T("Product.Copy"), () =>
         {
             if (_list.Selected is not Product p) return;
             var draft = Db.One<Product>("select * from Product where Id=@Id", p);
@@ -87,20 +87,20 @@ public class ProductsPage : DockPanel
             ProductEditor.Edit(draft, taxes);
             _list.Reload();
         });
-        _list.Add($"{L.T("Product.MoveTo")}", MoveToGroup);
-        _list.Add($"{L.T("Btn.Import")}", () => { ProductImport.Run(); LoadTree(); _list.Reload(); });
+        _list.Add(L.T("Product.MoveTo"), MoveToGroup);
+        _list.Add(L.T("Btn.Import"), () => { ProductImport.Run(); LoadTree(); _list.Reload(); });
         // Barcodes and tax rates are flattened into comma-separated cells, and products with no
         // Stock row export a stock of 0.
-        _list.Add($"{L.T("Btn.Export")}", () => Csv.Export(Db.Table(@"select p.Code, p.Name, g.Name as GroupName, (select group_concat(Value, ',') from Barcode where ProductId=p.Id) as Barcode, p.Unit, p.Cost, p.Markup, p.Price,
+        _list.Add(L.T("Btn.Export"), () => Csv.Export(Db.Table(@"select p.Code, p.Name, g.Name as GroupName, (select group_concat(Value, ',') from Barcode where ProductId=p.Id) as Barcode, p.Unit, p.Cost, p.Markup, p.Price,
               (select group_concat(t.Rate, ',') from ProductTax pt join Tax t on t.Id=pt.TaxId where pt.ProductId=p.Id) as Taxes, coalesce(s.Quantity,0.0) as Stock, p.IsService, p.IsEnabled, p.Description
               from Product p left join ProductGroup g on g.Id=p.GroupId left join Stock s on s.ProductId=p.Id order by p.Name"), "products"));
-        _list.Add($"{L.T("Product.PriceTags")}", PriceTags);
-        _list.Add($"{L.T("Product.PrintList")}", () =>
-            Printer.Preview(Printer.BuildTable($"{L.T("Mgmt.Products")}", null,
+        _list.Add(L.T("Product.PriceTags"), PriceTags);
+        _list.Add(L.T("Product.PrintList"), () =>
+            Printer.Preview(Printer.BuildTable(L.T("Mgmt.Products"), null,
                 Db.Table(@"select p.Code as Code, p.Name as Produit, g.Name as Groupe, p.Unit as Unité, p.Cost as Coût, p.Price as Prix, coalesce(s.Quantity,0.0) as Stock
               from Product p left join ProductGroup g on g.Id=p.GroupId left join Stock s on s.ProductId=p.Id where p.IsEnabled=1 order by g.Name, p.Name"),
-                new[] { 4, 5, 6 }), $"{L.T("Mgmt.Products")}"));
-        _list.Add($"{L.T("Product.Sort")}", () => { SortProducts(); _list.Reload(); });
+                new[] { 4, 5, 6 }), L.T("Mgmt.Products")));
+        _list.Add(L.T("Product.Sort"), () => { SortProducts(); _list.Reload(); });
         // Extended selection lets MoveToGroup and PriceTags act on several rows at once.
         _list.Grid.SelectionMode = DataGridSelectionMode.Extended;
         Children.Add(_list);
@@ -126,8 +126,8 @@ public class ProductsPage : DockPanel
         brn("\uE72C", L.T("Btn.Refresh"), () => { LoadTree(); _list.Reload(); }, "#607D8B");
         // ── Groupes (côté gauche) ──
         brn("\uE8F4", L.T("Product.NewGroup"), () => { var g = new ProductGroup { ParentId = _all || _groupId < 0 ? null : _groupId }; EditGroup(g); }, "#7E57C2", true);
-        brn("\uE70F", L.T("Product.EditGroup"), () => { if (SelectedGroup() is { } g) EditGroup(g); else Ui.Warn($"{L.T("Product.ChooseGroup")}"); }, "#7E57C2");
-        brn("\uE74D", L.T("Product.DeleteGroup"), () => { if (SelectedGroup() is null) Ui.Warn($"{L.T("Product.ChooseGroup")}"); else DeleteGroup(); }, "#C62828");
+        brn("\uE70F", L.T("Product.EditGroup"), () => { if (SelectedGroup() is { } g) EditGroup(g); else Ui.Warn(L.T("Product.ChooseGroup")); }, "#7E57C2");
+        brn("\uE74D", L.T("Product.DeleteGroup"), () => { if (SelectedGroup() is null) Ui.Warn(L.T("Product.ChooseGroup")); else DeleteGroup(); }, "#C62828");
         // ── Produits ──
         brn("\uE710", L.T("Product.NewProduct"), () => brm(0), "#F57C00", true);
         brn("\uE70F", L.T("Product.EditProduct"), () => brm(1), "#1E88E5");
@@ -215,8 +215,8 @@ public class ProductsPage : DockPanel
         var parents = new List<object> { new { Id = (long?)null, Name = "—" } };
         var own = new List<long>(); if (g.Id > 0) Descendants(g.Id, own);
         parents.AddRange(Db.Query<ProductGroup>("select * from ProductGroup where Id<>@Id order by Name", new { g.Id }).Where(x => !own.Contains(x.Id)).Select(x => new { Id = (long?)x.Id, x.Name }));
-        if (Editor.Edit(g, $"{L.T("Product.Group")}", new[] { new Field($"Name", $"{L.T("Common.Name")}", FK.Text) { Required = true }, new Field($"ParentId", $"{L.T("Product.ParentGroup")}", FK.Combo) { Items = parents },
-            new Field($"Color", L.T("Common.Color"), FK.Color), new Field($"Rank", L.T("Common.Order"), FK.Int) }, () =>
+        if (Editor.Edit(g, L.T("Product.Group"), new[] { new Field("Name", L.T("Common.Name"), FK.Text) { Required = true }, new Field("ParentId", L.T("Product.ParentGroup"), FK.Combo) { Items = parents },
+            new Field("Color", L.T("Common.Color"), FK.Color), new Field("Rank", L.T("Common.Order"), FK.Int) }, () =>
             {
                 // An Id of 0 means the group is new, and the Id returned here is what the image
                 // update below uses.
@@ -227,7 +227,7 @@ public class ProductsPage : DockPanel
         {
             // Asking for an image only happens after a successful save, so the group row exists by
             // then.
-            if (Ui.Confirm($"{L.T("Product.GroupImageAsk")}"))
+            if (Ui.Confirm(L.T("Product.GroupImageAsk")))
             {
                 var d = new OpenFileDialog { Filter = "Images|*.png;*.jpg;*.jpeg;*.bmp" };
                 if (d.ShowDialog() == true) Db.Exec("update ProductGroup set Image=@img where Id=@Id", new { img = Ui.LoadImageFile(d.FileName, 300), g.Id });
@@ -238,7 +238,7 @@ public class ProductsPage : DockPanel
 
     private void DeleteGroup()
     {
-        if (SelectedGroup() is not { } g || !Ui.Confirm($"{L.T("Product.DeleteGroupConfirm", g.Name)}")) return;
+        if (SelectedGroup() is not { } g || !Ui.Confirm(L.T("Product.DeleteGroupConfirm", g.Name))) return;
         // Child groups move up to the deleted group's own parent and its products become ungrouped
         // before the row is deleted, so nothing is left pointing at a missing group.
         Db.Exec("update ProductGroup set ParentId=@ParentId where ParentId=@Id; update Product set GroupId=null where GroupId=@Id; delete from ProductGroup where Id=@Id", g);
@@ -268,7 +268,7 @@ public class ProductsPage : DockPanel
         var groups = Db.Query<ProductGroup>("select * from ProductGroup order by Name");
         // This pseudo-entry with Id 0 stands for "no group" and is saved as a null GroupId.
         groups.Insert(0, new ProductGroup { Id = 0, Name = "— " + L.T("Product.NoGroup") });
-        if (Ui.Pick($"{L.T("Product.MoveTo")}", groups) is not { } g) return;
+        if (Ui.Pick(L.T("Product.MoveTo"), groups) is not { } g) return;
         foreach (var p in sel) Db.Exec("update Product set GroupId=@gid where Id=@Id", new { gid = g.Id == 0 ? (long?)null : g.Id, p.Id });
         _list.Reload();
     }
@@ -278,7 +278,7 @@ public class ProductsPage : DockPanel
         // Uses the current tree filter and search limit, so only the products shown can be
         // reordered; products outside the filter keep their old Rank.
         var items = Load("").OrderBy(p => p.Rank).ThenBy(p => p.Name).ToList();
-        var (w, body, buttons) = Ui.Frame($"{L.T("Product.Sort")}", 520, 640);
+        var (w, body, buttons) = Ui.Frame(L.T("Product.Sort"), 520, 640);
         var lb = new ListBox();
         foreach (var p in items) lb.Items.Add(p);
         var root = new DockPanel();
@@ -295,8 +295,8 @@ public class ProductsPage : DockPanel
         foreach (Button b in arr.Children) b.Margin = new Thickness(0, 0, 0, 6);
         root.Children.Add(arr); root.Children.Add(lb);
         body.Child = root;
-        buttons.Children.Add(Ui.Btn($"{L.T("Btn.Cancel")}", null, (_, _) => w.DialogResult = false, 110));
-        buttons.Children.Add(Ui.Btn($"{L.T("Btn.Save")}", "Accent", (_, _) =>
+        buttons.Children.Add(Ui.Btn(L.T("Btn.Cancel"), null, (_, _) => w.DialogResult = false, 110));
+        buttons.Children.Add(Ui.Btn(L.T("Btn.Save"), "Accent", (_, _) =>
         {
             using var cn = Db.Open(); using var tx = cn.BeginTransaction();
             // Ranks are rewritten 0..n-1 in list order inside one transaction, so either all of
@@ -322,7 +322,7 @@ public class ProductsPage : DockPanel
         // With no rows selected, tags are made for every row currently in the grid.
         if (sel.Count == 0) sel = _list.Grid.Items.Cast<Product>().ToList();
         // A null answer cancels; a count of 0 produces no tags.
-        if (NumberDialog.Ask($"{L.T("Product.PriceTags")}", $"{L.T("Product.TagCopies")}", 1) is not { } copies) return;
+        if (NumberDialog.Ask(L.T("Product.PriceTags"), L.T("Product.TagCopies"), 1) is not { } copies) return;
         var doc = new DocBuilder(794, 11) { Doc = { FontFamily = new System.Windows.Media.FontFamily("Segoe UI"), PagePadding = new Thickness(24) } };
         // Each tag takes 180 plus 2×2 margin, which is 184 units, so four tags (736) fit across
         // the 740-wide panel.
@@ -350,6 +350,6 @@ public class ProductsPage : DockPanel
                 wrap.Children.Add(tag);
             }
         doc.Doc.Blocks.Add(new BlockUIContainer(wrap));
-        Printer.Preview(doc.Doc, $"{L.T("Product.PriceTags")}");
+        Printer.Preview(doc.Doc, L.T("Product.PriceTags"));
     }
 }
