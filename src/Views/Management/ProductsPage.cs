@@ -110,7 +110,7 @@ public class ProductsPage : DockPanel
         _list.Toolbar.Visibility = Visibility.Collapsed;
         // Builds one tile; sep adds a wider left margin so that the tile starts a new visual
         // cluster.
-        void brn(string glyph, string text, Action a, string color, bool sep = false)
+        void AddTile(string glyph, string text, Action a, string color, bool sep = false)
         {
             var sp = new StackPanel();
             sp.Children.Add(new Border { Width = 44, Height = 44, CornerRadius = new CornerRadius(10), Background = Ui.Brush(color), HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 2, 0, 6), Child = new TextBlock { Text = glyph, FontFamily = new System.Windows.Media.FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets"), FontSize = 24, FontWeight = FontWeights.Bold, Foreground = System.Windows.Media.Brushes.White, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } });
@@ -119,26 +119,26 @@ public class ProductsPage : DockPanel
             b.Click += (_, _) => a();
             bar.Children.Add(b);
         }
-        // The index is a button's position in the hidden toolbar, so brm(3) to brm(9) follow the
-        // order of the Add calls above (Copy, MoveTo, Import, Export, PriceTags, PrintList, Sort);
-        // inserting or reordering an Add shifts every tile after it.
-        void brm(int i) => actions[i].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        brn("\uE72C", L.T("Btn.Refresh"), () => { LoadTree(); _list.Reload(); }, "#607D8B");
+        // The index is a button's position in the hidden toolbar, so RunAction(3) to RunAction(9)
+        // follow the order of the Add calls above (Copy, MoveTo, Import, Export, PriceTags,
+        // PrintList, Sort); inserting or reordering an Add shifts every tile after it.
+        void RunAction(int i) => actions[i].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        AddTile("\uE72C", L.T("Btn.Refresh"), () => { LoadTree(); _list.Reload(); }, "#607D8B");
         // ── Groupes (côté gauche) ──
-        brn("\uE8F4", L.T("Product.NewGroup"), () => { var g = new ProductGroup { ParentId = _all || _groupId < 0 ? null : _groupId }; EditGroup(g); }, "#7E57C2", true);
-        brn("\uE70F", L.T("Product.EditGroup"), () => { if (SelectedGroup() is { } g) EditGroup(g); else Ui.Warn(L.T("Product.ChooseGroup")); }, "#7E57C2");
-        brn("\uE74D", L.T("Product.DeleteGroup"), () => { if (SelectedGroup() is null) Ui.Warn(L.T("Product.ChooseGroup")); else DeleteGroup(); }, "#C62828");
+        AddTile("\uE8F4", L.T("Product.NewGroup"), () => { var g = new ProductGroup { ParentId = _all || _groupId < 0 ? null : _groupId }; EditGroup(g); }, "#7E57C2", true);
+        AddTile("\uE70F", L.T("Product.EditGroup"), () => { if (SelectedGroup() is { } g) EditGroup(g); else Ui.Warn(L.T("Product.ChooseGroup")); }, "#7E57C2");
+        AddTile("\uE74D", L.T("Product.DeleteGroup"), () => { if (SelectedGroup() is null) Ui.Warn(L.T("Product.ChooseGroup")); else DeleteGroup(); }, "#C62828");
         // ── Produits ──
-        brn("\uE710", L.T("Product.NewProduct"), () => brm(0), "#F57C00", true);
-        brn("\uE70F", L.T("Product.EditProduct"), () => brm(1), "#1E88E5");
-        brn("\uE74D", L.T("Product.DeleteProduct"), () => brm(2), "#C62828");
-        brn("\uE8C8", L.T("Product.Copy"), () => brm(3), "#00897B", true);
-        brn("\uE8DE", L.T("Product.MoveTo"), () => brm(4), "#00897B");
-        brn("\uE8CB", L.T("Product.Sort"), () => brm(9), "#00897B");
-        brn("\uE8EC", L.T("Product.PriceTags"), () => brm(7), "#43A047", true);
-        brn("\uE749", L.T("Product.PrintList"), () => brm(8), "#43A047");
-        brn("\uE8B5", L.T("Btn.Import"), () => brm(5), "#43A047");
-        brn("\uEDE1", L.T("Btn.Export"), () => brm(6), "#43A047");
+        AddTile("\uE710", L.T("Product.NewProduct"), () => RunAction(0), "#F57C00", true);
+        AddTile("\uE70F", L.T("Product.EditProduct"), () => RunAction(1), "#1E88E5");
+        AddTile("\uE74D", L.T("Product.DeleteProduct"), () => RunAction(2), "#C62828");
+        AddTile("\uE8C8", L.T("Product.Copy"), () => RunAction(3), "#00897B", true);
+        AddTile("\uE8DE", L.T("Product.MoveTo"), () => RunAction(4), "#00897B");
+        AddTile("\uE8CB", L.T("Product.Sort"), () => RunAction(9), "#00897B");
+        AddTile("\uE8EC", L.T("Product.PriceTags"), () => RunAction(7), "#43A047", true);
+        AddTile("\uE749", L.T("Product.PrintList"), () => RunAction(8), "#43A047");
+        AddTile("\uE8B5", L.T("Btn.Import"), () => RunAction(5), "#43A047");
+        AddTile("\uEDE1", L.T("Btn.Export"), () => RunAction(6), "#43A047");
     }
 
     /// <summary>
