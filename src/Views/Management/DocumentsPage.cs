@@ -39,8 +39,8 @@ public class DocumentsPage : DockPanel
         var filters = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
         // Adds each label and control in sequence, so the filters appear in the order they are
         // added below.
-        void F(string l, FrameworkElement e) { filters.Children.Add(new TextBlock { Text = l + " ", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) }); filters.Children.Add(e); }
-        F(L.T("Document.Type"), _type); F(L.T("Period.From"), _from); F(L.T("Period.To"), _to); F(L.T("Document.Paid"), _paid);
+        void AddFilter(string l, FrameworkElement e) { filters.Children.Add(new TextBlock { Text = l + " ", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) }); filters.Children.Add(e); }
+        AddFilter(L.T("Document.Type"), _type); AddFilter(L.T("Period.From"), _from); AddFilter(L.T("Period.To"), _to); AddFilter(L.T("Document.Paid"), _paid);
         var refresh = Btn(L.T("Btn.Refresh"), "Accent", (_, _) => _list.Reload(), 100);
         refresh.Margin = new Thickness(8, 0, 0, 0);
         filters.Children.Add(refresh);
@@ -68,21 +68,21 @@ public class DocumentsPage : DockPanel
         foreach (var tt in DocTypes.All)
             if (tt != DocTypes.Refund) { var t = tt; _list.Add("+ " + DocTypes.Name(t), () => { if (DocumentEditor.Open(new Document { DocumentTypeId = t, UserId = Session.User.Id }, null)) _list.Reload(); }, t == DocTypes.Purchase ? "Accent" : null); }
         var actions = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
-        void A(string text, Action a, string? style = null)
+        void AddAction(string text, Action a, string? style = null)
         { var b = Btn(text, style, (_, _) => a()); b.Margin = new Thickness(0, 0, 6, 0); actions.Children.Add(b); }
-        A(L.T("Btn.Edit"), () => { if (_list.Selected is Document d && DocumentEditor.Open(DocumentService.Load(d.Id), null)) _list.Reload(); });
+        AddAction(L.T("Btn.Edit"), () => { if (_list.Selected is Document d && DocumentEditor.Open(DocumentService.Load(d.Id), null)) _list.Reload(); });
         _list.Grid.MouseDoubleClick += (_, _) => { if (_list.Selected is Document d && DocumentEditor.Open(DocumentService.Load(d.Id), null)) _list.Reload(); };   // פתיחה
-        A(L.T("Btn.Print"), () => { if (_list.Selected is Document d) Printer.ShowDocument(d.Id, d.Number, Printer.Paper.A4); });
-        A(L.T("History.Reprint"), () => { if (_list.Selected is Document d) Printer.PrintReceipt(d.Id, true); });
-        A(L.T("Document.Convert"), Convert);
+        AddAction(L.T("Btn.Print"), () => { if (_list.Selected is Document d) Printer.ShowDocument(d.Id, d.Number, Printer.Paper.A4); });
+        AddAction(L.T("History.Reprint"), () => { if (_list.Selected is Document d) Printer.PrintReceipt(d.Id, true); });
+        AddAction(L.T("Document.Convert"), Convert);
         // Each selected document is updated on its own, and the list reloads once after the last
         // one.
-        A(L.T("Document.MarkPaid"), () => { foreach (Document d in _list.Grid.SelectedItems) Db.Exec("update Document set Paid=1 where Id=@Id", d); _list.Reload(); });
+        AddAction(L.T("Document.MarkPaid"), () => { foreach (Document d in _list.Grid.SelectedItems) Db.Exec("update Document set Paid=1 where Id=@Id", d); _list.Reload(); });
         // Exports every row currently loaded in the grid, not only the selected rows, by passing
         // their ids to the in-list query.
-        A(L.T("Btn.Export"), () => Csv.Export(Db.Table("select d.Number, d.Date, c.Name as Partner, d.ExternalNumber, d.TotalBeforeTax, d.Tax, d.Total, d.Paid from Document d left join Customer c on c.Id=d.CustomerId where d.Id in @ids", new { ids = _list.Grid.Items.Cast<Document>().Select(x => x.Id) }), "documents"));
-        A(L.T("Btn.Delete"), Delete, "Danger");
-        A("🗑  " + L.T("Document.DeleteAll"), DeleteAll, "Danger");
+        AddAction(L.T("Btn.Export"), () => Csv.Export(Db.Table("select d.Number, d.Date, c.Name as Partner, d.ExternalNumber, d.TotalBeforeTax, d.Tax, d.Total, d.Paid from Document d left join Customer c on c.Id=d.CustomerId where d.Id in @ids", new { ids = _list.Grid.Items.Cast<Document>().Select(x => x.Id) }), "documents"));
+        AddAction(L.T("Btn.Delete"), Delete, "Danger");
+        AddAction("🗑  " + L.T("Document.DeleteAll"), DeleteAll, "Danger");
 
         // toolbar in two rows: filters and actions
         var toolbar = new StackPanel();

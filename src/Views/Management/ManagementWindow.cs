@@ -623,19 +623,19 @@ public class ManagementWindow : Window
         p.Children.Add(new TextBlock { Text = L.T("Mgmt.Database"), Style = Ui.Style("Title") });
         p.Children.Add(new TextBlock { Text = L.T("Database.Location") + ": " + Db.DbPath, Style = Ui.Style("MutedText"), FontSize = 13, Margin = new Thickness(0, 6, 0, 14), TextWrapping = TextWrapping.Wrap });
         // Makes a left-aligned action button with a shared minimum width that runs f when clicked.
-        Button B(string t, string? style, Action f)
+        Button ActionButton(string t, string? style, Action f)
         {
             var b = Ui.Btn(t, style, (_, _) => f(), 0);
             b.HorizontalAlignment = HorizontalAlignment.Left; b.MinWidth = 260; b.Margin = new Thickness(0, 0, 0, 8);
             return b;
         }
-        p.Children.Add(B(L.T("Database.Backup"), "Accent", () =>
+        p.Children.Add(ActionButton(L.T("Database.Backup"), "Accent", () =>
         {
             // The suggested file name carries the current date and time down to the minute.
             var dlg = new Microsoft.Win32.SaveFileDialog { FileName = $"todos-backup-{DateTime.Now:yyyyMMdd-HHmm}.db", Filter = "OBDETEC backup|*.db" };
             if (dlg.ShowDialog() == true) { Db.Backup(dlg.FileName); Ui.Ok(L.T("Database.BackupDone")); }
         }));
-        p.Children.Add(B(L.T("Database.Restore"), "Warn", () =>
+        p.Children.Add(ActionButton(L.T("Database.Restore"), "Warn", () =>
         {
             var dlg = new Microsoft.Win32.OpenFileDialog { Filter = "OBDETEC backup|*.db" };
             // Stops unless a file was chosen and the user confirmed.
@@ -649,11 +649,11 @@ public class ManagementWindow : Window
             App.Restart();
         }));
         // Opens the data folder in Explorer.
-        p.Children.Add(B(L.T("Database.OpenFolder"), null, () => System.Diagnostics.Process.Start("explorer.exe", Db.DataFolder)));
+        p.Children.Add(ActionButton(L.T("Database.OpenFolder"), null, () => System.Diagnostics.Process.Start("explorer.exe", Db.DataFolder)));
         p.Children.Add(new TextBlock { Text = L.T("Database.Reset"), FontSize = 16, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 20, 0, 6) });
         p.Children.Add(new TextBlock { Text = L.T("Database.ResetInfo"), Style = Ui.Style("MutedText"), FontSize = 13, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) });
-        p.Children.Add(B(L.T("Database.ResetDocuments"), "Danger", () => Reset(false)));
-        p.Children.Add(B(L.T("Database.ResetAll"), "Danger", () => Reset(true)));
+        p.Children.Add(ActionButton(L.T("Database.ResetDocuments"), "Danger", () => Reset(false)));
+        p.Children.Add(ActionButton(L.T("Database.ResetAll"), "Danger", () => Reset(true)));
         return p;
     }
 

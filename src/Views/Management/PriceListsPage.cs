@@ -85,8 +85,8 @@ public class PriceListsPage : DockPanel
         grid.ItemsSource = lines;
 
         var toolbar = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
-        void Bq(Button b) { b.Margin = new Thickness(0, 0, 6, 0); toolbar.Children.Add(b); }
-        Bq(Ui.Btn("+ " + L.T("Promo.AddProduct"), "Accent", (_, _) =>
+        void AddTool(Button b) { b.Margin = new Thickness(0, 0, 6, 0); toolbar.Children.Add(b); }
+        AddTool(Ui.Btn("+ " + L.T("Promo.AddProduct"), "Accent", (_, _) =>
         {
             var pr = Ui.Pick(L.T("Document.SelectProduct"), Db.Query<Product>("select * from Product where IsEnabled=1 order by Name"), x => $"{x.Name}  ({Fmt.Money(x.Price)})");
             if (pr == null) return;
@@ -99,7 +99,7 @@ public class PriceListsPage : DockPanel
             lines.Add(new Line { ProductId = pr.Id, Code = pr.Code, Name = pr.Name, Normal = pr.Price, Price = p.Value });
             grid.Items.Refresh();
         }));
-        Bq(Ui.Btn(L.T("PriceList.AddAllPercent"), null, (_, _) =>
+        AddTool(Ui.Btn(L.T("PriceList.AddAllPercent"), null, (_, _) =>
         {
             // The prompt defaults to 10.
             double? pct = NumberDialog.Ask(L.T("PriceList.AddAllPercent"), L.T("PriceList.PercentInfo"), 10);
@@ -113,7 +113,7 @@ public class PriceListsPage : DockPanel
                     Price = Math.Round(pr.Price * (1 - pct.Value / 100.0), 2) });
             grid.Items.Refresh();
         }));
-        Bq(Ui.Btn(L.T("Btn.Edit"), null, (_, _) =>
+        AddTool(Ui.Btn(L.T("Btn.Edit"), null, (_, _) =>
         {
             if (grid.SelectedItem is Line l)
             {
@@ -122,7 +122,7 @@ public class PriceListsPage : DockPanel
                 if (p != null) { l.Price = p.Value; grid.Items.Refresh(); }
             }
         }));
-        Bq(Ui.Btn(L.T("Btn.Delete"), "Danger", (_, _) =>
+        AddTool(Ui.Btn(L.T("Btn.Delete"), "Danger", (_, _) =>
         {
             // Removes the line only from memory; Save rewrites the stored items.
             if (grid.SelectedItem is Line l) { lines.Remove(l); grid.Items.Refresh(); }

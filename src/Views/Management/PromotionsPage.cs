@@ -88,8 +88,8 @@ public class PromotionsPage : DockPanel
             Grids.Col(L.T("Promo.MinQty"), "MinQuantity", 90, "{0:0.##}", true, false));
         grid.ItemsSource = items;
         var toolbar = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
-        void Bq(Button b) { b.Margin = new Thickness(0, 0, 6, 0); toolbar.Children.Add(b); }
-        Bq(Ui.Btn("+ " + L.T("Promo.AddProduct"), "Accent", (_, _) =>
+        void AddTool(Button b) { b.Margin = new Thickness(0, 0, 6, 0); toolbar.Children.Add(b); }
+        AddTool(Ui.Btn("+ " + L.T("Promo.AddProduct"), "Accent", (_, _) =>
         {
             // Only enabled products are offered, each shown with its formatted price.
             var pr = Ui.Pick(L.T("Document.SelectProduct"), Db.Query<Product>("select * from Product where IsEnabled=1 order by Name"), x => $"{x.Name}  ({Fmt.Money(x.Price)})");
@@ -100,19 +100,19 @@ public class PromotionsPage : DockPanel
             // plain List raises no change notifications for the grid.
             if (EditItem(it)) { items.Add(it); grid.Items.Refresh(); }
         }));
-        Bq(Ui.Btn("+ " + L.T("Promo.AddGroup"), null, (_, _) =>
+        AddTool(Ui.Btn("+ " + L.T("Promo.AddGroup"), null, (_, _) =>
         {
             var g = Ui.Pick(L.T("Product.Group"), Db.Query<ProductGroup>("select * from ProductGroup order by Name"));
             if (g == null) return;
             var it = new PromotionItem { GroupId = g.Id, TargetName = $"[{g.Name}]" };
             if (EditItem(it)) { items.Add(it); grid.Items.Refresh(); }
         }));
-        Bq(Ui.Btn(L.T("Btn.Edit"), null, (_, _) =>
+        AddTool(Ui.Btn(L.T("Btn.Edit"), null, (_, _) =>
         {
             // The item is changed in place, so only a redraw is needed.
             if (grid.SelectedItem is PromotionItem it && EditItem(it)) grid.Items.Refresh();
         }));
-        Bq(Ui.Btn(L.T("Btn.Delete"), "Danger", (_, _) =>
+        AddTool(Ui.Btn(L.T("Btn.Delete"), "Danger", (_, _) =>
         {
             // This removes the item only from memory; its stored row disappears when Save rewrites
             // all items.

@@ -182,14 +182,14 @@ public class ReportsPage : DockPanel
         top.Children.Add(_to);
         // Local helper that builds a toolbar button with a left margin, adds it to the toolbar,
         // and calls the given action on click.
-        System.Windows.Controls.Button b(string t, System.Action a, string st = null) { System.Windows.Controls.Button btn = Ui.Btn(t, st, (_, _) => a(), 0); btn.Margin = new System.Windows.Thickness(8, 0, 0, 0); top.Children.Add(btn); return btn; }
-        b(L.T("Report.Run"), Run, "Accent");
+        System.Windows.Controls.Button AddTool(string t, System.Action a, string st = null) { System.Windows.Controls.Button btn = Ui.Btn(t, st, (_, _) => a(), 0); btn.Margin = new System.Windows.Thickness(8, 0, 0, 0); top.Children.Add(btn); return btn; }
+        AddTool(L.T("Report.Run"), Run, "Accent");
         // Prints the last result with the report title, the chosen period (today when a picker is
         // empty, as in Run), the Right columns and the Footer totals. It passes true as the last
         // argument when the result has more than six columns.
-        b(L.T("Btn.Print"), () => { if (_dt != null) Printer.Preview(Printer.BuildTable(L.T(_current.Key), Fmt.Day(_from.SelectedDate ?? DateTime.Today) + " — " + Fmt.Day(_to.SelectedDate ?? DateTime.Today), _dt, _current.Right, Footer(), _dt.Columns.Count > 6), L.T(_current.Key)); });
+        AddTool(L.T("Btn.Print"), () => { if (_dt != null) Printer.Preview(Printer.BuildTable(L.T(_current.Key), Fmt.Day(_from.SelectedDate ?? DateTime.Today) + " — " + Fmt.Day(_to.SelectedDate ?? DateTime.Today), _dt, _current.Right, Footer(), _dt.Columns.Count > 6), L.T(_current.Key)); });
         // Exports the rows as they were loaded, named after the report title.
-        b(L.T("Btn.Export"), () => { if (_dt != null) Csv.Export(_dt, L.T(_current.Key)); });
+        AddTool(L.T("Btn.Export"), () => { if (_dt != null) Csv.Export(_dt, L.T(_current.Key)); });
         DockPanel.SetDock(_title, Dock.Top);
         right.Children.Add(_title);
         DockPanel.SetDock(top, Dock.Top);
