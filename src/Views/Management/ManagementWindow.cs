@@ -261,12 +261,12 @@ public class ManagementWindow : Window
         var levels = System.Linq.Enumerable.Range(1, 9).Select(i => new { Id = i, Name = i + (i == 9 ? " — " + L.T("User.Admin") : i == 1 ? " — " + L.T("User.Cashier") : "") }).ToList();
         Editor.Edit(u, L.T("Mgmt.Users"), new[]
         {
-            new Field("FirstName", L.T("User.FirstName"), FK.Text) { Required = true },
-            new Field("LastName", L.T("User.LastName"), FK.Text),
-            new Field("Email", L.T("User.Email"), FK.Text),
-            new Field("AccessLevel", L.T("User.AccessLevel"), FK.Combo) { Items = levels },
-            new Field("Password", u.Id == 0 ? L.T("User.Password") : L.T("User.NewPassword"), FK.Password),
-            new Field("IsEnabled", L.T("Common.Enabled"), FK.Bool)
+            new Field("FirstName", L.T("User.FirstName"), FieldKind.Text) { Required = true },
+            new Field("LastName", L.T("User.LastName"), FieldKind.Text),
+            new Field("Email", L.T("User.Email"), FieldKind.Text),
+            new Field("AccessLevel", L.T("User.AccessLevel"), FieldKind.Combo) { Items = levels },
+            new Field("Password", u.Id == 0 ? L.T("User.Password") : L.T("User.NewPassword"), FieldKind.Password),
+            new Field("IsEnabled", L.T("Common.Enabled"), FieldKind.Bool)
         }, () =>
         {
             // A value with the PLAIN: prefix is taken as a newly typed password, and the
@@ -365,17 +365,17 @@ public class ManagementWindow : Window
     internal static void EditPayment(PaymentType p)
         => Editor.Edit(p, L.T("Mgmt.PaymentTypes"), new[]
         {
-            new Field("Name", L.T("Common.Name"), FK.Text) { Required = true },
-            new Field("Code", L.T("PaymentType.CodeInfo"), FK.Text),
-            new Field("Ordinal", L.T("Common.Order"), FK.Int),
-            new Field("Shortcut", L.T("PaymentType.Shortcut"), FK.Combo) { Items = new[] { "" }.Concat(Enumerable.Range(1, 12).Select(i => "F" + i)).Select(x => new { Id = x, Name = x == "" ? "—" : x }).ToList() },
-            new Field("IsQuickPayment", L.T("PaymentType.QuickPayment"), FK.Bool),
-            new Field("IsCustomerRequired", L.T("PaymentType.CustomerRequired"), FK.Bool),
-            new Field("IsChangeAllowed", L.T("PaymentType.ChangeAllowed"), FK.Bool),
-            new Field("MarkAsPaid", L.T("PaymentType.MarkAsPaid"), FK.Bool),
-            new Field("OpenCashDrawer", L.T("PaymentType.OpenDrawer"), FK.Bool),
-            new Field("IsFiscal", L.T("PaymentType.Fiscal"), FK.Bool),
-            new Field("IsEnabled", L.T("Common.Enabled"), FK.Bool)
+            new Field("Name", L.T("Common.Name"), FieldKind.Text) { Required = true },
+            new Field("Code", L.T("PaymentType.CodeInfo"), FieldKind.Text),
+            new Field("Ordinal", L.T("Common.Order"), FieldKind.Int),
+            new Field("Shortcut", L.T("PaymentType.Shortcut"), FieldKind.Combo) { Items = new[] { "" }.Concat(Enumerable.Range(1, 12).Select(i => "F" + i)).Select(x => new { Id = x, Name = x == "" ? "—" : x }).ToList() },
+            new Field("IsQuickPayment", L.T("PaymentType.QuickPayment"), FieldKind.Bool),
+            new Field("IsCustomerRequired", L.T("PaymentType.CustomerRequired"), FieldKind.Bool),
+            new Field("IsChangeAllowed", L.T("PaymentType.ChangeAllowed"), FieldKind.Bool),
+            new Field("MarkAsPaid", L.T("PaymentType.MarkAsPaid"), FieldKind.Bool),
+            new Field("OpenCashDrawer", L.T("PaymentType.OpenDrawer"), FieldKind.Bool),
+            new Field("IsFiscal", L.T("PaymentType.Fiscal"), FieldKind.Bool),
+            new Field("IsEnabled", L.T("Common.Enabled"), FieldKind.Bool)
         }, () =>
         {
             // Id 0 marks a record not yet stored, so it is inserted; any other Id updates that
@@ -413,10 +413,10 @@ public class ManagementWindow : Window
     internal static void EditTax(Tax t)
         => Editor.Edit(t, L.T("Mgmt.Taxes"), new[]
         {
-            new Field("Name", L.T("Common.Name"), FK.Text) { Required = true },
-            new Field("Rate", L.T("Tax.Rate") + " (%)", FK.Number),
-            new Field("Code", L.T("Common.Code"), FK.Text),
-            new Field("IsEnabled", L.T("Common.Enabled"), FK.Bool)
+            new Field("Name", L.T("Common.Name"), FieldKind.Text) { Required = true },
+            new Field("Rate", L.T("Tax.Rate") + " (%)", FieldKind.Number),
+            new Field("Code", L.T("Common.Code"), FieldKind.Text),
+            new Field("IsEnabled", L.T("Common.Enabled"), FieldKind.Bool)
         }, () =>
         {
             // New taxes are stored with IsFixed 0, and the update below leaves IsFixed as it is.
@@ -437,7 +437,7 @@ public class ManagementWindow : Window
     }
 
     internal static void EditCountry(Country c)
-        => Editor.Edit(c, L.T("Mgmt.Countries"), new[] { new Field("Name", L.T("Common.Name"), FK.Text) { Required = true }, new Field("Code", L.T("Common.Code"), FK.Text) }, () =>
+        => Editor.Edit(c, L.T("Mgmt.Countries"), new[] { new Field("Name", L.T("Common.Name"), FieldKind.Text) { Required = true }, new Field("Code", L.T("Common.Code"), FieldKind.Text) }, () =>
         {
             if (c.Id == 0) Db.Exec("insert into Country(Name,Code) values(@Name,@Code)", c);
             else Db.Exec("update Country set Name=@Name, Code=@Code where Id=@Id", c);

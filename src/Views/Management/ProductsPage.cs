@@ -215,8 +215,8 @@ public class ProductsPage : DockPanel
         var parents = new List<object> { new { Id = (long?)null, Name = "—" } };
         var own = new List<long>(); if (g.Id > 0) Descendants(g.Id, own);
         parents.AddRange(Db.Query<ProductGroup>("select * from ProductGroup where Id<>@Id order by Name", new { g.Id }).Where(x => !own.Contains(x.Id)).Select(x => new { Id = (long?)x.Id, x.Name }));
-        if (Editor.Edit(g, L.T("Product.Group"), new[] { new Field("Name", L.T("Common.Name"), FK.Text) { Required = true }, new Field("ParentId", L.T("Product.ParentGroup"), FK.Combo) { Items = parents },
-            new Field("Color", L.T("Common.Color"), FK.Color), new Field("Rank", L.T("Common.Order"), FK.Int) }, () =>
+        if (Editor.Edit(g, L.T("Product.Group"), new[] { new Field("Name", L.T("Common.Name"), FieldKind.Text) { Required = true }, new Field("ParentId", L.T("Product.ParentGroup"), FieldKind.Combo) { Items = parents },
+            new Field("Color", L.T("Common.Color"), FieldKind.Color), new Field("Rank", L.T("Common.Order"), FieldKind.Int) }, () =>
             {
                 // An Id of 0 means the group is new, and the Id returned here is what the image
                 // update below uses.

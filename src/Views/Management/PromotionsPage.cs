@@ -174,9 +174,9 @@ public class PromotionsPage : DockPanel
     {
         return Editor.Edit(it, it.TargetName, new[]
             {
-                new Field(nameof(PromotionItem.PromoPrice), L.T("Promo.Price") + " (0 = " + L.T("Promo.UseDiscount") + ")", FK.Number),
-                new Field(nameof(PromotionItem.DiscountPercent), L.T("Promo.Discount") + " (%)", FK.Number),
-                new Field(nameof(PromotionItem.MinQuantity), L.T("Promo.MinQty"), FK.Number)
+                new Field(nameof(PromotionItem.PromoPrice), L.T("Promo.Price") + " (0 = " + L.T("Promo.UseDiscount") + ")", FieldKind.Number),
+                new Field(nameof(PromotionItem.DiscountPercent), L.T("Promo.Discount") + " (%)", FieldKind.Number),
+                new Field(nameof(PromotionItem.MinQuantity), L.T("Promo.MinQty"), FieldKind.Number)
             },
             () => true, 1);
     }

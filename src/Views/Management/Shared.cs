@@ -52,7 +52,7 @@ public static class Editor
             object? cur = pi.GetValue(obj);
             switch (f.Kind)
             {
-                case FK.Bool:
+                case FieldKind.Bool:
                 {
                     var cb = new CheckBox { Content = f.Label, IsChecked = cur is bool b && b, Margin = new Thickness(0, 10, 0, 2) };
                     col.Children.Add(cb);
@@ -60,7 +60,7 @@ public static class Editor
                     getters.Add(() => pi.SetValue(obj, cb.IsChecked ?? false));
                     break;
                 }
-                case FK.Combo:
+                case FieldKind.Combo:
                 {
                     col.Children.Add(label);
                     var combo = new ComboBox { ItemsSource = f.Items, SelectedValuePath = f.ValuePath, DisplayMemberPath = f.DisplayPath, SelectedValue = cur };
@@ -76,7 +76,7 @@ public static class Editor
                     });
                     break;
                 }
-                case FK.Password:
+                case FieldKind.Password:
                 {
                     col.Children.Add(label);
                     var pb = new PasswordBox();
@@ -86,7 +86,7 @@ public static class Editor
                     getters.Add(() => { if (pb.Password.Length > 0) pi.SetValue(obj, "PLAIN:" + pb.Password); });
                     break;
                 }
-                case FK.Color:
+                case FieldKind.Color:
                 {
                     col.Children.Add(label);
                     string? color = cur as string;
@@ -98,7 +98,7 @@ public static class Editor
                     getters.Add(() => pi.SetValue(obj, color));
                     break;
                 }
-                case FK.Date:
+                case FieldKind.Date:
                 {
                     col.Children.Add(label);
                     var dp = new DatePicker { SelectedDate = cur as DateTime? };
@@ -112,14 +112,14 @@ public static class Editor
                     var tb = new TextBox
                     {
                         Text = cur is double d ? d.ToString("0.####", Fmt.Culture) : cur?.ToString() ?? "",
-                        AcceptsReturn = f.Kind == FK.Multiline,
-                        TextWrapping = f.Kind == FK.Multiline ? TextWrapping.Wrap : TextWrapping.NoWrap,
-                        Height = f.Kind == FK.Multiline ? 80 : double.NaN,
-                        VerticalContentAlignment = f.Kind == FK.Multiline ? VerticalAlignment.Top : VerticalAlignment.Center,
+                        AcceptsReturn = f.Kind == FieldKind.Multiline,
+                        TextWrapping = f.Kind == FieldKind.Multiline ? TextWrapping.Wrap : TextWrapping.NoWrap,
+                        Height = f.Kind == FieldKind.Multiline ? 80 : double.NaN,
+                        VerticalContentAlignment = f.Kind == FieldKind.Multiline ? VerticalAlignment.Top : VerticalAlignment.Center,
                     };
                     // Numeric boxes are forced left-to-right so digits keep their order under a
                     // right-to-left layout.
-                    if (f.Kind is FK.Number or FK.Int) tb.FlowDirection = FlowDirection.LeftToRight;
+                    if (f.Kind is FieldKind.Number or FieldKind.Int) tb.FlowDirection = FlowDirection.LeftToRight;
                     // Only text boxes take initial focus. The first one in field order wins.
                     firstFocus ??= tb;
                     col.Children.Add(tb);
@@ -127,8 +127,8 @@ public static class Editor
                     {
                         object? v = f.Kind switch
                         {
-                            FK.Number => Fmt.Parse(tb.Text),
-                            FK.Int => (int)Fmt.Parse(tb.Text),
+                            FieldKind.Number => Fmt.Parse(tb.Text),
+                            FieldKind.Int => (int)Fmt.Parse(tb.Text),
                             _ => string.IsNullOrWhiteSpace(tb.Text) ? null : tb.Text.Trim(),
                         };
                         // A Number field bound to an int property is truncated, so 2.7 is stored

@@ -7,4 +7,4 @@ using ObdeTec.Core;
 namespace ObdeTec.Views.Management;
 
 /// <summary>نوع حقل النموذج الموحّد.</summary>
-public enum FK { Text, Multiline, Number, Int, Bool, Combo, Password, Color, Date, Time }
+public enum FieldKind { Text, Multiline, Number, Int, Bool, Combo, Password, Color, Date, Time }
