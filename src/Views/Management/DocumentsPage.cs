@@ -65,8 +65,8 @@ public class DocumentsPage : DockPanel
         // Extended selection also lets Mark paid update several documents at once.
         _list.Grid.SelectionMode = DataGridSelectionMode.Extended;   // multi-select for delete
 
-        foreach (var tt in DocTypes.All)
-            if (tt != DocTypes.Refund) { var t = tt; _list.Add("+ " + DocTypes.Name(t), () => { if (DocumentEditor.Open(new Document { DocumentTypeId = t, UserId = Session.User.Id }, null)) _list.Reload(); }, t == DocTypes.Purchase ? "Accent" : null); }
+        foreach (var t in DocTypes.All)
+            if (t != DocTypes.Refund) { _list.Add("+ " + DocTypes.Name(t), () => { if (DocumentEditor.Open(new Document { DocumentTypeId = t, UserId = Session.User.Id }, null)) _list.Reload(); }, t == DocTypes.Purchase ? "Accent" : null); }
         var actions = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
         void AddAction(string text, Action a, string? style = null)
         { var b = Btn(text, style, (_, _) => a()); b.Margin = new Thickness(0, 0, 6, 0); actions.Children.Add(b); }

@@ -114,10 +114,7 @@ public static class ProductEditor
         left.Children.Add(new TextBlock { Text = L.T("Product.Taxes"), Style = Ui.Style("FieldLabel") });
         var taxWrap = new WrapPanel();
         var taxChecks = taxes.Select(t =>
-        {
-            var c = new CheckBox { Content = t.Name, IsChecked = taxIds.Contains(t.Id), Tag = t, Margin = new Thickness(0, 2, 14, 2) };
-            return c;
-        }).ToList();
+            new CheckBox { Content = t.Name, IsChecked = taxIds.Contains(t.Id), Tag = t, Margin = new Thickness(0, 2, 14, 2) }).ToList();
         foreach (var c in taxChecks) taxWrap.Children.Add(c);
         left.Children.Add(taxWrap);
         // نهج Loyverse: أيهما تغيّر يحسب الآخر (التكلفة ↔ الهامش ↔ السعر)

@@ -212,8 +212,7 @@ public class ListPage : DockPanel
         // The selection is restored by position, not by item. If row 4 was selected and the reload
         // returns three rows, nothing is selected.
         var sel = Grid.SelectedIndex;
-        var data = _load(SearchBox.Text.Trim());
-        Grid.ItemsSource = data;
+        Grid.ItemsSource = _load(SearchBox.Text.Trim());
         _count.Text = L.T("Common.Count") + ": " + Grid.Items.Count;
         if (sel >= 0 && sel < Grid.Items.Count) Grid.SelectedIndex = sel;
     }
