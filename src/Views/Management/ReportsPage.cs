@@ -211,7 +211,6 @@ public class ReportsPage : DockPanel
         // May, f is 5 May and t is 6 May, so any time on 5 May matches and nothing from 6 May
         // does.
         _dt = Db.Table(_current.Sql, new { f = Fmt.D(_from.SelectedDate ?? DateTime.Today), t = Fmt.D((_to.SelectedDate ?? DateTime.Today).AddDays(1)) });
-        foreach (DataColumn c in _dt.Columns) c.ColumnName = c.ColumnName;
         _grid.ItemsSource = _dt.DefaultView;
         // Footer is computed again here, and the print button computes it once more, so the totals
         // always come from the current _dt.
