@@ -870,9 +870,9 @@ public partial class MainWindow
 
         // Weight barcodes are tried only after the exact lookups fail, and only in all or barcode
         // modes. The parsed quantity replaces any star quantity.
-        if (_searchMode <= 1 && Pos.ParseWeightBarcode(text) is { } wc)
+        if (_searchMode <= 1 && Pos.ParseWeightBarcode(text) is { } weighed)
         {
-            AddProduct(wc.Item1, wc.Item2);
+            AddProduct(weighed.Product, weighed.Quantity);
             Search.Clear();
             return;
         }
