@@ -20,32 +20,32 @@ public static class CustomerEditor
         var lists = new List<object> { new { Id = (long?)null, Name = "—" } };
         // Only enabled price lists are offered. Dapper fills the value tuple by column position,
         // so Id and Name must stay in this order in the select.
-        lists.AddRange(Db.Query<(long Id, string Name)>("select Id, Name from PriceList where IsEnabled=1 order by Name").Select(x => (object)new { Id = (long?)x.Id, Name = x.Name }));
+        lists.AddRange(Db.Query<(long Id, string Name)>("select Id, Name from PriceList where IsEnabled=1 order by Name").Select(x => new { Id = (long?)x.Id, Name = x.Name }));
 
         // The fields from Phone onward set Column = 1. This keeps them apart from the first eight
         // fields, which leave Column unset, and goes with columns: 2.
         return Editor.Edit(c, L.T("Mgmt.Customers"), new[]
         {
-            new Field("Name",       L.T("Customer.Name"),       FK.Text) { Required = true },
-            new Field("Code",       L.T("Customer.Code"),       FK.Text),
-            new Field("TaxNumber",  L.T("Customer.TaxNumber"),  FK.Text),
-            new Field("ICE",        "ICE",                      FK.Text),
-            new Field("Address",    L.T("Customer.Address"),    FK.Text),
-            new Field("City",       L.T("Customer.City"),       FK.Text),
-            new Field("PostalCode", L.T("Customer.PostalCode"), FK.Text),
-            new Field("CountryId",  L.T("Customer.Country"),    FK.Combo) { Items = countries },
+            new Field("Name",       L.T("Customer.Name"),       FieldKind.Text) { Required = true },
+            new Field("Code",       L.T("Customer.Code"),       FieldKind.Text),
+            new Field("TaxNumber",  L.T("Customer.TaxNumber"),  FieldKind.Text),
+            new Field("ICE",        "ICE",                      FieldKind.Text),
+            new Field("Address",    L.T("Customer.Address"),    FieldKind.Text),
+            new Field("City",       L.T("Customer.City"),       FieldKind.Text),
+            new Field("PostalCode", L.T("Customer.PostalCode"), FieldKind.Text),
+            new Field("CountryId",  L.T("Customer.Country"),    FieldKind.Combo) { Items = countries },
 
-            new Field("Phone",      L.T("Customer.Phone"),      FK.Text)   { Column = 1 },
-            new Field("Email",      L.T("Customer.Email"),      FK.Text)   { Column = 1 },
-            new Field("Discount",   L.T("Customer.Discount") + " (%)", FK.Number) { Column = 1 },
-            new Field("DueDays",    L.T("Customer.DueDays"),    FK.Int)    { Column = 1 },
-            new Field("LoyaltyCard",L.T("Customer.LoyaltyCard"),FK.Text)   { Column = 1 },
-            new Field("PriceListId",L.T("Mgmt.PriceLists"),     FK.Combo)  { Items = lists, Column = 1 },
-            new Field("Notes",      L.T("Customer.Notes"),      FK.Multiline) { Column = 1 },
-            new Field("IsCustomer", L.T("Customer.IsCustomer"), FK.Bool)   { Column = 1 },
-            new Field("IsSupplier", L.T("Customer.IsSupplier"), FK.Bool)   { Column = 1 },
-            new Field("TaxExempt",  L.T("Customer.TaxExempt"),  FK.Bool)   { Column = 1 },
-            new Field("IsEnabled",  L.T("Common.Enabled"),      FK.Bool)   { Column = 1 },
+            new Field("Phone",      L.T("Customer.Phone"),      FieldKind.Text)   { Column = 1 },
+            new Field("Email",      L.T("Customer.Email"),      FieldKind.Text)   { Column = 1 },
+            new Field("Discount",   L.T("Customer.Discount") + " (%)", FieldKind.Number) { Column = 1 },
+            new Field("DueDays",    L.T("Customer.DueDays"),    FieldKind.Int)    { Column = 1 },
+            new Field("LoyaltyCard",L.T("Customer.LoyaltyCard"),FieldKind.Text)   { Column = 1 },
+            new Field("PriceListId",L.T("Mgmt.PriceLists"),     FieldKind.Combo)  { Items = lists, Column = 1 },
+            new Field("Notes",      L.T("Customer.Notes"),      FieldKind.Multiline) { Column = 1 },
+            new Field("IsCustomer", L.T("Customer.IsCustomer"), FieldKind.Bool)   { Column = 1 },
+            new Field("IsSupplier", L.T("Customer.IsSupplier"), FieldKind.Bool)   { Column = 1 },
+            new Field("TaxExempt",  L.T("Customer.TaxExempt"),  FieldKind.Bool)   { Column = 1 },
+            new Field("IsEnabled",  L.T("Common.Enabled"),      FieldKind.Bool)   { Column = 1 },
         }, () =>
         {
             // Both statements take their parameters from c's properties by name. The Id returned

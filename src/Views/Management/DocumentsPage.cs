@@ -30,7 +30,7 @@ public class DocumentsPage : DockPanel
         // The "all" entry uses 0L so that its SelectedValue is a long, which Load's pattern test
         // accepts and passes as @type=0, the query's "every type" case.
         var items = new List<object> { new { Id = 0L, Name = L.T("Common.All") } };
-        items.AddRange(DocTypes.All.Select(t => (object)new { Id = t, Name = DocTypes.Name(t) }));
+        items.AddRange(DocTypes.All.Select(t => new { Id = t, Name = DocTypes.Name(t) }));
         _type.ItemsSource = items; _type.SelectedIndex = 0;
         // The order of these entries is significant: Load passes SelectedIndex as @paid, so 0
         // means all, 1 means Paid=1 and 2 means Paid=0.
@@ -39,8 +39,8 @@ public class DocumentsPage : DockPanel
         var filters = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
         // Adds each label and control in sequence, so the filters appear in the order they are
         // added below.
-        void F(string l, FrameworkElement e) { filters.Children.Add(new TextBlock { Text = l + " ", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) }); filters.Children.Add(e); }
-        F(L.T("Document.Type"), _type); F(L.T("Period.From"), _from); F(L.T("Period.To"), _to); F(L.T("Document.Paid"), _paid);
+        void AddFilter(string l, FrameworkElement e) { filters.Children.Add(new TextBlock { Text = l + " ", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) }); filters.Children.Add(e); }
+        AddFilter(L.T("Document.Type"), _type); AddFilter(L.T("Period.From"), _from); AddFilter(L.T("Period.To"), _to); AddFilter(L.T("Document.Paid"), _paid);
         var refresh = Btn(L.T("Btn.Refresh"), "Accent", (_, _) => _list.Reload(), 100);
         refresh.Margin = new Thickness(8, 0, 0, 0);
         filters.Children.Add(refresh);
@@ -65,24 +65,24 @@ public class DocumentsPage : DockPanel
         // Extended selection also lets Mark paid update several documents at once.
         _list.Grid.SelectionMode = DataGridSelectionMode.Extended;   // multi-select for delete
 
-        foreach (var tt in DocTypes.All)
-            if (tt != 4) { var t = tt; _list.Add("+ " + DocTypes.Name(t), () => { if (DocumentEditor.Open(new Document { DocumentTypeId = t, UserId = Session.User.Id }, null)) _list.Reload(); }, t == 1 ? "Accent" : null); }
+        foreach (var t in DocTypes.All)
+            if (t != DocTypes.Refund) { _list.Add("+ " + DocTypes.Name(t), () => { if (DocumentEditor.Open(new Document { DocumentTypeId = t, UserId = Session.User.Id }, null)) _list.Reload(); }, t == DocTypes.Purchase ? "Accent" : null); }
         var actions = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
-        void A(string text, Action a, string? style = null)
+        void AddAction(string text, Action a, string? style = null)
         { var b = Btn(text, style, (_, _) => a()); b.Margin = new Thickness(0, 0, 6, 0); actions.Children.Add(b); }
-        A(L.T("Btn.Edit"), () => { if (_list.Selected is Document d && DocumentEditor.Open(DocumentService.Load(d.Id), null)) _list.Reload(); });
+        AddAction(L.T("Btn.Edit"), () => { if (_list.Selected is Document d && DocumentEditor.Open(DocumentService.Load(d.Id), null)) _list.Reload(); });
         _list.Grid.MouseDoubleClick += (_, _) => { if (_list.Selected is Document d && DocumentEditor.Open(DocumentService.Load(d.Id), null)) _list.Reload(); };   // פתיחה
-        A(L.T("Btn.Print"), () => { if (_list.Selected is Document d) Printer.ShowDocument(d.Id, d.Number, Printer.Paper.A4); });
-        A(L.T("History.Reprint"), () => { if (_list.Selected is Document d) Printer.PrintReceipt(d.Id, true); });
-        A(L.T("Document.Convert"), Convert);
+        AddAction(L.T("Btn.Print"), () => { if (_list.Selected is Document d) Printer.ShowDocument(d.Id, d.Number, Printer.Paper.A4); });
+        AddAction(L.T("History.Reprint"), () => { if (_list.Selected is Document d) Printer.PrintReceipt(d.Id, true); });
+        AddAction(L.T("Document.Convert"), Convert);
         // Each selected document is updated on its own, and the list reloads once after the last
         // one.
-        A(L.T("Document.MarkPaid"), () => { foreach (Document d in _list.Grid.SelectedItems) Db.Exec("update Document set Paid=1 where Id=@Id", d); _list.Reload(); });
+        AddAction(L.T("Document.MarkPaid"), () => { foreach (Document d in _list.Grid.SelectedItems) Db.Exec("update Document set Paid=1 where Id=@Id", d); _list.Reload(); });
         // Exports every row currently loaded in the grid, not only the selected rows, by passing
         // their ids to the in-list query.
-        A(L.T("Btn.Export"), () => Csv.Export(Db.Table("select d.Number, d.Date, c.Name as Partner, d.ExternalNumber, d.TotalBeforeTax, d.Tax, d.Total, d.Paid from Document d left join Customer c on c.Id=d.CustomerId where d.Id in @ids", new { ids = _list.Grid.Items.Cast<Document>().Select(x => x.Id) }), "documents"));
-        A(L.T("Btn.Delete"), Delete, "Danger");
-        A("🗑  " + L.T("Document.DeleteAll"), DeleteAll, "Danger");
+        AddAction(L.T("Btn.Export"), () => Csv.Export(Db.Table("select d.Number, d.Date, c.Name as Partner, d.ExternalNumber, d.TotalBeforeTax, d.Tax, d.Total, d.Paid from Document d left join Customer c on c.Id=d.CustomerId where d.Id in @ids", new { ids = _list.Grid.Items.Cast<Document>().Select(x => x.Id) }), "documents"));
+        AddAction(L.T("Btn.Delete"), Delete, "Danger");
+        AddAction("🗑  " + L.T("Document.DeleteAll"), DeleteAll, "Danger");
 
         // toolbar in two rows: filters and actions
         var toolbar = new StackPanel();
@@ -133,9 +133,9 @@ public class DocumentsPage : DockPanel
             // The type 1 share is added only when both type 1 and other types matched. For
             // example, type 1 quantities of 3 and other quantities of 2 show 5 in total and 3 for
             // type 1.
-            if (rows.Any(x => x.DocumentTypeId == 1 && x.MatchQty.HasValue)
-                && rows.Any(x => x.DocumentTypeId != 1 && x.MatchQty.HasValue))
-                summary += "   ·   " + L.T("Document.ProductPurchased", Fmt.Qty(matched.Where(x => x.DocumentTypeId == 1).Sum(x => x.MatchQty ?? 0)));
+            if (rows.Any(x => x.DocumentTypeId == DocTypes.Purchase && x.MatchQty.HasValue)
+                && rows.Any(x => x.DocumentTypeId != DocTypes.Purchase && x.MatchQty.HasValue))
+                summary += "   ·   " + L.T("Document.ProductPurchased", Fmt.Qty(matched.Where(x => x.DocumentTypeId == DocTypes.Purchase).Sum(x => x.MatchQty ?? 0)));
         }
         _sum.Text = summary;
         return rows;
@@ -181,7 +181,7 @@ public class DocumentsPage : DockPanel
     {
         if (_list.Selected is not Document src) return;
         // The target type must differ from the source's type and cannot be type 4.
-        var t = Ui.Pick(L.T("Document.Convert"), DocTypes.All.Where(t => t != src.DocumentTypeId && t != 4).Select(t => new TypeItem { Id = t }));
+        var t = Ui.Pick(L.T("Document.Convert"), DocTypes.All.Where(t => t != src.DocumentTypeId && t != DocTypes.Refund).Select(t => new TypeItem { Id = t }));
         if (t is null) return;
         // The new document copies partner, discount and note, and links back to the source through
         // ReferenceDocumentId. Nothing is saved until the editor confirms.
