@@ -74,7 +74,7 @@ public class Order : Bindable
     public ObservableCollection<OrderItem> Items { get; } = new();
     public double Discount { get; set; }         // cart-level, percent or amount
     public int DiscountType { get; set; }
-    public int ServiceType { get; set; }         // 0 عدم تحديد · 1 داخل المحل · 2 التوصيل · 3 الوجبات الجاهزة
+    public int ServiceType { get; set; }         // 0 عدم تحديد · 1 داخل المحل · 2 الوجبات الجاهزة · 3 التوصيل
     public string? Name { get; set; }            // name to identify a held invoice
     public string? Note { get; set; }
     public bool IsLocked { get; set; }            // حساب مقفل — الأصناف مثبتة
