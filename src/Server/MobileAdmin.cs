@@ -235,14 +235,14 @@ public static class MobileAdmin
             {
                 ProductId = i.ProductId, Quantity = i.Quantity, Price = i.Cost,
                 ProductCost = Db.Scalar<double?>("select Cost from Product where Id=@ProductId", i) ?? 0,
-                Taxes = doc.DocumentTypeId == 7 ? new List<Tax>() : Db.Query<Tax>(
+                Taxes = doc.DocumentTypeId == DocTypes.LossAndDamage ? new List<Tax>() : Db.Query<Tax>(
                     "select t.* from Tax t join ProductTax pt on pt.TaxId=t.Id where pt.ProductId=@ProductId", i)
             }).ToList();
             var payments = new List<Payment>();
             // Only receipts with a payment type are paid on the spot. Compute must run first so
             // doc.Total is filled before it is copied into the payment amount. Without a payment
             // type the document is saved unpaid with no payments.
-            if (doc.DocumentTypeId == 1 && r.PaymentTypeId > 0)
+            if (doc.DocumentTypeId == DocTypes.Purchase && r.PaymentTypeId > 0)
             {
                 DocumentService.Compute(doc, docItems);
                 payments.Add(new Payment { PaymentTypeId = r.PaymentTypeId.Value, Amount = doc.Total, UserId = u.Id, Date = DateTime.Now });
@@ -336,7 +336,7 @@ public static class MobileAdmin
         double current = Db.Scalar<double?>("select Quantity from Stock where ProductId=@productId", new { productId }) ?? 0;
         double cost = Db.Scalar<double?>("select Cost from Product where Id=@productId", new { productId }) ?? 0;
         DocumentService.Save(
-            new Document { DocumentTypeId = 6, UserId = userId, Paid = true, Note = note },
+            new Document { DocumentTypeId = DocTypes.InventoryCount, UserId = userId, Paid = true, Note = note },
             [new DocumentItem { ProductId = productId, Quantity = quantity, ExpectedQuantity = current, ProductCost = cost }]);
     }
 

@@ -296,12 +296,12 @@ public static class MobileServer
                 new { f = Fmt.D(DateTime.Today) });
             return Results.Json(new
             {
-                total = rows.Where(d => d.DocumentTypeId == 3).Sum(d => d.Total) - rows.Where(d => d.DocumentTypeId == 4).Sum(d => d.Total),
-                count = rows.Count(d => d.DocumentTypeId == 3),
+                total = rows.Where(d => d.DocumentTypeId == DocTypes.Sales).Sum(d => d.Total) - rows.Where(d => d.DocumentTypeId == DocTypes.Refund).Sum(d => d.Total),
+                count = rows.Count(d => d.DocumentTypeId == DocTypes.Sales),
                 sales = rows.Select(d => new
                 {
                     d.Id, d.Number, time = d.Date.ToString("HH:mm"),
-                    d.Total, refund = d.DocumentTypeId == 4,
+                    d.Total, refund = d.DocumentTypeId == DocTypes.Refund,
                     customer = d.CustomerName, payments = d.PaymentTypes,
                     mine = d.UserId == u.Id
                 })
