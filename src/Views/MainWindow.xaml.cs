@@ -606,10 +606,7 @@ public partial class MainWindow
         {
             // Top level: categories, with the ungrouped products alongside
             foreach (var s in Pos.Groups.Where(x => x.ParentId == null))
-            {
-                var sub = s;
-                tiles.Add(() => GroupTile(sub));
-            }
+                tiles.Add(() => GroupTile(s));
             tiles.AddRange(Pos.Products.Where(p => p.GroupId == null).Select(p => (Func<Button>)(() => ProductTile(p))));
             SetTiles(tiles, L.T("Order.Categories"));
             return;
@@ -627,10 +624,7 @@ public partial class MainWindow
                 tiles.Add(() => ProdTile("⤺  " + L.T("Common.Back"), null, null, null, () => ShowProducts(parent)));
             }
             foreach (var s in Pos.Groups.Where(x => x.ParentId == g.Id))
-            {
-                var sub = s;
-                tiles.Add(() => GroupTile(sub));
-            }
+                tiles.Add(() => GroupTile(s));
         }
 
         // Inside a group only its direct products are listed. At the top level without categories,
